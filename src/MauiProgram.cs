@@ -1,15 +1,14 @@
 using CommunityToolkit.Maui;
-using CommunityToolkit.Maui.MediaElement;
+using WelriNix.Maui.Student.Auth;
 using WelriNix.Maui.Student.Pages;
-using WelriNix.Maui.Student.Services;
 using WelriNix.Maui.Student.Services.Api;
-using WelriNix.Maui.Student.ViewModels;
+using WelriNix.Maui.Student.Services.Hybrid;
 
 namespace WelriNix.Maui.Student;
 
 public static class MauiProgram
 {
-    public static MauiApp CreateMauiApp()
+    public static MauiApp CreateMauiApp(Action<MauiAppBuilder>? configure = null)
     {
         var builder = MauiApp.CreateBuilder();
         builder
@@ -25,22 +24,20 @@ public static class MauiProgram
         builder.Services.AddSingleton<HttpClient>(sp => new HttpClient(new ApiLoggingHandler()));
 
         // Services
-        builder.Services.AddSingleton<NavigationService>();
-        builder.Services.AddSingleton<AuthService>();
-        builder.Services.AddSingleton<CacheService>();
+        builder.Services.AddSingleton<GoogleAuthService>();
+        builder.Services.AddSingleton<SecureTokenStorageService>();
+        builder.Services.AddSingleton<StudentAuthenticationStateProvider>();
+        builder.Services.AddSingleton<AuthApiService>();
         // Registered as singletons, yet App builds its own instances of these in window and
         // connectivity handlers.
         builder.Services.AddSingleton<SessionApiService>();
         builder.Services.AddSingleton<PlaybackLeaseService>();
 
-        // ViewModels
-        builder.Services.AddTransient<LoginViewModel>();
-        builder.Services.AddTransient<CourseCatalogViewModel>();
-
         // Pages
         builder.Services.AddTransient<LoginPage>();
-        // Transient pages get fresh view-model state on every resolve.
-        builder.Services.AddTransient<HomePage>();
+
+        // The platform host's own registrations (dispatcher, essentials, handlers).
+        configure?.Invoke(builder);
 
         return builder.Build();
     }

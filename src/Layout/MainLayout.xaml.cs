@@ -22,6 +22,11 @@ public partial class MainLayout : ContentPage
     private SupportSection?     _supportSection;
     private readonly AuthenticatedUser? _user;
 
+    /// <summary>
+    /// The sections the sidebar, the drawer and the footer can show in <c>SectionHost</c>.
+    /// </summary>
+    private enum Section { Dashboard, Courses, Downloads, ExamReports, Store, Schedule, Settings, PurchaseHistory, Support }
+
     public MainLayout(AuthenticatedUser? user = null)
     {
         InitializeComponent();
@@ -66,7 +71,7 @@ public partial class MainLayout : ContentPage
         await AppUpdateGate.CheckAsync(token);
     }
 
-    private async void OnSecuritySettingsRequested(string message)
+    private async void OnSecuritySettingsRequested(string? message)
     {
         // Route the student straight to the Security tab of Settings.
         await SelectSectionAsync(Section.Settings);

@@ -8,8 +8,6 @@ using WelriNix.Maui.Student.Services.Api;
 using WelriNix.Maui.Student.Services.Offline;
 using System.Net.Http;
 using System.Web;
-using CommunityToolkit.Maui.Alerts;
-using CommunityToolkit.Maui.Core;
 using System.Collections.Generic;
 
 namespace WelriNix.Maui.Student.Pages;

@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Media;
-using CommunityToolkit.Maui.Core.Primitives;
 using WelriNix.Maui.Student.Services;
 using WelriNix.Maui.Student.Services.Api;
 
@@ -100,7 +99,7 @@ public partial class CoursePlayerPage : ContentPage
         // Only this level's own subjects, topics and loose lessons are counted. Lessons inside
         // child level accordions are not included in this summary.
         var summary = BuildSummary(subjectCount, topicCount, lessons, "subject");
-        return WrapAccordion(lvl.Name, summary, innerStack, expanded: true);
+        return WrapAccordion(lvl.Name, summary, innerStack, true);
     }
 
     private View? BuildSubjectAccordion(SubjectTreeDto subj, IReadOnlyDictionary<Guid, StudentCourseContentDto> flat, HashSet<Guid> rendered, out int lessons, out int topicsRendered)
@@ -139,7 +138,7 @@ public partial class CoursePlayerPage : ContentPage
 
         // Show "N topic(s)" + lesson count.
         var summary = BuildSummary(0, topicsRendered, lessons, "topic");
-        return WrapAccordion(subj.Name, summary, innerStack, expanded: true);
+        return WrapAccordion(subj.Name, summary, innerStack, true);
     }
 
     private View? BuildTopicAccordion(TopicTreeDto topic, IReadOnlyDictionary<Guid, StudentCourseContentDto> flat, HashSet<Guid> rendered, out int lessons)
@@ -162,7 +161,7 @@ public partial class CoursePlayerPage : ContentPage
         // Lesson labels are pluralised by count. For example, 1 gives "1 lesson" and 3 gives "3
         // lessons".
         var sub = $"{lessons} {(lessons == 1 ? "lesson" : "lessons")}";
-        return WrapAccordion(label, sub, innerStack, expanded: false);
+        return WrapAccordion(label, sub, innerStack, false);
     }
 
     private View BuildGeneralAccordion(List<StudentCourseContentDto> contents, bool expanded)
@@ -174,7 +173,7 @@ public partial class CoursePlayerPage : ContentPage
         }
         const string label = "General";
         var sub = $"{contents.Count} {(contents.Count == 1 ? "lesson" : "lessons")}";
-        return WrapAccordion(label, sub, innerStack, expanded: true);
+        return WrapAccordion(label, sub, innerStack, true);
     }
 
     // ── Folder grid (Section view) ───────────────────────────────────

@@ -215,7 +215,7 @@ public partial class CoursePlayerPage : ContentPage
 
         // Tree is needed to flip lecture rows to "Downloaded" state — without it the
         // Download column would still show the idle button after a successful sync.
-        await TryLoadTreeAsync(userId, clearOfflineBadgeIfResolved: true);
+        await TryLoadTreeAsync(userId, true);
 
         RenderCourse(course, false);
     }
@@ -491,5 +491,28 @@ public partial class CoursePlayerPage : ContentPage
         // changes from firing size events that would keep re-setting the height.
         var side = w * 9.0 / 16.0;
         if (Math.Abs(ThumbnailCard.HeightRequest - side) > 0.5) ThumbnailCard.HeightRequest = side;
+    }
+
+    /// <summary>
+    /// The cover card reopens the current (last selected) lesson through the normal open path and
+    /// shows a video fullscreen. With no current lesson the tap does nothing.
+    /// </summary>
+    private async void OnThumbnailCardTapped(object sender, TappedEventArgs e)
+    {
+        if (_currentContent is not { } current) return;
+        // Every render adds rows, so the newest row built for the lesson is the one on screen.
+        var row = _rowContent.LastOrDefault(kv => kv.Value == current).Key;
+        if (row is null) return;
+        await OnContentTappedAsync(current, row);
+        if (PlayerHost.IsVisible && PlayerHost.Content is VideoPlayerView) SetVideoFullscreen(true);
+    }
+
+    /// <summary>
+    /// The unlock row's button sits under "Scroll down for instructions": it scrolls the sidebar to
+    /// the instructions banner.
+    /// </summary>
+    private async void OnCourseUnlockButtonTapped(object sender, TappedEventArgs e)
+    {
+        await SidebarScroll.ScrollToAsync(InstructionsBanner, ScrollToPosition.Start, true);
     }
 }

@@ -19,6 +19,21 @@ namespace WelriNix.Maui.Student.Pages;
 public partial class CoursePlayerPage
 {
     /// <summary>
+    /// The right pane's status line, for progress reported from any thread while the loading view
+    /// is up.
+    /// </summary>
+    private ContentStatusLine _contentStatus => new(RightStatusLabel);
+
+    private sealed class ContentStatusLine(Label label)
+    {
+        /// <summary>
+        /// Posts the text to the UI thread; only the label changes, so a late update never hides
+        /// the view that replaced the loading state.
+        /// </summary>
+        public void SetOnMain(string text) => label.Dispatcher.Dispatch(() => label.Text = text);
+    }
+
+    /// <summary>
     /// Opens the tapped course content. The pre-checks (offline copy,
     /// watch-time and opens limits, device lock, connectivity, device
     /// allowance, proctoring) release the single-flight guard on each early
@@ -195,11 +210,11 @@ public partial class CoursePlayerPage
                 return;
             }
 
-            // Null Sections or Items lists count as empty. The first item whose ContentId matches
-            // wins.
+            // Null Sections or Items lists count as empty. The first item whose CourseContentId
+            // matches wins.
             var playlistItem = playlist.Sections?
                 .SelectMany(section => section.Items ?? [])
-                .FirstOrDefault(item => item.ContentId == content.Id);
+                .FirstOrDefault(item => item.CourseContentId == content.Id);
             if (playlistItem is null)
             {
                 ShowRightError("Couldn't find this item in the playlist.");
@@ -292,8 +307,8 @@ public partial class CoursePlayerPage
                     _courseId,
                     content.Title ?? "Untitled lesson",
                     status => _contentStatus.SetOnMain(status),
-                    watermarkApplied: _watermarkEnabled,
-                    watermarkToken: _watermarkToken);
+                    watermarkEnabled: _watermarkEnabled,
+                    watermarkText: _watermarkToken);
 
                 if (!pdfDlOk)
                 {
@@ -348,17 +363,16 @@ public partial class CoursePlayerPage
                 // players never run at once.
                 StopAndClearActivePlayer();
                 var playerView = new VideoPlayerView(contentPlayback,
-                                                         showThumbnailAction: ShowThumbnail,
+                                                         onClose: ShowThumbnail,
                                                          courseId: _courseId,
                                                          accessId: _accessId,
                                                          watchtimeType: _watchtimeType,
-                                                         watchedHours: WatchedHours(),
-                                                         allowedDurationHours: AllowedDurationHours(),
+                                                         priorWatchTimeHours: WatchedHours(),
+                                                         totalAllowedDurationHours: AllowedDurationHours(),
                                                          watchTimeFactor: _watchTimeFactor,
                                                          allowCasting: _allowCasting,
-                                                         durationSeconds: playlistItem.DurationSeconds,
-                                                         initialWatchedSeconds: accurateWatchedSecondsForContent ?? GetPriorWatchedSecondsForContent(playlistItem.CourseContentId),
-                                                         onVodServerStreamActive: () => _videoWatchedToEndThisOpen = true);
+                                                         knownDurationSeconds: playlistItem.DurationSeconds,
+                                                         priorWatchedSecondsForContent: accurateWatchedSecondsForContent ?? GetPriorWatchedSecondsForContent(playlistItem.CourseContentId));
                 playerView.OnToggleFullscreen = SetVideoFullscreen;
                 PlayerHost.Content = playerView;
 
@@ -386,17 +400,16 @@ public partial class CoursePlayerPage
                 ShowMediaHost(PlayerHost);
                 StopAndClearActivePlayer();
                 PlayerHost.Content = new VideoPlayerView(audioDto,
-                                                         showThumbnailAction: ShowThumbnail,
+                                                         onClose: ShowThumbnail,
                                                          courseId: _courseId,
                                                          accessId: _accessId,
                                                          watchtimeType: _watchtimeType,
-                                                         watchedHours: WatchedHours(),
-                                                         allowedDurationHours: AllowedDurationHours(),
+                                                         priorWatchTimeHours: WatchedHours(),
+                                                         totalAllowedDurationHours: AllowedDurationHours(),
                                                          watchTimeFactor: _watchTimeFactor,
                                                          allowCasting: _allowCasting,
-                                                         durationSeconds: playlistItem.DurationSeconds,
-                                                         initialWatchedSeconds: accurateWatchedSecondsForContent ?? GetPriorWatchedSecondsForContent(playlistItem.CourseContentId),
-                                                         onVodServerStreamActive: () => _videoWatchedToEndThisOpen = true);
+                                                         knownDurationSeconds: playlistItem.DurationSeconds,
+                                                         priorWatchedSecondsForContent: accurateWatchedSecondsForContent ?? GetPriorWatchedSecondsForContent(playlistItem.CourseContentId));
                 // Same hover controls (play / seek / fullscreen) as video.
                 ((VideoPlayerView)PlayerHost.Content).OnToggleFullscreen = SetVideoFullscreen;
                 return;
@@ -570,9 +583,9 @@ public partial class CoursePlayerPage
 
             if (contentKind == "exam")
             {
-                // The finish callback hops onto the main thread before touching the player
+                // The attempt-start callback hops onto the main thread before touching the player
                 // surface.
-                await Navigation.PushAsync(new ExamPage(playlistItem.CourseContentId, _proctoringMonitor, onExamFinished: courseId =>
+                await Navigation.PushAsync(new ExamPage(playlistItem.CourseContentId, _proctoringMonitor, onAttemptStarted: attemptId =>
                     MainThread.BeginInvokeOnMainThread(() =>
                     {
                         StopAndClearActivePlayer();
@@ -825,11 +838,9 @@ public partial class CoursePlayerPage
                     (ScormHost.Content as ScormPlayerView)?.DisposeAsync();
                     // The previous viewer's DisposeAsync is started but not awaited before it is
                     // replaced.
-                    ScormHost.Content = new ScormPlayerView(scormDto!, riopackBytes, showThumbnailAction: ShowThumbnail,
-                        allowCasting: _allowCasting,
-                        onToggleSurface: ToggleScormFullscreen,
-                        chromeRef: null,
-                        onToggleCompletion: () => content.OpenToggleCompletion());
+                    ScormHost.Content = new ScormPlayerView(scormDto!, riopackBytes, onClose: ShowThumbnail,
+                        allowSecondScreen: _allowCasting,
+                        onToggleFullscreen: ToggleScormFullscreen);
                     // SCORM opens are recorded through the same call used for PDFs, and not
                     // awaited.
                     _ = RecordPdfOpenAsync(playlistItem.CourseContentId);

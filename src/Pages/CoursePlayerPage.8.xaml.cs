@@ -217,6 +217,22 @@ public partial class CoursePlayerPage
         return candidate.Length is >= 8 and <= 20 ? candidate : null;
     }
 
+    /// <summary>
+    /// The meeting number is the first all-digit path segment of a Zoom link, so
+    /// "https://zoom.us/j/123456789?pwd=abc" and ".../wc/join/123456789" give "123456789"; null when
+    /// the link has none.
+    /// </summary>
+    private static string? ExtractZoomMeetingNumber(string? url)
+    {
+        if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out var uri))
+        {
+            return null;
+        }
+
+        return uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries)
+            .FirstOrDefault(s => s.All(char.IsAsciiDigit));
+    }
+
     private async Task HandleVodLeaseErrorAsync(VodAcquireResult result)
     {
         // A device mismatch needs support to resolve, so the lease status is not queried and no
@@ -536,7 +552,7 @@ public partial class CoursePlayerPage
         }
 
         var result = await _leaseService.SendHeartbeatWithStatusAsync(leaseId);
-        if (result == LeaseHeartbeatResult.Renewed)
+        if (result == LeaseHeartbeatResult.Alive)
         {
             return;
         }

@@ -131,7 +131,7 @@ public partial class CoursePlayerPage
             }),
             watermarkEnabled: _watermarkEnabled,
             watermarkText: _watermarkToken,
-            selectedQuality: selectedQuality);
+            preferredQuality: selectedQuality);
             if (ok)
             {
                 downloadLabel.Text = "🗑";

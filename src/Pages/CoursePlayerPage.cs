@@ -5,8 +5,6 @@ using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Storage;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using WelriNix.Maui.Student.Helpers;
-using WelriNix.Maui.Student.Models;
 using WelriNix.Maui.Student.Pages.Sections;
 using WelriNix.Maui.Student.Services;
 using WelriNix.Maui.Student.Services.Api;

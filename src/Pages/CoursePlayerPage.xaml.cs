@@ -1,10 +1,7 @@
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Networking;
 using WelriNix.Maui.Student.Services.Api;
-using WelriNix.Maui.Student.Services.Auth;
-using WelriNix.Maui.Student.Services.Mobile;
 using WelriNix.Maui.Student.Services.Offline;
-using WelriNix.Maui.Student.Services.Security;
 using WelriNix.Maui.Student.Services.Settings;
 using WelriNix.Maui.Student.Components;
 
@@ -312,15 +309,15 @@ public partial class CoursePlayerPage : ContentPage
 
     private void RefreshLayoutToggleIcon()
     {
-        if (LayoutToggleIcon == null) return;
-        LayoutToggleIcon.Text = FoldersActive ? "📁" : "☰";
+        if (LayoutToggleIconLabel == null) return;
+        LayoutToggleIconLabel.Text = FoldersActive ? "📁" : "☰";
     }
 
     private void OnLayoutToggleTapped(object sender, TappedEventArgs e)
     {
         // The toggle flips between Normal and Folders only; the content-view preference is left as
         // it is.
-        CourseViewPreferences.Layout = FoldersActive ? ContentLayoutMode.Normal : ContentLayoutMode.Folders;
+        CourseViewPreferences.Layout = FoldersActive ? ContentLayoutMode.List : ContentLayoutMode.Folders;
         RefreshLayoutToggleIcon();
         // With Normal layout the tree may still render here, if the tree view is selected and
         // loaded.

@@ -264,7 +264,7 @@ public partial class DownloadedContentPlayerPage : ContentPage
 
             if (type == "pdf")
             {
-                MediaHost.Content = new PdfViewerView(new Uri(_record.LocalPath).AbsoluteUri, OnClose, allowOfflineView: false, watermarkText: watermark);
+                MediaHost.Content = new PdfViewerView(new Uri(_record.LocalPath).AbsoluteUri, OnClose, allowSecondScreen: false, watermarkText: watermark);
                 return;
             }
 

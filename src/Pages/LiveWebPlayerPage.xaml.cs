@@ -76,6 +76,7 @@ public partial class LiveWebPlayerPage : ContentPage
 
         LiveWebView.Navigating += OnWebViewNavigating;
         LiveWebView.HandlerChanged += OnWebViewHandlerChanged;
+        ChatWebView.Navigated += OnChatNavigated;
 
         // Attendance: report the student joining. Best-effort; the result isn't awaited.
         if (_liveSessionId != Guid.Empty)
@@ -233,6 +234,23 @@ public partial class LiveWebPlayerPage : ContentPage
         ChatWebView.IsVisible = false;
         ChatErrorLabel.Text = message;
         ChatErrorLabel.IsVisible = true;
+    }
+
+    // Loads the session's chat embed into the panel. The spinner shows until OnChatNavigated;
+    // a session without an embed URL shows the error text instead.
+    private void LoadChatEmbed(WelsatroChatSessionDto session)
+    {
+        if (string.IsNullOrWhiteSpace(session.EmbedUrl))
+        {
+            ShowChatError("Chat isn't available for this session.");
+            return;
+        }
+
+        ConfigureChatWebView();
+        ChatErrorLabel.IsVisible = false;
+        ChatWebView.IsVisible = true;
+        ChatLoadingView.IsVisible = true;
+        ChatWebView.Source = new UrlWebViewSource { Url = session.EmbedUrl };
     }
 
     // Schedule a token refresh two minutes before expiry. Pushes the new token into the

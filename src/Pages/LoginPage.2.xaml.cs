@@ -5,7 +5,6 @@ using WelriNix.Maui.Student.Components;
 using WelriNix.Maui.Student.Services.Api;
 using WelriNix.Maui.Student.Services.Hybrid;
 using WelriNix.Maui.Student.Services.Offline;
-using WelriNix.Maui.Student.Views;
 
 namespace WelriNix.Maui.Student.Pages;
 
@@ -208,6 +207,23 @@ public partial class LoginPage : ContentPage
             return;
         }
 
+        SelectCountryCode(option);
+    }
+
+    private void OnCountryCodeSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (e.CurrentSelection.FirstOrDefault() is not CountryCodeOption option)
+        {
+            return;
+        }
+
+        // The selection is cleared so picking the same country again raises the event again.
+        CountryCodeList.SelectedItem = null;
+        SelectCountryCode(option);
+    }
+
+    private void SelectCountryCode(CountryCodeOption option)
+    {
         // The position is looked up in the full list because the tapped row may come from a
         // filtered copy whose indexes differ. A row not found there is ignored.
         var index = CountryCodes.IndexOf(option);

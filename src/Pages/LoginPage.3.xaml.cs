@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using WelriNix.Maui.Student.Layout;
 using WelriNix.Maui.Student.Services.Api;
-using WelriNix.Maui.Student.Services.Helpers;
 using WelriNix.Maui.Student.Services.Hybrid;
 using WelriNix.Maui.Student.Services.Offline;
 using Keyboard = Microsoft.Maui.Keyboard;
@@ -249,21 +248,21 @@ public partial class LoginPage : ContentPage
 
 	private async void OnVerifyResetOtpTapped(object sender, TappedEventArgs e)
 	{
-		if (_isVerifyingOtp || _resetPasswordIdentifier == null) return;
+		if (_isVerifyingResetOtp || _resetPasswordIdentifier == null) return;
 
 		// Empty boxes add nothing to the string, so any length other than 6 means the code is
 		// incomplete. The characters themselves are not checked here; the server decides if they
 		// are valid.
-		var code = string.Concat(ResetPasswordOtpBoxes.Select(entry => entry.Text ?? string.Empty));
+		var code = ResetPasswordOtpBoxes.Code;
 		if (code.Length != 6)
 		{
 			ShowForgotPasswordOtpStatus("Please enter the complete 6-digit code.");
 			return;
 		}
 
-		_isVerifyingOtp = true;
-		VerifyOtpButtonBorder.IsEnabled = false;
-		VerifyOtpSpinner.IsVisible = VerifyOtpSpinner.IsRunning = true;
+		_isVerifyingResetOtp = true;
+		VerifyResetOtpButtonBorder.IsEnabled = false;
+		VerifyResetOtpSpinner.IsVisible = VerifyResetOtpSpinner.IsRunning = true;
 		HideForgotPasswordOtpStatus();
 		try
 		{
@@ -284,9 +283,9 @@ public partial class LoginPage : ContentPage
 		}
 		finally
 		{
-			_isVerifyingOtp = false;
-			VerifyOtpButtonBorder.IsEnabled = true;
-			VerifyOtpSpinner.IsVisible = VerifyOtpSpinner.IsRunning = false;
+			_isVerifyingResetOtp = false;
+			VerifyResetOtpButtonBorder.IsEnabled = true;
+			VerifyResetOtpSpinner.IsVisible = VerifyResetOtpSpinner.IsRunning = false;
 		}
 	}
 

@@ -1,7 +1,5 @@
-using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Storage;
 using WelriNix.Maui.Student.Components.Shared;
-using WelriNix.Maui.Student.Services.Auth;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using WelriNix.Maui.Student.Services.Api;
@@ -80,13 +78,10 @@ public partial class LoginPage : ContentPage
 
 	private async void OnVerifyLoginOtpTapped(object sender, TappedEventArgs e)
 	{
+		if (_isVerifyingLoginOtp) return;
 		HideLoginOtpStatus();
 
-		// Read without trimming or null checks so the password is passed exactly as typed; the
-		// OTP, by contrast, is trimmed.
-		var loginPassword = PasswordEntry.Text;
-
-		var otp = LoginOtpInput.Text?.Trim();
+		var otp = LoginOtpBoxes.Code;
 		if (string.IsNullOrWhiteSpace(otp))
 		{
 			ShowLoginOtpStatus("Please enter your 6-digit code.");
@@ -99,18 +94,25 @@ public partial class LoginPage : ContentPage
 			return;
 		}
 
-		var (success, message) = await _authApi.LoginAsync(_loginOtpIdentifier, loginPassword, otp);
+		_isVerifyingLoginOtp = true;
+		VerifyLoginOtpButtonBorder.IsEnabled = false;
+		VerifyLoginOtpSpinner.IsVisible = VerifyLoginOtpSpinner.IsRunning = true;
+		try
+		{
+			var result = await _authApi.VerifyLoginOtpAsync(_loginOtpIdentifier, otp);
+			if (result.Outcome != LoginOutcome.Success || result.AuthResponse is null)
+			{
+				ShowLoginOtpStatus(result.Message ?? "Incorrect code. Please try again.");
+				return;
+			}
 
-		if (!success)
-		{
-			ShowLoginOtpStatus(message ?? "Incorrect password or code.");
+			await CompleteLoginAsync(result.AuthResponse);
 		}
-		else
+		finally
 		{
-			HideLoginOtpStatus();
-			// On success the message value is handed to post-auth routing rather than shown as an
-			// error.
-			await RoutePostAuthAsync(message);
+			_isVerifyingLoginOtp = false;
+			VerifyLoginOtpButtonBorder.IsEnabled = true;
+			VerifyLoginOtpSpinner.IsVisible = VerifyLoginOtpSpinner.IsRunning = false;
 		}
 	}
 
@@ -175,20 +177,26 @@ public partial class LoginPage : ContentPage
 
 	private async void OnSendRegisterOtpTapped(object? sender, TappedEventArgs e)
 	{
+		if (_isSendingOtp) return;
 		HideRegisterStatus();
 
-		var empN = RegisterEmpNInput.Text?.Trim();
-		if (string.IsNullOrWhiteSpace(empN))
+		if (string.IsNullOrWhiteSpace(GetFullRegisterName()))
 		{
-			ShowRegisterStatus("Please enter your employee number.");
+			ShowRegisterStatus("Please enter your name.");
 			return;
 		}
 
-		var email = LoginInput.Text?.Trim();
+		var email = RegisterEmailEntry.Text?.Trim();
 		// Only a presence check for '@'; full address validation is left to the server.
 		if (string.IsNullOrWhiteSpace(email) || !email.Contains('@'))
 		{
 			ShowRegisterStatus("Please enter a valid email address.");
+			return;
+		}
+
+		if (string.IsNullOrWhiteSpace(RegisterPhoneEntry.Text))
+		{
+			ShowRegisterStatus("Please enter your mobile number.");
 			return;
 		}
 
@@ -217,57 +225,65 @@ public partial class LoginPage : ContentPage
 			return;
 		}
 
-		// Disabled before the captcha dialog so the handler cannot be re-entered while the dialog
-		// or request is pending.
-		RegisterSendOtpButton.IsEnabled = false;
-		RegisterSendOtpButton.Text = "Sending…";
-
-		var captchaToken = await EmpNumberCaptchaDialog.ShowAsync(this);
-		// A null token means the captcha was dismissed; the button is restored and nothing is
-		// sent.
-		if (captchaToken is null)
+		if (!RegisterTermsCheckBox.IsChecked)
 		{
-			RegisterSendOtpButton.IsEnabled = true;
-			RegisterSendOtpButton.Text = "Send OTP";
+			ShowRegisterStatus("Please accept the terms to continue.");
 			return;
 		}
 
-		// Clear any stale block flags from a previous failed attempt before re-checking.
-		_authApi.ClearBlockFlags();
-
-		var (success, message, expiresIn, alreadyExists, blockedTooManyOtp) =
-			await _authApi.SendRegisterOtpAsync(empN, email, captchaToken);
-
-		// Restored before the result is inspected so every outcome, including the block dialog,
-		// leaves the button usable.
-		RegisterSendOtpButton.IsEnabled = true;
-		RegisterSendOtpButton.Text = "Send OTP";
-
-		if (!success)
+		// The inline check is shown whenever the server has a site key, so its token is then needed.
+		if (!string.IsNullOrEmpty(_recaptchaConfig?.SiteKey) && string.IsNullOrWhiteSpace(_registerCaptchaToken))
 		{
-			if (blockedTooManyOtp)
+			ShowRegisterStatus("Please complete the verification check to continue.");
+			return;
+		}
+
+		_isSendingOtp = true;
+		SendOtpButtonLabel.Text = "Sending…";
+		SendRegisterOtpButtonBorder.IsEnabled = false;
+		SendRegisterOtpSpinner.IsVisible = SendRegisterOtpSpinner.IsRunning = true;
+		try
+		{
+			var phone = GetFullRegisterPhoneNumber();
+			var (success, error, data) = await _registerApi.SendRegisterOtpAsync(new RegisterSendOtpRequest
 			{
-				var blockMessage = message ?? "You've been blocked due to too many OTP requests.";
-				await ShowBlockedDialogAsync(
-					"Too many OTP requests",
-					$"{blockMessage} You can't register or log in with OTP again right now. Try again after 24 hours.");
+				Email = email,
+				PhoneNumber = phone,
+				CaptchaToken = _registerCaptchaToken
+			});
+			if (!success)
+			{
+				ShowRegisterStatus(error ?? "Couldn't send the codes. Please try again.");
+				// The token was spent on this attempt, so a new check is needed for the next one.
+				RefreshRegisterCaptcha();
 				return;
 			}
 
-			// The server message, when present, wins in both branches; the fallback text depends
-			// on whether the account already exists.
-			ShowRegisterStatus(alreadyExists
-				? (message ?? "This employee number is already registered. Please sign in instead.")
-				: (message ?? "Couldn't reach the server. Please try again."));
-			return;
+			// Kept for the resend and verify steps, which send the codes' recipients again.
+			_registerOtpEmail = email;
+			_registerOtpPhone = phone;
+			RegisterEmailOtpBoxes.Clear();
+			RegisterPhoneOtpBoxes.Clear();
+			HideRegisterOtpStatus();
+			// As on resend, a phone code counts as sent only for a number that counts as Indian.
+			var sentToPhone = IsIndianOrMissingCountryCode(phone);
+			RegisterPhoneOtpBlock.IsVisible = sentToPhone;
+			var validity = data is null ? string.Empty : $" They're valid for {data.ExpiresInMinutes} minutes.";
+			RegisterOtpInstructionsLabel.Text = sentToPhone
+				? $"We sent 6-digit codes to {email} and {phone}. Enter both below to finish creating your account.{validity}"
+				: $"We sent a 6-digit code to {email}. Enter it below to finish creating your account.{validity}";
+			// The details fields stay filled so going back from the OTP step keeps them for another
+			// attempt.
+			await CrossFadeAsync(RegisterDetailsStep, RegisterOtpStep);
+			StartRegisterResendCooldown();
 		}
-
-		RegisterOtpInstructionsLabel.Text = expiresIn is { } expiryMinutes
-			? $"We sent a 6-digit verification code to {email}. It's valid for {expiryMinutes} minutes."
-			: $"We sent a 6-digit verification code to {email}. Check your inbox.";
-		// The details fields stay filled so going back from the OTP step keeps them for another
-		// attempt.
-		await CrossFadeAsync(RegisterDetailsStep, RegisterOtpStep);
+		finally
+		{
+			_isSendingOtp = false;
+			SendOtpButtonLabel.Text = "Send OTP";
+			SendRegisterOtpButtonBorder.IsEnabled = true;
+			SendRegisterOtpSpinner.IsVisible = SendRegisterOtpSpinner.IsRunning = false;
+		}
 	}
 
 	// ---------------------------------------------------------------
@@ -276,43 +292,55 @@ public partial class LoginPage : ContentPage
 
 	private async void OnVerifyAndCreateTapped(object? sender, TappedEventArgs e)
 	{
+		if (_isVerifyingAndCreating) return;
 		HideRegisterOtpStatus();
 
-		var otp = RegisterOtpInput.Text?.Trim();
-		if (string.IsNullOrWhiteSpace(otp))
+		var emailOtp = RegisterEmailOtpBoxes.Code;
+		var phoneOtp = RegisterPhoneOtpBlock.IsVisible ? RegisterPhoneOtpBoxes.Code : null;
+		if (string.IsNullOrWhiteSpace(emailOtp) || (phoneOtp is not null && string.IsNullOrWhiteSpace(phoneOtp)))
 		{
 			ShowRegisterOtpStatus("Please enter the verification code.");
 			return;
 		}
 
-		// Takes only the code, so the employee number and e-mail from step 1 must already be held
-		// by the auth service.
-		var response = await _authApi.RegisterStudentAsync(otp);
-
-		if (!response.IsSuccess)
+		// The recipients are the ones the codes went to; they are null after ResetRegisterFormState.
+		if (string.IsNullOrWhiteSpace(_registerOtpEmail) || string.IsNullOrWhiteSpace(_registerOtpPhone))
 		{
-			if (response.BlockedTooManyOtp)
-			{
-				var blockMessage = response.Message ?? "You've been blocked due to too many failed attempts.";
-				await ShowBlockedDialogAsync(
-					"Account locked",
-					$"{blockMessage} You can't register or log in with OTP again right now. Try again after 24 hours.");
-				return;
-			}
-			ShowRegisterOtpStatus(response.Message ?? "Invalid code. Please try again.");
+			ShowRegisterOtpStatus("Please go back and re-enter your details.");
 			return;
 		}
 
-		// Clear register fields on success
-		LoginInput.Text = string.Empty;
-		RegisterEmpNInput.Text = string.Empty;
-		RegisterPasswordEntry.Text = string.Empty;
-		RegisterConfirmPasswordEntry.Text = string.Empty;
-		RegisterOtpInput.Text = string.Empty;
-		HideRegisterOtpStatus();
+		_isVerifyingAndCreating = true;
+		VerifyAndCreateButtonBorder.IsEnabled = false;
+		VerifyAndCreateSpinner.IsVisible = VerifyAndCreateSpinner.IsRunning = true;
+		try
+		{
+			var (success, error, auth) = await _registerApi.VerifyAndCreateAsync(new RegisterVerifyAndCreateRequest
+			{
+				CaptchaToken = _registerCaptchaToken,
+				EmailOtp = emailOtp,
+				PhoneOtp = phoneOtp,
+				FullName = GetFullRegisterName(),
+				Email = _registerOtpEmail,
+				Password = RegisterPasswordEntry.Text ?? string.Empty,
+				PhoneNumber = _registerOtpPhone
+			});
+			if (!success || auth is null)
+			{
+				ShowRegisterOtpStatus(error ?? "Invalid code. Please try again.");
+				return;
+			}
 
-		// Null is passed because registration has no message for routing, unlike the sign-in path.
-		await RoutePostAuthAsync(null);
+			// Clear register fields on success
+			ResetRegisterFormState();
+			await CompleteLoginAsync(auth);
+		}
+		finally
+		{
+			_isVerifyingAndCreating = false;
+			VerifyAndCreateButtonBorder.IsEnabled = true;
+			VerifyAndCreateSpinner.IsVisible = VerifyAndCreateSpinner.IsRunning = false;
+		}
 	}
 
 	private async void OnBackToRegisterDetailsTapped(object? sender, TappedEventArgs e)

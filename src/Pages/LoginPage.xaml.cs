@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using WelriNix.Maui.Student.Components;
-using CommunityToolkit.Maui.Views;
 using WelriNix.Maui.Student.Services.Hybrid;
 using WelriNix.Maui.Student.Components.Shared;
 using WelriNix.Maui.Student.Auth;

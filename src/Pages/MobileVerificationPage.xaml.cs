@@ -119,7 +119,7 @@ public partial class MobileVerificationPage : ContentPage
         }
 
         SetBusy(true);
-        var (ok, error) = await _authApi.VerifyPhoneOtpAsync(phone, otp);
+        var (ok, error) = await _authApi.ConfirmPhoneOtpAsync(otp);
         SetBusy(false);
 
         if (!ok)
@@ -131,6 +131,28 @@ public partial class MobileVerificationPage : ContentPage
         // Success — release the gate so the app can continue.
         _completed.TrySetResult();
         await Navigation.PopModalAsync();
+    }
+
+    /// <summary>
+    /// "+", the selected country's code and the digits typed, e.g. India and "98765 43210" give
+    /// "+919876543210"; a number typed with its own "+code" is not given the code twice. Null when
+    /// no country is selected or no digits were typed.
+    /// </summary>
+    private string? BuildE164()
+    {
+        var text = PhoneEntry.Text?.Trim() ?? string.Empty;
+        var digits = new string(text.Where(char.IsDigit).ToArray());
+        if (CountryPicker.SelectedItem is not CountryDto country || country.PhoneCode <= 0)
+        {
+            return null;
+        }
+
+        var code = country.PhoneCode.ToString();
+        if (text.StartsWith('+') && digits.StartsWith(code, StringComparison.Ordinal))
+        {
+            digits = digits[code.Length..];
+        }
+        return digits.Length == 0 ? null : "+" + code + digits;
     }
 
     private void SetBusy(bool busy)

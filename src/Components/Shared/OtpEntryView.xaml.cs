@@ -13,6 +13,18 @@ public partial class OtpEntryView : ContentView
 {
     public event EventHandler? Completed;
 
+    /// <summary>
+    /// How many of the six boxes are shown and read; boxes past it are hidden.
+    /// </summary>
+    public static readonly BindableProperty DigitsProperty = BindableProperty.Create(
+        nameof(Digits), typeof(int), typeof(OtpEntryView), 6, propertyChanged: OnDigitsChanged);
+
+    public int Digits
+    {
+        get => (int)GetValue(DigitsProperty);
+        set => SetValue(DigitsProperty, value);
+    }
+
     private readonly Entry[] _boxes;
     private readonly Border[] _borders;          // OtpBox — WelsatroBorder / WelsatroGold
     private bool _suppress;
@@ -36,9 +48,9 @@ public partial class OtpEntryView : ContentView
 
     /// <summary>
     /// A null box counts as empty and spaces are trimmed, so boxes "1", " 2", null and three blanks
-    /// give "12"; the result can be shorter than six.
+    /// give "12"; the result can be shorter than Digits.
     /// </summary>
-    public string Code => string.Concat(_boxes.Select(b => (b.Text ?? string.Empty).Trim()));
+    public string Code => string.Concat(_boxes.Take(Digits).Select(b => (b.Text ?? string.Empty).Trim()));
 
     public void Clear()
     {
@@ -50,6 +62,33 @@ public partial class OtpEntryView : ContentView
     }
 
     public void FocusFirst() => _boxes[0].Focus();
+
+    private static void OnDigitsChanged(BindableObject bindable, object oldValue, object newValue)
+    {
+        var view = (OtpEntryView)bindable;
+        for (int i = 0; i < view._borders.Length; i++) view._borders[i].IsVisible = i < view.Digits;
+    }
+
+    /// <summary>
+    /// Keeps one character a box: text typed or pasted into a box is spread over it and the boxes
+    /// after it, then focus moves on. Completed is raised once every shown box is filled.
+    /// </summary>
+    private void OnBoxTextChanged(object? sender, TextChangedEventArgs e)
+    {
+        if (_suppress || sender is not Entry box) return;
+        var index = Array.IndexOf(_boxes, box);
+        var text = e.NewTextValue ?? string.Empty;
+        if (text.Length > 1)
+        {
+            _suppress = true;
+            for (int i = 0; i < text.Length && index + i < Digits; i++) _boxes[index + i].Text = text[i].ToString();
+            _suppress = false;
+            index = Math.Min(index + text.Length, Digits) - 1;
+        }
+
+        if (text.Length > 0 && index + 1 < Digits) _boxes[index + 1].Focus();
+        if (Code.Length == Digits) Completed?.Invoke(this, EventArgs.Empty);
+    }
 
     /// <summary>
     /// Odaklanan kutuda WelsatroGold çerçeve ve WelsatroActiveBg zemin, diğerlerinde WelsatroBorder ve WelsatroGray100.

@@ -450,7 +450,7 @@ public partial class CourseDetailView : ContentView
                 }
 
                 HideStatus();
-                PlayerHost.Content = new VideoPlayerView(session, OnPlayerClosed, playlistCourseId: _courseId);
+                PlayerHost.Content = new VideoPlayerView(session, OnPlayerClosed, courseId: _courseId);
                 PlayerHost.Opacity = 0;
                 PlayerHost.IsVisible = true;
                 await PlayerHost.FadeTo(1, 200, Easing.CubicIn);

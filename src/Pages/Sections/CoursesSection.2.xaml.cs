@@ -30,6 +30,13 @@ public partial class CoursesSection : ContentView
         // async void callers.
         try
         {
+            // Rendering runs on every keystroke, so old cards and row and column definitions are
+            // cleared before the grid is rebuilt. The grid is cleared even when the list is empty,
+            // so the relayout on resize sees zero tiles and skips.
+            CourseGridContainer.Children.Clear();
+            CourseGridContainer.ColumnDefinitions.Clear();
+            CourseGridContainer.RowDefinitions.Clear();
+
             if (courses.Count == 0)
             {
                 // The empty message follows the entry text, so a whitespace-only search shows the
@@ -53,11 +60,6 @@ public partial class CoursesSection : ContentView
             // The row count rounds up so a partial last row still gets a row, e.g. 7 courses in 3
             // columns give 3 rows, and card 6 lands at row 2, column 0.
             int rows = (int)Math.Ceiling(courses.Count / (double)cols);
-            // Rendering runs on every keystroke, so old cards and row and column definitions are
-            // cleared before the grid is rebuilt.
-            CourseGridContainer.Children.Clear();
-            CourseGridContainer.ColumnDefinitions.Clear();
-            CourseGridContainer.RowDefinitions.Clear();
             for (int c = 0; c < cols; c++)
                 CourseGridContainer.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             for (int r = 0; r < rows; r++)
@@ -67,8 +69,8 @@ public partial class CoursesSection : ContentView
             {
                 var card = new CourseCard(
                     courses[i],
-                    onActivateCourse: c => OnActivateCourse(c),
-                    onViewCourse: c => OnViewCourse(c));
+                    onActivate: c => OnActivateCourse(c),
+                    onView: c => OnViewCourse(c));
                 Grid.SetRow(card, i / cols);
                 Grid.SetColumn(card, i % cols);
                 CourseGridContainer.Children.Add(card);

@@ -305,36 +305,6 @@ public partial class CoursesSection : ContentView
         return (true, null);
     }
 
-    private async Task RenderListAsync(List<UserCourseAccessDto> data)
-    {
-        CourseGridContainer.Children.Clear();
-        CourseGridContainer.ColumnDefinitions.Clear();
-        CourseGridContainer.RowDefinitions.Clear();
-
-        // The grid is cleared even when the list is empty, so the relayout on resize sees zero
-        // tiles and skips.
-        if (data.Count == 0)
-        {
-            await ShowOnlyAsync(EmptyStateView);
-            return;
-        }
-
-        int cols = ResponsiveLayout.CourseColumns(_size);
-        int rows = (int)Math.Ceiling(data.Count / (double)cols);
-        for (int c = 0; c < cols; c++) CourseGridContainer.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
-        for (int r = 0; r < rows; r++) CourseGridContainer.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-
-        for (int i = 0; i < data.Count; i++)
-        {
-            var tile = BuildCourseTile(data[i]);
-            Grid.SetColumn(tile, i % cols);
-            Grid.SetRow(tile, i / cols);
-            CourseGridContainer.Children.Add(tile);
-        }
-
-        await ShowOnlyAsync(ListScrollView);
-    }
-
     /// <summary>
     /// Pure per-course device-restriction check. Restricted → (true, explanatory message).
     /// Unrestricted (null list / "all" / this platform listed) → (false, null).
@@ -361,8 +331,7 @@ public partial class CoursesSection : ContentView
         TotalCountLabel.Text = _allCourses.Count.ToString();
         ActiveCountLabel.Text = _allCourses.Count(c => CoursesApiService.Bucket(c) == CourseBucket.Active).ToString();
         NotActivatedCountLabel.Text = _allCourses.Count(c => CoursesApiService.Bucket(c) == CourseBucket.NotActivated).ToString();
-        // Three separate expiry buckets are shown together as one Expired count.
-        ExpiredCountLabel.Text = _allCourses.Count(c => CoursesApiService.Bucket(c) is CourseBucket.Expired or CourseBucket.AccessExpired or CourseBucket.AutoExpired).ToString();
+        ExpiredCountLabel.Text = _allCourses.Count(c => CoursesApiService.Bucket(c) == CourseBucket.Expired).ToString();
         PageSubtitleLabel.Text = _allCourses.Count switch
         {
             0 => "Everything you're enrolled in",

@@ -76,7 +76,7 @@ public partial class DashboardSection : ContentView
         Color inkColor = (Color)Application.Current!.Resources["WelsatroInk"];
         Color mutedColor = (Color)Application.Current!.Resources["WelsatroGray500"];
 
-        double valueSize = _size == LayoutSize.Phone ? 24 : 26;
+        double valueSize = _size == LayoutSize.Compact ? 24 : 26;
 
         var container = new Grid
         {
@@ -90,7 +90,7 @@ public partial class DashboardSection : ContentView
         var cardBody = new VerticalStackLayout
         {
             Spacing = 10,
-            Padding = new Thickness(_size == LayoutSize.Phone ? 14 : 16)
+            Padding = new Thickness(_size == LayoutSize.Compact ? 14 : 16)
         };
 
         // header row: icon box + optional badge
@@ -298,7 +298,7 @@ public partial class DashboardSection : ContentView
                 };
                 // On phones the pill moves under the text so a long title keeps the full width; on
                 // larger layouts it sits in the Auto column to the right.
-                if (_size == LayoutSize.Phone)
+                if (_size == LayoutSize.Compact)
                 {
                     meta.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
                     meta.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -349,7 +349,7 @@ public partial class DashboardSection : ContentView
         ContinueLearningContainer.IsVisible = true;
 
         // One card per row on phones, two per row on larger layouts.
-        int cols = _size == LayoutSize.Phone ? 1 : 2;
+        int cols = _size == LayoutSize.Compact ? 1 : 2;
         // Rounds up so an odd count still gets a final row, e.g. 5 courses in 2 columns gives 3
         // rows.
         int rows = (int)Math.Ceiling(courses.Count / (double)cols);

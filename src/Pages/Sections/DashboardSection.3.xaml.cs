@@ -42,7 +42,7 @@ public partial class DashboardSection : ContentView
         };
 
         // Thumbnail square (initial fallback when no thumbnail)
-        double thumbSize = _size == LayoutSize.Phone ? 52 : 56;
+        double thumbSize = _size == LayoutSize.Compact ? 52 : 56;
         var thumbHost = new Border
         {
             StrokeShape     = new RoundRectangle { CornerRadius = new CornerRadius(10) },
@@ -254,7 +254,7 @@ public partial class DashboardSection : ContentView
         // by side.
         int cols = _size switch
         {
-            LayoutSize.Phone or LayoutSize.Tablet => 1,
+            LayoutSize.Compact or LayoutSize.Medium => 1,
             _ => 2,
         };
         var examPlaceholder = new Grid { ColumnSpacing = spacing, RowSpacing = spacing };

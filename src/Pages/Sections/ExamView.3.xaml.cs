@@ -1,9 +1,7 @@
 using System.Text.RegularExpressions;
 using System.Net;
 using WelriNix.Maui.Student.Services.Api;
-using WelriNix.Maui.Student.Services.Downloads;
 using WelriNix.Maui.Student.Services.Offline;
-using WelriNix.Maui.Student.Services.Preferences;
 
 namespace WelriNix.Maui.Student.Pages.Sections;
 
@@ -229,7 +227,7 @@ public partial class ExamView : ContentView
 
     /// <summary>
     /// Absolute http or https URLs pass through unchanged. Anything else is treated as relative to
-    /// ApiService.BaseHost, with exactly one slash at the join: "/img/a.png" and "img/a.png" both
+    /// ApiConfig.BaseUrl, with exactly one slash at the join: "/img/a.png" and "img/a.png" both
     /// become host + "/img/a.png".
     /// </summary>
     private static string? ResolveUrl(string? url)
@@ -245,7 +243,7 @@ public partial class ExamView : ContentView
             return url;
         }
 
-        var host = ApiService.BaseHost.TrimEnd('/');
+        var host = ApiConfig.BaseUrl.TrimEnd('/');
         return host + "/" + url.TrimStart('/');
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CommunityToolkit.Maui.Core;
 using WelriNix.Maui.Student.Services.Api;
 using WelriNix.Maui.Student.Services.Offline;
 

@@ -1,4 +1,5 @@
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Shapes;
 using WelriNix.Maui.Student.Components.Shared;
 using WelriNix.Maui.Student.Pages;
 using WelriNix.Maui.Student.Services.Api;
@@ -80,7 +81,7 @@ public partial class ScheduleSection : ContentView
         HideStatus();
         ShowOnly(LoadingView);
 
-        var (ok, error, sessions) = await _api.GetLiveSessionsAsync(upcomingOnly: true, take: 50);
+        var (ok, error, sessions) = await _api.GetLiveSessionsAsync(includeAllStatuses: true, pageSize: 50);
         if (!ok)
         {
             ErrorLabel.Text = error ?? "Couldn't load your schedule.";
@@ -588,7 +589,7 @@ public partial class ScheduleSection : ContentView
                     var result = await zoom.JoinMeetingAsync(
                         meetingNumber: meetingNumber,
                         password: password,
-                        username: displayName,
+                        displayName: displayName,
                         joinUrl: join?.JoinUrl ?? session.JoinUrl ?? string.Empty,
                         allowSecondScreen: allowSecondScreen);
 
@@ -829,7 +830,7 @@ public partial class ScheduleSection : ContentView
             var result = await zoom.JoinMeetingAsync(
                 meetingNumber: meetingNumber,
                 password: password,
-                username: displayName,
+                displayName: displayName,
                 joinUrl: linked.ZoomJoinUrl ?? linked.JoinUrl ?? string.Empty,
                 allowSecondScreen: allowSecondScreen);
 
@@ -994,6 +995,21 @@ public partial class ScheduleSection : ContentView
             CrashLogger.Log(ex, "ScheduleSection.IsBlockedByCourseLock");
             return (false, null);
         }
+    }
+
+    /// <summary>
+    /// The meeting number in a Zoom join link: https://zoom.us/j/123456789?pwd=… gives
+    /// "123456789". Null when the link has no all-digit path segment.
+    /// </summary>
+    private static string? ExtractZoomMeetingNumber(string? url)
+    {
+        if (string.IsNullOrWhiteSpace(url) || !Uri.TryCreate(url, UriKind.Absolute, out var uri))
+        {
+            return null;
+        }
+
+        return uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries)
+            .FirstOrDefault(part => part.All(char.IsAsciiDigit));
     }
 
     private static string? ExtractYouTubeVideoId(string? url)

@@ -89,7 +89,7 @@ public partial class SecurityTab : ContentView
         SetupHost.Opacity = 1;
     }
 
-    public void ShowMessage(string message)
+    public void ShowMessage(string? message)
     {
         // A null or blank message hides the banner and leaves the previous text in place.
         if (string.IsNullOrWhiteSpace(message))

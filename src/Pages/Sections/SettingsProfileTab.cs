@@ -8,6 +8,17 @@ namespace WelriNix.Maui.Student.Pages.Sections;
 
 public partial class SettingsProfileTab : ContentView
 {
+    // The named elements InitializeComponent assigns; there is no XAML to generate them.
+    private Border CardBorder, StatusBorder, CancelButton, SaveButton;
+    private Label SectionTitleLabel, EmailHelperLabel, PhoneHelperLabel, BioCounterLabel, StatusLabel, SaveButtonLabel;
+    private Entry FullNameEntry, EmailEntry, PhoneEntry;
+    private Grid EmailPhoneGrid, DobGenderGrid, ActionsGrid;
+    private VerticalStackLayout EmailField, PhoneField, DobField, GenderField;
+    private SuccessCheckIcon EmailVerifiedIcon, PhoneVerifiedIcon;
+    private DatePicker BirthDatePicker;
+    private Picker GenderPicker;
+    private Editor BioEditor;
+
     /// <summary>
     /// Each listed field is assigned at the end of this method, which lets the compiler treat them
     /// as non-null after it returns.

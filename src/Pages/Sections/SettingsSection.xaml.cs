@@ -238,7 +238,7 @@ public partial class SettingsSection : ContentView
     }
 
     // Switches to the Security tab and surfaces a message there.
-    public async Task ShowSecurityTabAsync(string message)
+    public async Task ShowSecurityTabAsync(string? message)
     {
         await SelectTabAsync(Tab.Security);
         // `_securityTab` is the instance SelectTabAsync just built, so the message lands on the

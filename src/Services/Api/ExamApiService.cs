@@ -102,6 +102,151 @@ public class ExamAttemptsInfoDto
     public List<ExamAttemptSummaryDto> Attempts { get; set; }
 }
 
+// One past or running attempt, as listed in the exam info and in the report.
+public class ExamAttemptSummaryDto
+{
+    public int? AttemptNumber { get; set; }
+
+    public DateTimeOffset? StartedAt { get; set; }
+
+    public DateTimeOffset? SubmittedAt { get; set; }
+
+    public bool? IsPassed { get; set; }
+
+    // "InProgress", "Submitted", …
+    public string? Status { get; set; }
+
+    public decimal? Percentage { get; set; }
+}
+
+// POST exam-attempts/start and GET exam-attempts/{attemptId}: the running attempt with its
+// questions and any answers already saved.
+public class ExamAttemptSessionDto
+{
+    public Guid AttemptId { get; set; }
+
+    public bool? IsTimeBound { get; set; }
+
+    public int? DurationMinutes { get; set; }
+
+    public int? TimeRemainingSeconds { get; set; }
+
+    public DateTimeOffset? StartedAt { get; set; }
+
+    public List<ExamAttemptQuestionDto>? Questions { get; set; }
+}
+
+public class ExamAttemptQuestionDto
+{
+    public Guid AttemptQuestionId { get; set; }
+
+    public int QuestionNumber { get; set; }
+
+    public decimal? Marks { get; set; }
+
+    // HTML.
+    public string? QuestionText { get; set; }
+
+    public string? QuestionImageUrl { get; set; }
+
+    // "objective", "truefalse", "multicorrect", "fillintheblank", "subjective",
+    // "numericalanswer" or "matchthepair".
+    public string? QuestionTypeId { get; set; }
+
+    public List<ExamAttemptOptionDto>? Options { get; set; }
+
+    // Saved answer: comma-separated option ids.
+    public string? SelectedOptionIds { get; set; }
+
+    public string? TextAnswer { get; set; }
+
+    public decimal? NumericalAnswer { get; set; }
+
+    public string? MatchAnswers { get; set; }
+
+    public bool? IsMarkedForReview { get; set; }
+
+    public Guid? SectionId { get; set; }
+
+    public string? SectionName { get; set; }
+
+    // Passage shared by several questions; the content is HTML.
+    public Guid? CommonDataId { get; set; }
+
+    public string? CommonDataTitle { get; set; }
+
+    public string? CommonDataContent { get; set; }
+}
+
+public class ExamAttemptOptionDto
+{
+    public Guid Id { get; set; }
+
+    public string? OptionText { get; set; }
+
+    public string? OptionImageUrl { get; set; }
+}
+
+// POST exam-attempts/{attemptId}/answer: the app reads nothing from it.
+public class AnswerSaveResultDto
+{
+}
+
+// POST exam-attempts/{attemptId}/submit and GET exam-attempts/{attemptId}/result.
+public class ExamResultDto
+{
+    public bool? IsPassed { get; set; }
+
+    public decimal? MarksObtained { get; set; }
+
+    public decimal? TotalMarks { get; set; }
+
+    public decimal? Percentage { get; set; }
+
+    public int? QuestionsCorrect { get; set; }
+
+    public int? QuestionsWrong { get; set; }
+
+    public int? QuestionsSkipped { get; set; }
+}
+
+// GET exam-attempts/my-report.
+public class StudentExamReportDto
+{
+    public int TotalExamsTaken { get; set; }
+
+    public int TotalAttempts { get; set; }
+
+    public int ExamsPassed { get; set; }
+
+    public int ExamsFailed { get; set; }
+
+    public decimal? OverallAvgPercentage { get; set; }
+
+    public List<StudentExamReportItemDto> Exams { get; set; } = new();
+}
+
+public class StudentExamReportItemDto
+{
+    public string? ExamName { get; set; }
+
+    public string? CourseName { get; set; }
+
+    public int TotalAttempts { get; set; }
+
+    public decimal? BestPercentage { get; set; }
+
+    public decimal? BestMarks { get; set; }
+
+    public decimal? TotalMarks { get; set; }
+
+    public bool? IsBestPassed { get; set; }
+
+    public DateTimeOffset? LastAttemptedAt { get; set; }
+
+    public List<ExamAttemptSummaryDto> Attempts { get; set; } = new();
+}
+
 // ---------------------------------------------------------------
 // Service.
 // ---------------------------------------------------------------

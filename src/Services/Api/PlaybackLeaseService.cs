@@ -132,7 +132,7 @@ public class PlaybackLeaseService
                 catch (Exception) { return LeaseHeartbeatResult.Transient; }
                 // A 2xx reply with an unreadable body counts as transient, but a readable one with
                 // Success or Data false means the lease is dead.
-                return body is not null && body.Success && body.Data ? LeaseHeartbeatResult.Ok : LeaseHeartbeatResult.LeaseDead;
+                return body is not null && body.Success && body.Data ? LeaseHeartbeatResult.Alive : LeaseHeartbeatResult.LeaseDead;
             }
 
             // 404, 409 and 410 all mean this device no longer holds a valid lease and re-acquiring is the right move.

@@ -24,7 +24,7 @@ public class ProductsApiService
         // The logging handler records every request in the in-app API Log.
         _httpClient = new HttpClient(new ApiLoggingHandler())
         {
-            BaseAddress = new Uri(ApiConfig.ProductionBaseUrl),
+            BaseAddress = new Uri(ApiConfig.BaseUrl),
             Timeout = TimeSpan.FromSeconds(20),
         };
     }

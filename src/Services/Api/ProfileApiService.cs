@@ -17,7 +17,7 @@ public class ProfileApiService
     {
         _httpClient = new HttpClient(new ApiLoggingHandler())
         {
-            BaseAddress = new Uri(ApiConfig.ProductionBaseUrl),
+            BaseAddress = new Uri(ApiConfig.BaseUrl),
             Timeout = TimeSpan.FromSeconds(20),
         };
     }

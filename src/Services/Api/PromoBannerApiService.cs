@@ -16,7 +16,7 @@ public class PromoBannerApiService
     {
         _httpClient = new HttpClient(new ApiLoggingHandler())
         {
-            BaseAddress = new Uri(ApiConfig.ProductionBaseUrl),
+            BaseAddress = new Uri(ApiConfig.BaseUrl),
             Timeout = TimeSpan.FromSeconds(20),
         };
     }

@@ -23,7 +23,7 @@ public class RegisterApiService
     {
         _httpClient = new HttpClient(new ApiLoggingHandler())
         {
-            BaseAddress = new Uri(ApiConfig.ProductionBaseUrl),
+            BaseAddress = new Uri(ApiConfig.BaseUrl),
             Timeout = TimeSpan.FromSeconds(20)
         };
     }

@@ -22,7 +22,7 @@ public class SessionApiService
     {
         _httpClient = new HttpClient(new ApiLoggingHandler())
         {
-            BaseAddress = new Uri(ApiConfig.ProductionBaseUrl),
+            BaseAddress = new Uri(ApiConfig.BaseUrl),
             Timeout = TimeSpan.FromSeconds(15)
         };
     }

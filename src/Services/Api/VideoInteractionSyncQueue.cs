@@ -26,11 +26,11 @@ public static class VideoInteractionSyncQueue
             // items go out in their original order.
             backlog.Add(request);
             var attempt = await api.BulkInsertAsync(backlog);
-            if (attempt.Success)
+            if (attempt.ok)
             {
                 // Success clears the whole queue even when the server reports some rows failed;
                 // those rows are only logged, not kept for retry.
-                LogPartialFailureIfAny(attempt.Data);
+                LogPartialFailureIfAny(attempt.result);
                 await PersistInternalAsync([]);
                 return true;
             }
@@ -62,9 +62,9 @@ public static class VideoInteractionSyncQueue
                 return;
 
             var attempt = await api.BulkInsertAsync(backlog);
-            if (attempt.Success)
+            if (attempt.ok)
             {
-                LogPartialFailureIfAny(attempt.Data);
+                LogPartialFailureIfAny(attempt.result);
                 await PersistInternalAsync([]);
             }
         }

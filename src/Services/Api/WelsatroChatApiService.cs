@@ -1,5 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using WelriNix.Maui.Student.Services.Hybrid;
 
 namespace WelriNix.Maui.Student.Services.Api;
 
@@ -48,7 +49,7 @@ public class WelsatroChatApiService
         // Logging handler — every request shows in the in-app API Log.
         _httpClient = new HttpClient(new ApiLoggingHandler())
         {
-            BaseAddress = new Uri(ApiConfig.ProductionBaseUrl),
+            BaseAddress = new Uri(ApiConfig.BaseUrl),
             Timeout = TimeSpan.FromSeconds(15)
         };
     }

@@ -320,13 +320,14 @@ public class OfflineDownloadManager
     /// Whether a video/audio stream is <i>playable</i> on this device: the device
     /// key must be able to unwrap the stored content key.
     /// <para>
-    /// PDFs and rows without a wrapped key carry no content key, so they count as playable.
+    /// PDFs, SCORM rows (whose WrappedKey holds the package key as plain hex) and rows without a
+    /// wrapped key carry no device-wrapped key, so they count as playable.
     /// </para>
     /// </summary>
     public static async Task<bool> CanPlayOnThisDeviceAsync(OfflineDownloadRecord record)
     {
         // The key only has to unwrap here; whether it decrypts the content isn't tested.
-        if (record.ContentType.Trim().ToLowerInvariant() == "pdf" || string.IsNullOrWhiteSpace(record.WrappedKey))
+        if (record.ContentType.Trim().ToLowerInvariant() is "pdf" or "scorm" || string.IsNullOrWhiteSpace(record.WrappedKey))
         {
             return true;
         }

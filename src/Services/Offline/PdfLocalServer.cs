@@ -1,0 +1,106 @@
+using System.Collections.Concurrent;
+using System.Net;
+
+namespace WelriNix.Maui.Student.Services.Offline;
+
+/// <summary>
+/// Minimal HTTP server bound to localhost that serves local PDF files to the PDF WebView.
+/// Each file gets its own unguessable URL <c>http://localhost:{port}/pdf/{id}.pdf</c>
+/// (<see cref="GetUrlAsync"/>) that stays served until <see cref="Release"/>; any other path is 404.
+/// Only one server instance is created per process.
+/// </summary>
+public static class PdfLocalServer
+{
+    private static HttpListener? _listener;
+    private static int _port;
+    private static readonly SemaphoreSlim StartLock = new(1, 1);
+    private static readonly ConcurrentDictionary<string, string> ServedFiles = new();
+
+    public static async Task<string> GetUrlAsync(string localPath)
+    {
+        int port = await EnsureStartedAsync();
+        string id = Guid.NewGuid().ToString("N");
+        ServedFiles[id] = localPath;
+        return $"http://localhost:{port}/pdf/{id}.pdf";
+    }
+
+    /// <summary>Stops serving the file behind a URL returned by <see cref="GetUrlAsync"/>.</summary>
+    public static void Release(string url)
+    {
+        if (Uri.TryCreate(url, UriKind.Absolute, out Uri? uri))
+        {
+            ServedFiles.TryRemove(Path.GetFileNameWithoutExtension(uri.AbsolutePath), out _);
+        }
+    }
+
+    private static async Task<int> EnsureStartedAsync()
+    {
+        if (_listener is not null) return _port;
+        await StartLock.WaitAsync();
+        try
+        {
+            if (_listener is not null) return _port;
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://localhost:{_port}/");
+            listener.Start();
+            _listener = listener;
+            _ = Task.Run(ServeLoopAsync);
+            return _port;
+        }
+        finally
+        {
+            StartLock.Release();
+        }
+    }
+
+    private static async Task ServeLoopAsync()
+    {
+        while (_listener is { IsListening: true } listener)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = await listener.GetContextAsync();
+            }
+            catch (Exception)
+            {
+                break;
+            }
+            _ = Task.Run(() => HandleRequestAsync(context));
+        }
+    }
+
+    private static async Task HandleRequestAsync(HttpListenerContext context)
+    {
+        try
+        {
+            // Expected: /pdf/{id}.pdf
+            string[] parts = (context.Request.Url?.AbsolutePath ?? string.Empty).Trim('/').Split('/');
+            if (parts.Length == 2 && parts[0] == "pdf"
+                && ServedFiles.TryGetValue(Path.GetFileNameWithoutExtension(parts[1]), out string? path)
+                && File.Exists(path))
+            {
+                await using var file = File.OpenRead(path);
+                context.Response.ContentType = "application/pdf";
+                context.Response.ContentLength64 = file.Length;
+                await file.CopyToAsync(context.Response.OutputStream);
+            }
+            else
+            {
+                context.Response.StatusCode = 404;
+            }
+        }
+        catch (Exception)
+        {
+            try { context.Response.StatusCode = 500; } catch (Exception) { }
+        }
+        finally
+        {
+            try { context.Response.OutputStream.Close(); } catch (Exception) { }
+        }
+    }
+}

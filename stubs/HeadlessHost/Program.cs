@@ -1,0 +1,80 @@
+// Screen and touch stand-in on the console: starts the app headless, prints the current page (top
+// modal first) as its visible elements with x:Name and text, and any open dialog, then reads commands
+// from standard input: type NAME TEXT | tap NAME | answer TEXT | wait MS | offline | online | quit.
+using System.Text;
+using WelriNix.Maui.Student;
+
+namespace Headless;
+
+public static class Program
+{
+    public static int Main()
+    {
+        var h = HeadlessHost.Start(MauiProgram.CreateMauiApp);
+        Console.WriteLine(Screen.Render(h));
+        while (Console.ReadLine() is { } line)
+        {
+            var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) continue;
+            try
+            {
+                switch (parts[0])
+                {
+                    case "quit": return 0;
+                    case "type": h.Type(parts[1], parts.Length > 2 ? parts[2] : ""); break;
+                    case "tap": h.Tap(parts[1]); break;
+                    case "answer": h.Answer(line.Trim()[7..]); break;
+                    case "wait": h.Loop.Pump(int.Parse(parts[1])); break;
+                    case "offline": h.Connectivity.NetworkAccess = NetworkAccess.None; h.Loop.Settle(); break;
+                    case "online": h.Connectivity.NetworkAccess = NetworkAccess.Internet; h.Loop.Settle(); break;
+                    default: Console.WriteLine($"? unknown command '{parts[0]}'"); continue;
+                }
+            }
+            catch (Exception ex) { Console.WriteLine($"! {ex.GetType().Name}: {ex.Message}"); }
+            Console.WriteLine(Screen.Render(h));
+        }
+        return 0;
+    }
+}
+
+public static class Screen
+{
+    /// The visible elements of the current page that carry a name or text, indented by depth.
+    public static string Render(HeadlessHost h)
+    {
+        var sb = new StringBuilder();
+        var page = h.CurrentPage;
+        sb.AppendLine($"=== {page.GetType().Name} {page.Title}".TrimEnd());
+        Walk(page, 0, sb);
+        foreach (var d in h.OpenDialogs) sb.AppendLine(HeadlessHost.Describe(d));
+        return sb.ToString();
+    }
+
+    /// All the text the user can see on the current page, one line per element.
+    public static IEnumerable<string> VisibleTexts(HeadlessHost h) => Render(h).Split('\n').Select(l => l.Trim());
+
+    static void Walk(Element e, int depth, StringBuilder sb)
+    {
+        if (e is VisualElement { IsVisible: false }) return;
+        var text = e switch
+        {
+            Label l => l.Text ?? string.Concat(l.FormattedText?.Spans.Select(s => s.Text) ?? []),
+            Button b => b.Text,
+            Entry en => string.IsNullOrEmpty(en.Text) ? $"({en.Placeholder})" : en.IsPassword ? "••••" : en.Text,
+            Editor ed => string.IsNullOrEmpty(ed.Text) ? $"({ed.Placeholder})" : ed.Text,
+            SearchBar s => s.Text,
+            Picker p => p.SelectedItem?.ToString() ?? $"({p.Title})",
+            CheckBox c => c.IsChecked ? "[x]" : "[ ]",
+            Switch s => s.IsToggled ? "[on]" : "[off]",
+            ProgressBar pb => $"{pb.Progress:P0}",
+            WebView w => $"web: {(w.Source as UrlWebViewSource)?.Url}",
+            _ => null,
+        };
+        var name = string.IsNullOrEmpty(e.StyleId) || e.StyleId == e.GetType().FullName ? null : e.StyleId;
+        var named = name != null || !string.IsNullOrWhiteSpace(text);
+        if (named)
+            sb.Append(' ', depth * 2).Append(name is null ? "" : $"#{name} ").Append(name is null && text is not null ? "" : $"<{e.GetType().Name}> ").AppendLine(text?.Replace('\n', ' '));
+        foreach (var c in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>())
+            Walk(c, named ? depth + 1 : depth, sb);
+    }
+}
