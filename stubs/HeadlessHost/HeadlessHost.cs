@@ -298,13 +298,17 @@ public sealed class HeadlessHost
 
     /// By x:Name: the page's name scope, else a visible descendant whose StyleId (= x:Name) matches.
     public T Find<T>(string name, Element? root = null) where T : Element
-        => TryFind<T>(name, root) ?? throw new KeyNotFoundException($"{typeof(T).Name} '{name}' on {(root ?? CurrentPage).GetType().Name}");
+        => TryFind<T>(name, root) ?? (WithText(name, root) as T) ?? throw new KeyNotFoundException($"{typeof(T).Name} '{name}' on {(root ?? CurrentPage).GetType().Name}");
     public T? TryFind<T>(string name, Element? root = null) where T : Element
     {
         root ??= CurrentPage;
         var all = ((IVisualTreeElement)root).GetVisualTreeDescendants().OfType<T>().Where(e => e.StyleId == name).ToList();
         return all.FirstOrDefault(IsShown) ?? root.FindByName<T>(name) ?? all.FirstOrDefault();
     }
+    /// A visible label or button that shows this text (for links that carry no x:Name).
+    public Element? WithText(string text, Element? root = null)
+        => ((IVisualTreeElement)(root ?? CurrentPage)).GetVisualTreeDescendants().OfType<Element>()
+            .FirstOrDefault(e => IsShown(e) && ((e as Label)?.Text == text || (e as Button)?.Text == text));
     public static bool IsShown(Element e)
     {
         for (Element? p = e; p != null; p = p.Parent)

@@ -1,6 +1,6 @@
 // Screen and touch stand-in on the console: starts the app headless, prints the current page (top
 // modal first) as its visible elements with x:Name and text, and any open dialog, then reads commands
-// from standard input: type NAME TEXT | tap NAME | answer TEXT | wait MS | offline | online | quit.
+// from standard input: type NAME TEXT | tap NAME (or the text of a link) | answer TEXT | wait MS | offline | online | quit.
 using System.Text;
 using WelriNix.Maui.Student;
 
@@ -22,7 +22,7 @@ public static class Program
                 {
                     case "quit": return 0;
                     case "type": h.Type(parts[1], parts.Length > 2 ? parts[2] : ""); break;
-                    case "tap": h.Tap(parts[1]); break;
+                    case "tap": h.Tap(line.Trim()[4..].Trim()); break;
                     case "answer": h.Answer(line.Trim()[7..]); break;
                     case "wait": h.Loop.Pump(int.Parse(parts[1])); break;
                     case "offline": h.Connectivity.NetworkAccess = NetworkAccess.None; h.Loop.Settle(); break;
