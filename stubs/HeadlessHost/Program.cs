@@ -55,7 +55,8 @@ public static class Screen
 
     static void Walk(Element e, int depth, StringBuilder sb)
     {
-        if (e is VisualElement { IsVisible: false }) return;
+        // Hidden elements, and the drawn parts of icons and shapes, are not shown.
+        if (e is VisualElement { IsVisible: false } or BoxView or Microsoft.Maui.Controls.Shapes.Shape) return;
         var text = e switch
         {
             Label l => l.Text ?? string.Concat(l.FormattedText?.Spans.Select(s => s.Text) ?? []),
@@ -74,6 +75,7 @@ public static class Screen
         var named = name != null || !string.IsNullOrWhiteSpace(text);
         if (named)
             sb.Append(' ', depth * 2).Append(name is null ? "" : $"#{name} ").Append(name is null && text is not null ? "" : $"<{e.GetType().Name}> ").AppendLine(text?.Replace('\n', ' '));
+        if (e is WelriNix.Maui.Student.Components.Shared.ITintableIcon) return;
         foreach (var c in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>())
             Walk(c, named ? depth + 1 : depth, sb);
     }
