@@ -5,6 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
+source scripts/hlsjs.sh
 ART=()
 [ -n "${ARTIFACTS:-}" ] && ART=(--artifacts-path "$ARTIFACTS")
 dotnet build tests/WelriNix.Maui.Student.Tests -c Release -nologo -v q "${ART[@]}"

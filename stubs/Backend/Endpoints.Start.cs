@@ -65,14 +65,14 @@ public static class StartEndpoints
         me.MapGet("", (HttpContext ctx) => Api.Ok(ToDto(ctx.CurrentUser())));
     }
 
-    private static AuthResponse IssueSession(User user, Store store, Tokens tokens)
+    internal static AuthResponse IssueSession(User user, Store store, Tokens tokens)
     {
         var (token, expiresAt) = tokens.IssueAccessToken(user);
         return new AuthResponse(token, store.IssueRefreshToken(user), expiresAt, ToDto(user),
             RequiresPhoneEntry: string.IsNullOrWhiteSpace(user.PhoneNumber));
     }
 
-    private static UserDto ToDto(User u) => new(
+    internal static UserDto ToDto(User u) => new(
         u.Id, u.FullName, u.Email, u.UserName ?? u.Email, u.PhoneNumber, u.Gender, u.BirthDate, u.Bio,
         HasProfilePicture: false, u.EmailConfirmed, u.PhoneNumberConfirmed, u.CreatedAt, u.Roles,
         u.SignupMode, u.SignupOrigin, LockoutEnd: null, IsLockedOut: false, IsPermanentlyLocked: false);
@@ -179,7 +179,7 @@ public static class StartEndpoints
         });
     }
 
-    private static UserCourseAccessDto ToDto(CourseAccess a, Course c, DateTimeOffset now) => new()
+    internal static UserCourseAccessDto ToDto(CourseAccess a, Course c, DateTimeOffset now) => new()
     {
         Id = a.Id,
         CourseId = c.Id,
@@ -198,10 +198,16 @@ public static class StartEndpoints
         ValidUntil = a.ValidUntil,
         IsLifetime = a.IsLifetime,
         ValidityDays = a.ValidityDays,
-        WatchTime = 0,
-        OpensType = "Unlimited",
-        WatchtimeType = "Unlimited",
-        WatchTimeFactor = 1,
+        WatchTime = a.WatchedSeconds / 60,
+        OpensType = a.OpensType,
+        Opens = a.Opens,
+        WatchtimeType = a.WatchtimeType,
+        TotalAllowedDurationHours = a.TotalAllowedDurationHours,
+        TotalAllowedDurationFormatted = a.TotalAllowedDurationHours is { } hours ? TimeSpan.FromHours(hours).ToString(@"hh\:mm\:ss") : null,
+        WatchTimeFactor = a.WatchTimeFactor,
+        DownloadLockDeviceId = a.DownloadLockDeviceId,
+        DownloadLockDeviceName = a.DownloadLockDeviceName,
+        DownloadLockStatus = a.DownloadLockDeviceId is null ? "Unlocked" : "Locked",
         AllowedDevices = a.AllowedDevices,
         DeviceLockingType = a.DeviceLockingType,
         ValidityType = a.IsLifetime ? "Lifetime" : "Days",

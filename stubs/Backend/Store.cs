@@ -10,7 +10,7 @@ using System.Text.Json.Serialization;
 
 namespace Backend;
 
-public sealed class Store
+public sealed partial class Store
 {
     private readonly string _seedPath;
     private readonly Lock _gate = new();
@@ -24,6 +24,10 @@ public sealed class Store
     private long _nextDeviceId;
 
     public Settings Settings { get; private set; } = new();
+
+    /// <summary>Raised after every (re)load, so state kept outside this class can reseed from <see cref="SeedPath"/>.</summary>
+    public event Action? Loaded;
+    public string SeedPath => _seedPath;
 
     public Store(string seedPath)
     {
@@ -73,6 +77,7 @@ public sealed class Store
             _refreshTokens = [];
             _failedLogins = [];
         }
+        Loaded?.Invoke();
     }
 
     // ---- users and sign-in -------------------------------------------------------------------
@@ -232,6 +237,22 @@ public sealed class Store
             return [.. _accesses.Where(a => a.UserId == user.Id).OrderBy(a => a.Id).Select(a => (a, _courses[a.CourseId]))];
     }
 
+    /// <summary>A paid purchase: starts the user's access to the course anew (or adds one); false when it is already active.</summary>
+    public bool GrantPurchasedAccess(User user, string courseId, int? validityDays)
+    {
+        var now = DateTimeOffset.UtcNow;
+        lock (_gate)
+        {
+            var access = _accesses.FirstOrDefault(a => a.UserId == user.Id && a.CourseId.Equals(courseId, StringComparison.OrdinalIgnoreCase));
+            if (!_courses.ContainsKey(courseId) || access?.StatusAt(now) == "Active") return false;
+            if (access is null)
+                _accesses.Add(access = new CourseAccess { Id = _accesses.Max(a => a.Id) + 1, UserId = user.Id, UserEmail = user.Email, CourseId = courseId });
+            (access.AccessType, access.Activated, access.GrantedAt, access.ValidFrom) = ("Purchased", true, now, now);
+            (access.ValidityDays, access.IsLifetime) = (validityDays, validityDays is null);
+            return true;
+        }
+    }
+
     // ---- helpers -----------------------------------------------------------------------------
 
     private static byte[] Hash(string password, byte[] salt) =>
@@ -387,6 +408,17 @@ public sealed class CourseAccess
     public string? SuspendedReason { get; set; }
     public bool IsRevoked { get; set; }
     public string? RevokedReason { get; set; }
+    /// <summary>Course player limits (job J14): "Limited" opens per content, a course watch allowance, a per-content factor.</summary>
+    public string OpensType { get; set; } = "Unlimited";
+    public int? Opens { get; set; }
+    public string WatchtimeType { get; set; } = "Unlimited";
+    public double? TotalAllowedDurationHours { get; set; }
+    public double WatchTimeFactor { get; set; } = 1;
+    /// <summary>The device holding the course's download lock (playback/download-lock), if any.</summary>
+    public string? DownloadLockDeviceId { get; set; }
+    public string? DownloadLockDeviceName { get; set; }
+    /// <summary>Seconds watched, summed from the access's video interactions (Store.Player.cs).</summary>
+    [JsonIgnore] public double WatchedSeconds { get; set; }
 
     [JsonIgnore] public Guid UserId { get; set; }
     [JsonIgnore] public DateTimeOffset GrantedAt { get; set; }

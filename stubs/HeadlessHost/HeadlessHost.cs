@@ -114,6 +114,17 @@ public sealed class DirFileSystem(string root) : IFileSystem
 }
 public sealed class FakeConnectivity : IConnectivity
 {
+    /// The process's HttpClient.DefaultProxy: while the running app is offline, requests to any host but
+    /// localhost (the stand-in's own /_test routes aside) go to a proxy that refuses them, as with the network off.
+    internal static FakeConnectivity? Current;
+    internal static readonly System.Net.IWebProxy Proxy = new OfflineProxy(HttpClient.DefaultProxy);
+    sealed class OfflineProxy(System.Net.IWebProxy env) : System.Net.IWebProxy
+    {
+        static bool Online(Uri d) => Current?.NetworkAccess is null or NetworkAccess.Internet || d.IsLoopback || d.AbsolutePath.StartsWith("/_test/");
+        public Uri? GetProxy(Uri d) => Online(d) ? env.GetProxy(d) : new Uri("http://127.0.0.1:9");
+        public bool IsBypassed(Uri d) => Online(d) && env.IsBypassed(d);
+        public System.Net.ICredentials? Credentials { get => env.Credentials; set => env.Credentials = value; }
+    }
     NetworkAccess _a = NetworkAccess.Internet;
     public NetworkAccess NetworkAccess { get => _a; set { _a = value; ConnectivityChanged?.Invoke(this, new(value, ConnectionProfiles)); } }
     public IEnumerable<ConnectionProfile> ConnectionProfiles { get; set; } = [ConnectionProfile.WiFi];
@@ -154,6 +165,9 @@ public sealed class Recorder : ILauncher, IShare, IMediaPicker, IFilePicker, IWe
     public FileResult? NextFile { get; set; }
     /// Set false to answer a sign-in as cancelled by the user.
     public bool CompleteSignIn { get; set; } = true;
+    // Essentials' net10.0 build throws from FileBase.PlatformOpenReadAsync; the platforms open FullPath.
+    static Recorder() => new HarmonyLib.Harmony("headless").Patch(HarmonyLib.AccessTools.Method(typeof(FileBase), "PlatformOpenReadAsync"), prefix: new(typeof(Recorder), nameof(OpenRead)));
+    static bool OpenRead(FileBase __instance, ref Task<Stream> __result) { __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath)); return false; }
     Task<T> R<T>(object call, T result) { Calls.Add(call); return Task.FromResult(result); }
     public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
     public Task<bool> OpenAsync(Uri uri) => R(uri, true);
@@ -207,7 +221,8 @@ public sealed class ZoomStandIn : IZoomService
     public void NavigateAfterMeeting(string url, Action<string> navigate) => navigate(url);
 }
 
-public sealed class HeadlessHost
+/// Also the platform application (IPlatformApplication.Current), as the iOS app delegate is.
+public sealed class HeadlessHost : IPlatformApplication
 {
     public readonly UiLoop Loop = new();
     public readonly UiTicker Ticker;
@@ -223,6 +238,8 @@ public sealed class HeadlessHost
     /// Answers WebView.EvaluateJavaScriptAsync (a WebView renders nothing here).
     public Func<string, string?> EvaluateJavaScript { get; set; } = _ => null;
     public MauiApp MauiApp { get; private set; } = null!;
+    IServiceProvider IPlatformApplication.Services => MauiApp.Services;
+    IApplication IPlatformApplication.Application => App;
     public IMauiContext Context { get; private set; } = null!;
     public Application App { get; private set; } = null!;
     public Window Window { get; private set; } = null!;
@@ -244,9 +261,11 @@ public sealed class HeadlessHost
         var h = new HeadlessHost(previous);
         beforeStart?.Invoke(h);
         DispatcherProvider.SetCurrent(h.Loop);
+        (FakeConnectivity.Current, HttpClient.DefaultProxy) = (h.Connectivity, FakeConnectivity.Proxy);
         h.MauiApp = createMauiApp(h.Configure);
         h.Context = new MauiContext(h.MauiApp.Services);
         h.App = (Application)h.MauiApp.Services.GetRequiredService<IApplication>();
+        IPlatformApplication.Current = h;
         h.App.DescendantAdded += (_, e) => h.Attach(e.Element);
         h.Attach(h.App);
         h.Window = (Window)((IApplication)h.App).CreateWindow(new ActivationState(h.Context));
@@ -316,14 +335,17 @@ public sealed class HeadlessHost
         return true;
     }
 
-    /// Types into an Entry/Editor/SearchBar (Text), a one-time-code control (Code), a Picker (the
-    /// item whose text matches) or a DatePicker (a date).
-    public void Type(string name, string text)
+    /// Types into an Entry/Editor/SearchBar (Text), a one-time-code control (Code), a Picker or a
+    /// list (selects the item whose text matches) or a DatePicker (a date). Past a field's MaxLength
+    /// nothing more is typed, as on a device.
+    public void Type(string name, string text) => Type(Find<Element>(name), text);
+    public void Type(Element e, string text)
     {
-        var e = Find<Element>(name);
+        if (e is InputView field && text.Length > field.MaxLength) text = text[..field.MaxLength];
         switch (e)
         {
             case Picker p: p.SelectedIndex = Enumerable.Range(0, p.Items.Count).First(i => p.Items[i] == text); break;
+            case SelectableItemsView v: v.SelectedItem = v.ItemsSource.Cast<object>().First(i => i.GetType().GetProperties().Any(q => q.PropertyType == typeof(string) && (string?)q.GetValue(i) == text)); break;
             case DatePicker d: d.Date = DateTime.Parse(text); break;
             default:
                 var prop = e.GetType().GetProperty("Text") is { CanWrite: true } t ? t : e.GetType().GetProperty("Code");

@@ -1,6 +1,6 @@
 // Screen and touch stand-in on the console: starts the app headless, prints the current page (top
 // modal first) as its visible elements with x:Name and text, and any open dialog, then reads commands
-// from standard input: type NAME TEXT | tap NAME (or the text of a link) | answer TEXT | wait MS | offline | online | quit.
+// from standard input: type NAME TEXT | tap NAME (or the text of a link) | answer TEXT | wait MS | offline | online | pick PATH TYPE (the file the next picker returns, with the type the OS reports) | navigate URL (the page's web view goes there, as its script would) | quit.
 using System.Text;
 using WelriNix.Maui.Student;
 
@@ -25,6 +25,8 @@ public static class Program
                     case "tap": h.Tap(line.Trim()[4..].Trim()); break;
                     case "answer": h.Answer(line.Trim()[7..]); break;
                     case "wait": h.Loop.Pump(int.Parse(parts[1])); break;
+                    case "pick": h.Recorder.NextFile = new FileResult(parts[1], parts[2]); break;
+                    case "navigate": ((IWebViewController)((IVisualTreeElement)h.CurrentPage).GetVisualTreeDescendants().OfType<WebView>().First()).SendNavigating(new(WebNavigationEvent.NewPage, null, parts[1])); h.Loop.Settle(); break;
                     case "offline": h.Connectivity.NetworkAccess = NetworkAccess.None; h.Loop.Settle(); break;
                     case "online": h.Connectivity.NetworkAccess = NetworkAccess.Internet; h.Loop.Settle(); break;
                     default: Console.WriteLine($"? unknown command '{parts[0]}'"); continue;
@@ -76,6 +78,9 @@ public static class Screen
         if (named)
             sb.Append(' ', depth * 2).Append(name is null ? "" : $"#{name} ").Append(name is null && text is not null ? "" : $"<{e.GetType().Name}> ").AppendLine(text?.Replace('\n', ' '));
         if (e is WelriNix.Maui.Student.Components.Shared.ITintableIcon) return;
+        if (e is ItemsView { ItemTemplate: { } row, ItemsSource: { } items })   // a list shows each item in its template
+            foreach (var item in items)
+                if (row.CreateContent() is Element shown) { shown.BindingContext = item; Walk(shown, named ? depth + 1 : depth, sb); }
         foreach (var c in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>())
             Walk(c, named ? depth + 1 : depth, sb);
     }

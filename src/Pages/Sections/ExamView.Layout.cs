@@ -88,6 +88,7 @@ public partial class ExamView
         // Info
         ExamTitleLabel = Named(Text("Exam", 22, "WelsatroInk", true), "ExamTitleLabel");
         ExamInstructionsLabel = Named(Text("", 14, "WelsatroGray500"), "ExamInstructionsLabel");
+        ExamInstructionsLabel.TextType = TextType.Html;
         DurationValueLabel = Named(Text("—", 16, "WelsatroInk", true), "DurationValueLabel");
         QuestionCountValueLabel = Named(Text("—", 16, "WelsatroInk", true), "QuestionCountValueLabel");
         AttemptsValueLabel = Named(Text("—", 16, "WelsatroInk", true), "AttemptsValueLabel");

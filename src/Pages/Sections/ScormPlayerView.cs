@@ -63,6 +63,7 @@ public partial class ScormPlayerView : ContentView, IAsyncDisposable
 
         // The view is assumed to open in full screen, so the first tap switches the label to "Full
         // Screen".
+        _isFullscreen = true;
         FullscreenBtn.Text = "⛶  Exit Full Screen";
         FullscreenBtn.IsVisible = _onToggleFullscreen != null;
 

@@ -1,0 +1,148 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Headless;
+using WelriNix.Maui.Student.Components;
+using WelriNix.Maui.Student.Pages;
+using WelriNix.Maui.Student.Pages.Sections;
+using WelriNix.Maui.Student.Services.Api;
+using Xunit;
+
+namespace WelriNix.Maui.Student.Tests;
+
+public class ProctoringTests
+{
+    /// A camera shot: PNG bytes that differ per name, so the same file matches itself and no other.
+    static FileResult Photo(string name, bool face = true)
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("camera-").FullName, name + ".png");
+        File.WriteAllBytes(path, [.. face ? new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A } : "blur"u8.ToArray(), .. System.Text.Encoding.UTF8.GetBytes(name)]);
+        return new FileResult(path, "image/png");
+    }
+
+    static HeadlessHost OpenSecurity(HeadlessHost? h = null)
+    {
+        h ??= ExamTests.SignedIn();
+        h.Tap("SettingsNavItem");
+        h.Tap("SecurityTabItem");
+        h.UntilShows("2FA Authentication");
+        return h;
+    }
+
+    static void Capture(HeadlessHost h, FileResult? photo, string then)
+    {
+        h.Recorder.NextFile = photo;
+        h.Tap("CaptureButtonLabel");
+        h.UntilShows(then);
+    }
+
+    static HeadlessHost Enrol(HeadlessHost? h = null)
+    {
+        h = OpenSecurity(h);
+        h.UntilShows("Not set up yet");
+        h.Tap("TwoFactorRow");
+        h.UntilShows("Step 1 of 3 — Look straight at the camera.");
+        Capture(h, Photo("asha-center"), "Step 2 of 3 — Turn your head to the left.");
+        Capture(h, Photo("asha-left"), "Step 3 of 3 — Turn your head to the right.");
+        Capture(h, Photo("asha-right"), "Verified");
+        h.Until(() => !h.Find<ContentView>("SetupHost").IsVisible, "the setup closed");
+        return h;
+    }
+
+    [Fact]
+    public void Security_setup_takes_three_captures_uploads_them_and_shows_verified()
+    {
+        var h = Enrol();
+        var identity = h.Loop.Wait(new ProctoringApiService().GetProctoringIdentityAsync()).Data!;
+        var photo = new HttpClient().GetByteArrayAsync(identity.PhotoUrl).Result;
+        Assert.Equal(File.ReadAllBytes(Photo("asha-center").FullPath), photo);
+        var signature = JsonDocument.Parse(Convert.FromBase64String(new HttpClient().GetStringAsync(identity.SignatureUrl).Result)).RootElement;
+        Assert.Equal(128, signature.GetProperty("LeftEmbedding").GetArrayLength());
+
+        h.Tap("DashboardNavItem");
+        OpenSecurity(h);
+        h.UntilShows("Verified");
+    }
+
+    [Fact]
+    public void Setup_keeps_the_step_for_a_photo_without_a_face_or_a_closed_camera_and_cancel_saves_nothing()
+    {
+        var h = OpenSecurity();
+        h.UntilShows("Not set up yet");
+        h.Tap("TwoFactorRow");
+        Capture(h, Photo("asha-blurred", face: false), "No face was found in that photo. Make sure your face is clearly visible, then try again.");
+        Capture(h, null, "Take Photo");
+        h.UntilShows("Step 1 of 3 — Look straight at the camera.");
+        Capture(h, Photo("asha-center"), "Step 2 of 3 — Turn your head to the left.");
+        h.Tap("Cancel");
+        h.Until(() => !h.Find<ContentView>("SetupHost").IsVisible, "the setup closed");
+
+        h.SecureStorage.Values["welrinix_auth_token"] += "x";
+        h.Tap("DashboardNavItem");
+        OpenSecurity(h);
+        h.UntilShows("Couldn't check status");
+    }
+
+    /// Shows the verification before proctored content; returns its answer and the screen it ended on.
+    static (bool? Verified, string Screen) Verify(HeadlessHost h, string photoUrl, FileResult live)
+    {
+        bool? verified = null;
+        h.Loop.Wait(h.CurrentPage.Navigation.PushAsync(new ContentPage { Content = new ProctoringVerificationView(photoUrl, ok => verified = ok) }));
+        h.Recorder.NextFile = live;
+        h.Tap("Verify Identity");
+        h.Until(() => verified is not null, "the verification result");
+        var screen = h.Screen();
+        h.Loop.Wait(h.CurrentPage.Navigation.PopAsync());
+        return (verified, screen);
+    }
+
+    [Fact]
+    public void Verification_passes_the_enrolled_face_and_refuses_another()
+    {
+        var h = Enrol();
+        var photoUrl = h.Loop.Wait(new ProctoringApiService().GetProctoringIdentityAsync()).Data!.PhotoUrl!;
+
+        var (verified, screen) = Verify(h, photoUrl, Photo("ravi-center"));
+        Assert.False(verified);
+        Assert.Matches(@"This face doesn't match the registered user for this account \(\d+% match, 45% required\)\. Only the enrolled user can open this content\.", screen);
+        (verified, screen) = Verify(h, photoUrl, Photo("asha-center"));
+        Assert.True(verified);
+        Assert.Contains("Identity verified (100% match).", screen);
+    }
+
+    [Fact]
+    public void Monitor_warns_then_pauses_the_exam_and_resumes_it_when_the_face_is_back()
+    {
+        var h = Enrol();
+        var monitor = new ProctoringMonitor();
+        monitor.Start(h.Loop, ExamTests.Checkpoint);
+        h.Loop.Wait(h.CurrentPage.Navigation.PushAsync(new ExamPage(ExamTests.Checkpoint, monitor)));
+        h.Tap("Start Exam");
+        h.UntilShows("Solve for x: 2x + 3 = 11");
+        var snapshot = h.Loop.Timers.Last(t => t.Interval == TimeSpan.FromSeconds(20));
+        void Snap(FileResult photo) { h.Recorder.NextFile = photo; snapshot.Fire(); h.Loop.Settle(); }
+
+        Snap(Photo("empty-room", face: false));
+        h.UntilShows("No face detected. Return to the camera view or the exam will pause and the timer will hold.");
+        Snap(Photo("empty-room", face: false));
+        Snap(Photo("empty-room", face: false));
+        h.UntilShows("Exam paused");
+        h.UntilShows("Your face hasn't been visible to the camera. The exam and its timer are paused. Return to the camera view to continue.");
+        var held = h.Find<Label>("TimerLabel").Text;
+        h.Loop.Pump(2100);
+        Assert.Equal(held, h.Find<Label>("TimerLabel").Text);
+        Assert.False(h.Find<VisualElement>("TakingView").IsEnabled);
+
+        Snap(Photo("asha-center"));
+        h.Until(() => h.WithText("Exam paused") is null && h.Find<VisualElement>("TakingView").IsEnabled, "the exam resumed");
+        h.Until(() => h.Find<Label>("TimerLabel").Text != held, "the timer running again");
+
+        monitor.Stop();
+        h.Loop.Settle();
+        var session = new HttpClient().GetFromJsonAsync<JsonElement>($"https://api.learning.example/_test/proctoring/{Driver.StudentEmail}").Result.GetProperty("data")[0];
+        Assert.Equal("ended", session.GetProperty("status").GetString());
+        var events = session.GetProperty("events").EnumerateArray().ToList();
+        Assert.Equal(["No face detected", "No face detected", "No face detected", null], events.Select(e => e.GetProperty("note").GetString()));
+        Assert.Equal(100, events[3].GetProperty("matchScore").GetDouble(), 3);
+        Assert.All(events, e => Assert.StartsWith("https://media.example/proctoring/", e.GetProperty("snapshotUrl").GetString()));
+    }
+}

@@ -1,0 +1,350 @@
+using System.Net.Http.Json;
+using System.Reflection;
+using System.Text.Json;
+using Headless;
+using WelriNix.Maui.Student.Layout;
+using WelriNix.Maui.Student.Pages;
+using WelriNix.Maui.Student.Services.Api;
+using Xunit;
+
+namespace WelriNix.Maui.Student.Tests;
+
+/// Sign-in and account jobs (J1-J8, J29, J32) against the backend stand-in.
+public class SignInTests
+{
+    static readonly HttpClient Backend = new() { BaseAddress = new("https://api.learning.example/") };
+    const string Token = "welrinix_auth_token", Refresh = "welrinix_refresh_token";
+
+    static JsonElement Call(string path, object? body = null)
+    {
+        using var r = Task.Run(() => body is null ? Backend.GetAsync(path) : Backend.PostAsJsonAsync(path, body)).Result;
+        return JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("data").Clone();
+    }
+
+    static string Otp(string recipient) => Call("_test/otp/last?recipient=" + Uri.EscapeDataString(recipient)).GetString()!;
+
+    static void Reset() => Call("_test/reset", new { });
+
+    static HeadlessHost Start(HeadlessHost? previous = null, DevicePlatform? platform = null, bool offline = false) =>
+        HeadlessHost.Start(MauiProgram.CreateMauiApp, previous, h =>
+        {
+            if (platform is { } p) h.DeviceInfo.Platform = p;
+            if (offline) h.Connectivity.NetworkAccess = NetworkAccess.None;
+        });
+
+    static void UntilMain(HeadlessHost h) => h.Until(() => h.CurrentPage is MainLayout, "the main layout");
+
+    static string Dialog(HeadlessHost h)
+    {
+        h.Until(() => h.OpenDialogs.Any(), "a dialog");
+        return HeadlessHost.Describe(h.OpenDialogs.First());
+    }
+
+    static JsonElement Session(Guid id) =>
+        Call($"_test/users/{Driver.StudentEmail}").GetProperty("sessions").EnumerateArray().Single(s => s.GetProperty("id").GetGuid() == id);
+
+    [Fact]
+    public void A_stored_session_signs_in_at_the_next_start()
+    {
+        var h = Driver.StartSignedIn();
+        var next = Driver.Start(h);
+        UntilMain(next);
+        next.UntilShows("Welcome back, Asha!");
+    }
+
+    [Fact]
+    public void At_start_a_rejected_token_is_refreshed_offline_the_cached_user_signs_in_and_a_failed_refresh_signs_out()
+    {
+        var h = Driver.StartSignedIn();
+        var stored = h.SecureStorage.Values;
+        var spent = stored[Refresh];
+        stored[Token] = "not-a-token";
+        UntilMain(Driver.Start(h));
+        Assert.NotEqual(spent, stored[Refresh]);
+
+        var offline = Start(h, offline: true);
+        UntilMain(offline);
+        offline.UntilShows("Welcome back, Asha!");
+
+        (stored[Token], stored[Refresh]) = ("not-a-token", spent);
+        var signedOut = Driver.Start(h);
+        signedOut.Until(() => !stored.ContainsKey(Token) && !stored.ContainsKey(Refresh), "the tokens cleared");
+        Assert.IsType<LoginPage>(signedOut.CurrentPage);
+    }
+
+    [Fact]
+    public void Password_sign_in_remembers_the_user_and_refuses_non_students_unverified_and_too_many_tries()
+    {
+        var h = Driver.Start();
+        h.SignIn("instructor@example.com", "Teach@123");
+        h.UntilShows("This app is for students only.");
+        h.SignIn("unverified@example.com");
+        h.UntilShows("Please verify your account before logging in.");
+        var status = h.Find<Border>("StatusBorder");
+        for (var i = 0; i < 5; i++)
+        {
+            h.SignIn("nobody@example.com", "wrong");
+            h.Until(() => status.IsVisible, "the failure");
+        }
+        h.SignIn("nobody@example.com", "wrong");
+        h.UntilShows("Too many attempts. Please wait a while before trying again.");
+
+        h.Tap("RememberMeCheckBox");
+        h.SignIn();
+        UntilMain(h);
+        h.SecureStorage.Values.TryRemove(Token, out _);
+        var next = Driver.Start(h);
+        Assert.Equal(Driver.StudentEmail, next.Find<Entry>("EmailEntry").Text);
+        Assert.Equal(Driver.StudentPassword, next.Find<Entry>("PasswordEntry").Text);
+        next.Tap("RememberMeCheckBox");
+        next.Tap("LoginSubmitButtonBorder");
+        UntilMain(next);
+        Assert.False(h.SecureStorage.Values.ContainsKey("welrinix_saved_password"));
+    }
+
+    [Fact]
+    public void One_time_code_sign_in_opens_my_courses()
+    {
+        var h = Driver.Start();
+        h.Type("LoginOtpIdentifierEntry", Driver.StudentEmail);
+        h.Tap("SendLoginOtpButtonBorder");
+        h.UntilShows("We sent a 6-digit code to student@example.com. It's valid for 10 minutes.");
+        h.Type("LoginOtpBoxes", Otp(Driver.StudentEmail));
+        h.Tap("VerifyLoginOtpButtonBorder");
+        UntilMain(h);
+    }
+
+    [Fact]
+    public void One_time_code_needs_an_identifier_and_the_latest_code_and_resends_only_after_the_cooldown()
+    {
+        var h = Driver.Start();
+        h.Tap("SendLoginOtpButtonBorder");
+        h.UntilShows("Enter your email or phone number to continue.");
+        h.Type("LoginOtpIdentifierEntry", Driver.StudentEmail);
+        h.Tap("SendLoginOtpButtonBorder");
+        h.UntilShows("We sent a 6-digit code to student@example.com.");
+        var first = Otp(Driver.StudentEmail);
+        h.Tap("VerifyLoginOtpButtonBorder");
+        h.UntilShows("Please enter your 6-digit code.");
+
+        var resend = h.Find<Label>("ResendLoginOtpLabel");
+        Assert.True(HeadlessHost.IsShown(resend));
+        h.Tap(resend);
+        Assert.Equal(first, Otp(Driver.StudentEmail));
+        var cooldown = h.Loop.Timers.Last(t => t.IsRunning);
+        for (var s = 0; s < 30; s++) cooldown.Fire();
+        Assert.Equal("Resend code", resend.Text);
+        h.Tap(resend);
+        h.UntilShows("We sent a new 6-digit code to student@example.com.");
+        Assert.StartsWith("Resend code (", resend.Text);
+
+        h.Type("LoginOtpBoxes", first);
+        h.Tap("VerifyLoginOtpButtonBorder");
+        h.UntilShows("Incorrect or expired code. Please try again.");
+        h.Type("LoginOtpBoxes", Otp(Driver.StudentEmail));
+        h.Tap("VerifyLoginOtpButtonBorder");
+        UntilMain(h);
+    }
+
+    [Fact]
+    public void Forgot_password_by_email_resets_it_then_only_the_new_password_signs_in()
+    {
+        try
+        {
+            var h = Driver.Start();
+            h.Type("ForgotPasswordIdentifierEntry", Driver.StudentEmail);
+            h.Tap("SendResetCodeButtonBorder");
+            h.UntilShows("We sent a 6-digit code to student@example.com. It's valid for 10 minutes.");
+            h.Type("ResetPasswordOtpBoxes", Otp(Driver.StudentEmail));
+            h.Tap("VerifyResetOtpButtonBorder");
+            h.Type("ResetNewPasswordEntry", "Renewed@456");
+            h.Type("ResetConfirmPasswordEntry", "Renewed@456");
+            h.Tap("ResetPasswordSubmitButtonBorder");
+            h.UntilShows("Password reset");
+
+            h.Type("PasswordEntry", Driver.StudentPassword);
+            h.Tap("LoginSubmitButtonBorder");
+            h.UntilShows("Invalid email or password.");
+            h.Type("PasswordEntry", "Renewed@456");
+            h.Tap("LoginSubmitButtonBorder");
+            UntilMain(h);
+        }
+        finally { Reset(); }
+    }
+
+    [Fact]
+    public void Forgot_password_by_SMS_checks_the_code_length_and_the_new_password_rules()
+    {
+        var h = Driver.Start();
+        h.Tap("FpChannelSmsButton");
+        h.UntilShows("Mobile Number");
+        h.Tap("SendResetCodeButtonBorder");
+        h.UntilShows("Enter your email or phone number to continue.");
+        h.Type("ForgotPasswordIdentifierEntry", "+919876543210");
+        h.Tap("SendResetCodeButtonBorder");
+        h.UntilShows("We sent a 6-digit code to +919876543210.");
+        var code = Otp("+919876543210");
+        h.Type("ResetPasswordOtpBoxes", code[..5]);
+        h.Tap("VerifyResetOtpButtonBorder");
+        h.UntilShows("Please enter the complete 6-digit code.");
+        h.Type("ResetPasswordOtpBoxes", code);
+        h.Tap("VerifyResetOtpButtonBorder");
+
+        h.Type("ResetNewPasswordEntry", "Short1");
+        h.Tap("ResetPasswordSubmitButtonBorder");
+        h.UntilShows("Password must be at least 8 characters.");
+        h.Type("ResetNewPasswordEntry", "Renewed@456");
+        h.Type("ResetConfirmPasswordEntry", "Renewed@457");
+        h.Tap("ResetPasswordSubmitButtonBorder");
+        h.UntilShows("Passwords don't match.");
+    }
+
+    [Fact]
+    public void Google_sign_in_is_offered_off_Apple_platforms_and_opens_my_courses_unless_cancelled()
+    {
+        Assert.False(HeadlessHost.IsShown(Driver.Start().Find<Border>("GoogleButtonBorder")));
+
+        var h = Start(platform: DevicePlatform.Android);
+        Assert.True(HeadlessHost.IsShown(h.Find<Border>("GoogleButtonBorder")));
+        h.Recorder.CompleteSignIn = false;
+        h.Tap("GoogleButtonBorder");
+        h.UntilShows("Google sign-in was cancelled.");
+        h.Recorder.CompleteSignIn = true;
+        h.Tap("GoogleButtonBorder");
+        UntilMain(h);
+        h.UntilShows("Welcome back, Asha!");
+    }
+
+    [Fact]
+    public void An_unconfirmed_mobile_number_is_verified_after_sign_in_before_my_courses()
+    {
+        try
+        {
+            var h = Driver.Start();
+            h.SignIn("newstudent@example.com");
+            h.Until(() => h.CurrentPage is MobileVerificationPage, "mobile verification");
+            h.Tap("SendOtpButton");
+            h.UntilShows("Select a country and enter your mobile number.");
+            h.Type("PhoneEntry", "98123 45678");
+            h.Tap("SendOtpButton");
+            h.UntilShows("We've sent a 6-digit code to your mobile number.");
+            h.Tap("VerifyButton");
+            h.UntilShows("Enter the 6-digit code we sent you.");
+            h.Type("OtpEntry", Otp("+919812345678"));
+            h.Tap("VerifyButton");
+            UntilMain(h);
+            h.UntilShows("Welcome back, Neha!");
+        }
+        finally { Reset(); }
+    }
+
+    [Fact]
+    public void Register_with_a_picked_country_code_creates_the_account_and_signs_in()
+    {
+        try
+        {
+            var h = Start(platform: DevicePlatform.Android);
+            h.Tap("CreateAccountTabBorder");
+            h.Type("RegisterFirstNameEntry", "Ravi");
+            h.Type("RegisterLastNameEntry", "Kumar");
+            h.Type("RegisterEmailEntry", "ravi.kumar@example.com");
+            h.Tap("RegisterCountryCodeLabel");
+            h.Type("CountryCodeSearchEntry", "uk");
+            h.Type("CountryCodeList", "UK");
+            h.UntilShows("+44");
+            h.Type("RegisterPhoneEntry", "7700900123");
+            h.Type("RegisterPasswordEntry", "Learn2024!");
+            h.Type("RegisterConfirmPasswordEntry", "Learn2024!");
+            h.Tap("RegisterTermsCheckBox");
+            h.Tap("SendRegisterOtpButtonBorder");
+            h.UntilShows("We sent a 6-digit code to ravi.kumar@example.com.");
+            h.Type("RegisterEmailOtpBoxes", Otp("ravi.kumar@example.com"));
+            h.Tap("VerifyAndCreateButtonBorder");
+            UntilMain(h);
+            h.UntilShows("Welcome back, Ravi!");
+        }
+        finally { Reset(); }
+    }
+
+    [Fact]
+    public void Register_checks_email_password_match_terms_taken_email_and_both_codes_for_Indian_numbers()
+    {
+        var h = Start(platform: DevicePlatform.Android);
+        h.Tap("CreateAccountTabBorder");
+        h.Type("RegisterFirstNameEntry", "Ravi");
+        h.Type("RegisterEmailEntry", "ravi");
+        h.Type("RegisterPhoneEntry", "9800011122");
+        h.Type("RegisterPasswordEntry", "short1");
+        foreach (var (field, text, message) in new[]
+        {
+            ("RegisterEmailEntry", "ravi", "Please enter a valid email address."),
+            ("RegisterEmailEntry", Driver.StudentEmail, "Password must be at least 8 characters with both a letter and a number."),
+            ("RegisterPasswordEntry", "Learn2024!", "Passwords do not match."),
+            ("RegisterConfirmPasswordEntry", "Learn2024!", "Please accept the terms to continue."),
+            ("RegisterTermsCheckBox", "", "An account with this email already exists. Please sign in instead."),
+            ("RegisterEmailEntry", "ravi.new@example.com", "We sent 6-digit codes to ravi.new@example.com and +919800011122."),
+        })
+        {
+            if (text == "") h.Tap(field); else h.Type(field, text);
+            h.Tap("SendRegisterOtpButtonBorder");
+            h.UntilShows(message);
+        }
+        h.Type("RegisterEmailOtpBoxes", Otp("ravi.new@example.com"));
+        h.Tap("VerifyAndCreateButtonBorder");
+        h.UntilShows("Please enter the verification code.");
+    }
+
+    [Fact]
+    public void A_mandatory_newer_version_blocks_at_start_and_Update_Now_opens_its_page()
+    {
+        Call("_test/app-versions", new { platformKey = "maccatalyst", platformName = "macOS", latestVersion = "7.1", minSupportedVersion = "6.0",
+            isMandatoryUpdate = true, updateUrl = "https://portal.example/download/mac", releaseNotes = "Faster video start." });
+        try
+        {
+            typeof(AppUpdateGate).GetField("_checkedThisLaunch", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+            var h = Driver.StartSignedIn();
+            Assert.StartsWith("[alert] Update Required: A new version (7.1) is available. Please update to continue.", Dialog(h));
+            Assert.Contains("Faster video start.", Dialog(h));
+            h.Answer("Update Now");
+            Assert.Contains(new Uri("https://portal.example/download/mac"), h.Recorder.Calls.OfType<Uri>());
+            Assert.StartsWith("[alert] Update Required", Dialog(h));
+        }
+        finally { Reset(); }
+    }
+
+    [Fact]
+    public void Check_for_updates_in_About_says_up_to_date()
+    {
+        var h = Driver.StartSignedIn();
+        h.Tap("SettingsNavItem");
+        h.Tap("AboutTabItem");
+        h.Tap("Check for Updates");
+        Assert.StartsWith("[alert] You're up to date", Dialog(h));
+    }
+
+    [Fact]
+    public void Log_out_from_Settings_after_confirming_ends_the_session_and_shows_the_login_screen()
+    {
+        var h = Driver.StartSignedIn();
+        var session = ActiveSessionTracker.CurrentSessionId!.Value;
+        h.Tap("SettingsNavItem");
+        h.Tap("LogoutButton");
+        h.Answer("Cancel");
+        Assert.IsType<MainLayout>(h.CurrentPage);
+        h.Tap("LogoutButton");
+        h.Answer("Log out");
+        h.Until(() => h.CurrentPage is LoginPage, "the login screen");
+        Assert.Equal("logout", Session(session).GetProperty("endReason").GetString());
+        Assert.False(h.SecureStorage.Values.ContainsKey(Token));
+        Assert.IsType<LoginPage>(Driver.Start(h).CurrentPage);
+    }
+
+    [Fact]
+    public void Closing_the_window_ends_the_session_as_app_closed()
+    {
+        var h = Driver.StartSignedIn();
+        var session = ActiveSessionTracker.CurrentSessionId!.Value;
+        ((IWindow)h.Window).Destroying();
+        h.Until(() => Session(session).GetProperty("endReason").GetString() == "app_closed", "the session ended");
+    }
+}
