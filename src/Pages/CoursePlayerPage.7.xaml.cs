@@ -586,11 +586,7 @@ public partial class CoursePlayerPage
                 // The attempt-start callback hops onto the main thread before touching the player
                 // surface.
                 await Navigation.PushAsync(new ExamPage(playlistItem.CourseContentId, _proctoringMonitor, onAttemptStarted: attemptId =>
-                    MainThread.BeginInvokeOnMainThread(() =>
-                    {
-                        StopAndClearActivePlayer();
-                        ShowThumbnail();
-                    }),
+                    MainThread.BeginInvokeOnMainThread(StopAndClearActivePlayer),
                     _allowCasting));
                 return;
             }

@@ -138,7 +138,7 @@ public static class ExamEndpoints
             var accepted = new List<Guid>();
             foreach (var session in body.Sessions ?? [])
             {
-                var (_, ids, dup) = store.SyncProctoringSession(ctx.CurrentUser(), session);
+                var (ids, dup) = store.SyncProctoringSession(ctx.CurrentUser(), session);
                 upserted++;
                 inserted += ids.Count;
                 duplicates += dup;

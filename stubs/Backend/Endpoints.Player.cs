@@ -15,23 +15,12 @@ public static class PlayerEndpoints
 {
     private const string MediaBase = "https://media.example/";
     private static readonly string[] VideoQualities = ["720p", "480p"];
-    private static volatile bool _networkDown;
 
     public static void MapPlayerEndpoints(this WebApplication app)
     {
         var loaded = app.Services.GetRequiredService<Store>();
         loaded.LoadPlayer();
-        loaded.Loaded += () => _networkDown = false;
         loaded.Loaded += loaded.LoadPlayer;
-
-        // Stand-in only: while the network is "down" every request but the /_test ones is dropped (the
-        // connection is aborted, as when the device has no route); a reset brings it back.
-        app.Use(async (ctx, next) =>
-        {
-            if (_networkDown && !ctx.Request.Path.StartsWithSegments("/_test")) ctx.Abort();
-            else await next(ctx);
-        });
-        app.MapPost("_test/network/{online:bool}", (bool online) => Api.Ok(!(_networkDown = !online)));
 
         MapCourses(app);
         MapMedia(app);
@@ -173,7 +162,7 @@ public static class PlayerEndpoints
             if (!qualities.Contains(quality)) return Api.Fail(404, "No such playlist.");
             var count = Store.SegmentCount(x);
             var body = new StringBuilder($"#EXTM3U\n#EXT-X-VERSION:3\n#EXT-X-TARGETDURATION:6\n#EXT-X-MEDIA-SEQUENCE:0\n#EXT-X-PLAYLIST-TYPE:VOD\n"
-                + $"#EXT-X-KEY:METHOD=AES-128,URI=\"key?t={t}\",IV=0x{Convert.ToHexString(store.StreamIv(ccid, quality))}\n");
+                + $"#EXT-X-KEY:METHOD=AES-128,URI=\"key?t={t}\"{store.IvAttribute(ccid, quality)}\n");
             for (var i = 0; i < count; i++)
                 body.Append($"#EXTINF:{Math.Min(6, x.DurationSeconds - i * 6.0):0.000},\n{quality}/{i}.ts?t={t}\n");
             return Playlist(body.Append("#EXT-X-ENDLIST\n").ToString());
@@ -238,7 +227,7 @@ public static class PlayerEndpoints
             if (string.IsNullOrWhiteSpace(body.DeviceId) || body.Action is not ("lock" or "unlock")) return Api.Fail(400, "deviceId and action (lock or unlock) are required.");
             if (store.AccessToCourse(ctx.CurrentUser(), body.CourseId ?? "") is not { Access: var a }) return Api.Fail(404, "Course not found.");
             return store.SetDownloadLock(a, body.DeviceId, body.DeviceName, body.Action == "lock") is { } holder
-                ? Api.Fail(403, $"This course is locked to {holder}. Delete the download there first.")
+                ? Results.Json(new Envelope<bool>(false, $"This course is locked to {holder}. Delete the download there first.", false), statusCode: 403)
                 : Api.Ok(true, body.Action == "lock" ? "Downloads are locked to this device." : "Download lock released.");
         });
     }

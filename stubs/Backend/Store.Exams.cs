@@ -15,7 +15,7 @@ public sealed partial class Store
     private List<ExamAttempt> _attempts = [];
     private Dictionary<Guid, (string SignatureUrl, string? PhotoUrl)> _identities = [];
     private Dictionary<string, (string ContentType, byte[] Bytes)> _files = [];
-    private Dictionary<Guid, ProctoringSessionRecord> _proctoringSessions = [];
+    private Dictionary<(Guid User, Guid Client), ProctoringSessionRecord> _proctoringSessions = [];
 
     /// <summary>The exams and past attempts of the seed, dropping every attempt and enrolment since (at start and on each reload).</summary>
     public void LoadExams()
@@ -249,17 +249,17 @@ public sealed partial class Store
     }
 
     /// <summary>Upserts the session by its client id and adds the events it has not seen yet.</summary>
-    public (bool IsNew, List<Guid> Accepted, int Duplicates) SyncProctoringSession(User user, ProctoringSessionRecord incoming)
+    public (List<Guid> Accepted, int Duplicates) SyncProctoringSession(User user, ProctoringSessionRecord incoming)
     {
         lock (_gate)
         {
-            var isNew = !_proctoringSessions.TryGetValue(incoming.ClientSessionId, out var session) || session.UserId != user.Id;
-            if (isNew) session = _proctoringSessions[incoming.ClientSessionId] = incoming with { UserId = user.Id, Events = [] };
-            session!.EndedAt = incoming.EndedAt;
+            if (!_proctoringSessions.TryGetValue((user.Id, incoming.ClientSessionId), out var session))
+                session = _proctoringSessions[(user.Id, incoming.ClientSessionId)] = incoming with { UserId = user.Id, Events = [] };
+            session.EndedAt = incoming.EndedAt;
             session.Status = incoming.Status;
             var accepted = incoming.Events.Where(e => session.Events.All(s => s.ClientEventId != e.ClientEventId)).ToList();
             session.Events.AddRange(accepted);
-            return (isNew, [.. accepted.Select(e => e.ClientEventId)], incoming.Events.Count - accepted.Count);
+            return ([.. accepted.Select(e => e.ClientEventId)], incoming.Events.Count - accepted.Count);
         }
     }
 

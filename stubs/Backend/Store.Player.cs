@@ -81,9 +81,10 @@ public sealed partial class Store
     public (CourseAccess Access, Course Course)? AccessToCourse(User user, string idOrSlug)
     {
         lock (_gate)
-            return _accesses.Where(a => a.UserId == user.Id).Select(a => (a, _courses[a.CourseId]))
-                .Cast<(CourseAccess, Course)?>()
-                .FirstOrDefault(x => x!.Value.Item2.Id.Equals(idOrSlug, StringComparison.OrdinalIgnoreCase) || x.Value.Item2.Slug.Equals(idOrSlug, StringComparison.OrdinalIgnoreCase));
+            foreach (var a in _accesses.Where(a => a.UserId == user.Id))
+                if (_courses[a.CourseId] is var c && (c.Id.Equals(idOrSlug, StringComparison.OrdinalIgnoreCase) || c.Slug.Equals(idOrSlug, StringComparison.OrdinalIgnoreCase)))
+                    return (a, c);
+        return null;
     }
 
     public CourseAccess? AccessOf(User user, long accessId)
@@ -107,9 +108,13 @@ public sealed partial class Store
         lock (_gate) return FindContentLocked(courseContentId)?.Content;
     }
 
-    private (SeedSection Section, SeedContent Content)? FindContentLocked(int courseContentId) =>
-        _player.CourseSections.SelectMany(s => s.Contents.Select(c => (s, c))).Cast<(SeedSection, SeedContent)?>()
-            .FirstOrDefault(x => x!.Value.Item2.Id == courseContentId);
+    private (SeedSection Section, SeedContent Content)? FindContentLocked(int courseContentId)
+    {
+        foreach (var s in _player.CourseSections)
+            foreach (var c in s.Contents)
+                if (c.Id == courseContentId) return (s, c);
+        return null;
+    }
 
     /// <summary>Why the access can't play now, or null when it can.</summary>
     public static string? NotPlayableReason(CourseAccess a, DateTimeOffset now) =>

@@ -1,6 +1,6 @@
 // Screen and touch stand-in on the console: starts the app headless, prints the current page (top
 // modal first) as its visible elements with x:Name and text, and any open dialog, then reads commands
-// from standard input: type NAME TEXT | tap NAME (or the text of a link) | answer TEXT | wait MS | offline | online | pick PATH TYPE (the file the next picker returns, with the type the OS reports) | navigate URL (the page's web view goes there, as its script would) | quit.
+// from standard input: type NAME TEXT | tap NAME (or the text of a link; TEXT#N: the Nth shown with that text) | answer TEXT | wait MS | offline | online | pick PATH TYPE (the file the next picker returns, with the type the OS reports) | navigate URL (the page's web view goes there, as its script would) | quit.
 using System.Text;
 using WelriNix.Maui.Student;
 
@@ -22,6 +22,8 @@ public static class Program
                 {
                     case "quit": return 0;
                     case "type": h.Type(parts[1], parts.Length > 2 ? parts[2] : ""); break;
+                    case "tap" when System.Text.RegularExpressions.Regex.Match(line.Trim(), @"^tap (.+)#(\d+)$") is { Success: true } nth:
+                        h.Tap(((IVisualTreeElement)h.CurrentPage).GetVisualTreeDescendants().OfType<Label>().Where(l => l.Text == nth.Groups[1].Value && HeadlessHost.IsShown(l)).ElementAt(int.Parse(nth.Groups[2].Value) - 1)); break;
                     case "tap": h.Tap(line.Trim()[4..].Trim()); break;
                     case "answer": h.Answer(line.Trim()[7..]); break;
                     case "wait": h.Loop.Pump(int.Parse(parts[1])); break;

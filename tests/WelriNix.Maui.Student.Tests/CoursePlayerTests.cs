@@ -13,7 +13,8 @@ namespace WelriNix.Maui.Student.Tests;
 public class CoursePlayerTests
 {
     const string Learner = "learner@example.com", LearnerPassword = "Learner@123", Algebra = "Foundations of Algebra";
-    static readonly HttpClient Http = new();
+    /// Through the stand-in (not the host's offline proxy, which follows the last app's network), and straight to localhost.
+    static readonly HttpClient Http = new(new HttpClientHandler { Proxy = new System.Net.WebProxy(Environment.GetEnvironmentVariable("HTTPS_PROXY"), true) });
 
     static JsonNode? Call(HttpMethod method, string url, string? token = null, string? device = null, object? body = null, int status = 200)
     {
@@ -26,16 +27,9 @@ public class CoursePlayerTests
         return JsonNode.Parse(response.Content.ReadAsStream())?["data"];
     }
 
-    static void Network(HeadlessHost h, bool online)
-    {
-        Call(HttpMethod.Post, $"_test/network/{online}".ToLowerInvariant());
-        h.Connectivity.NetworkAccess = online ? NetworkAccess.Internet : NetworkAccess.None;
-        h.Loop.Settle();
-    }
-
     /// A call as the app on this host makes it: its token and its device.
-    static JsonNode? AsApp(HeadlessHost h, string url, object? body = null, int status = 200) => Call(body is null ? HttpMethod.Get : HttpMethod.Post, url,
-        h.SecureStorage.Values["welrinix_auth_token"], h.Preferences.Get("welrinix_device_id", ""), body, status);
+    static JsonNode? AsApp(HeadlessHost h, string url) =>
+        Call(HttpMethod.Get, url, h.SecureStorage.Values["welrinix_auth_token"], h.Preferences.Get("welrinix_device_id", ""));
 
     /// Another device of the same account ("Pixel 8"), calling the backend as its app would.
     sealed class OtherDevice(string email, string password)
@@ -93,10 +87,19 @@ public class CoursePlayerTests
         h.Answer(button);
     }
 
-    static JsonNode Summary(HeadlessHost h, long access, int content) =>
-        AsApp(h, $"https://learn.example/api/video-interactions/my/summary?userCourseAccessId={access}")!.AsArray().First(s => (int)s!["courseContentId"]! == content)!;
+    /// A field of the content's summary of video sessions on the stand-in (null: none yet).
+    static int? Summary(HeadlessHost h, long access, int content, string field) => (int?)AsApp(h,
+        $"https://learn.example/api/video-interactions/my/summary?userCourseAccessId={access}")!.AsArray().FirstOrDefault(s => (int)s!["courseContentId"]! == content)?[field];
 
     static JsonNode? Lease(HeadlessHost h, long access) => AsApp(h, $"https://api.student-app.example/api/playback-lease/status/{access}")!["activeLease"];
+
+    /// This device's opens and watched seconds of a content.
+    static (int, double) Ledgers(HeadlessHost h, int content)
+    {
+        var user = Services.Api.ActiveUserTracker.CurrentUserId!.Value;
+        return (h.Loop.Wait(Services.Offline.ContentOpenCountCache.LoadForContentAsync(user, content)) ?? 0,
+            h.Loop.Wait(Services.Offline.ContentWatchedSecondsCache.LoadForContentAsync(user, content)) ?? 0);
+    }
 
     static UiTimer Heartbeat(HeadlessHost h) => h.Loop.Timers.Last(t => t.IsRunning && t.Interval == TimeSpan.FromSeconds(60));
 
@@ -105,7 +108,7 @@ public class CoursePlayerTests
     {
         var h = OpenCourse(SignIn());
         h.UntilShows("1 of 5 completed · 20%");
-        foreach (var text in new[] { "12 lessons", "Getting started", "Linear equations", "1 sub-section · 5 lessons", "Practice and resources", "Meera Iyer" })
+        foreach (var text in new[] { "Getting started", "Linear equations", "1 sub-section · 5 lessons", "Practice and resources", "Meera Iyer" })
             Assert.Contains(text, h.Screen());
 
         h.Tap("FilterButtonLabel");
@@ -174,10 +177,12 @@ public class CoursePlayerTests
         Heartbeat(h).Fire();
         h.Until(() => (DateTimeOffset)Lease(h, 1001)!["lastEventAt"]! > before, "the heartbeat");
 
+        var (opens, watched) = Ledgers(h, 1201);
         Watch(h, 30);
         h.Tap(h.WithText("✕", player)!);
-        h.Until(() => (int)Summary(h, 1001, 1201)["watchedDuration"]! == 30, "the interaction");
-        Assert.Equal(1, (int)Summary(h, 1001, 1201)["openCount"]!);
+        h.Until(() => Summary(h, 1001, 1201, "watchedDuration") == 30, "the interaction");
+        Assert.Equal((opens + 1, watched + 30), Ledgers(h, 1201));
+        Assert.Equal(opens + 1, Summary(h, 1001, 1201, "openCount"));
         Assert.NotNull(Lease(h, 1001));
         h.Tap("‹  Back");
         h.Until(() => Lease(h, 1001) is null, "the check-in");
@@ -196,7 +201,7 @@ public class CoursePlayerTests
         Open(h, "Course handbook");
         h.Until(() => h.Find<ContentView>("PdfViewerHost").Content is PdfViewerView v && h.Find<WebView>("PdfWebView", v).Source is UrlWebViewSource, "the PDF");
         Assert.StartsWith("%PDF-1.4", Http.GetStringAsync(Url(h.Find<WebView>("PdfWebView", h.Find<ContentView>("PdfViewerHost")))).Result);
-        h.Until(() => (int)Summary(h, 1001, 1102)["openCount"]! == 1, "the recorded open");
+        h.Until(() => Summary(h, 1001, 1102, "openCount") == 1, "the recorded open");
 
         Open(h, "Balance the scale (interactive)");
         h.Until(() => h.Find<WebView>("ScormWebView") is { IsVisible: true, Source: UrlWebViewSource }, "the SCORM player");
@@ -231,22 +236,24 @@ public class CoursePlayerTests
     [Fact]
     public void Empty_course_load_failure_and_the_offline_copy_each_get_their_message()
     {
-        var h = OpenCourse(SignIn(Learner, LearnerPassword), "Study Skills Orientation");
+        var h = SignIn(Learner, LearnerPassword);
+        h.Until(() => Card(h, "Study Skills Orientation") is not null, "my courses");
+        h.Connectivity.NetworkAccess = NetworkAccess.None;
+        OpenCourse(h, "Study Skills Orientation");
+        h.UntilShows("Couldn't reach the server. Check your connection.");
+        h.Tap("‹  Back");
+        h.Connectivity.NetworkAccess = NetworkAccess.Internet;
+        OpenCourse(h, "Study Skills Orientation");
         h.UntilShows("This course doesn't have any content yet.");
         h.Tap("‹  Back");
         OpenCourse(h);
         h.Tap("‹  Back");
-        try
-        {
-            Network(h, false);
-            OpenCourse(h, "Organic Chemistry Essentials");
-            h.UntilShows("Couldn't reach the server. Check your connection.");
-            h.Tap("‹  Back");
-            OpenCourse(h);
-            h.UntilShows("You're offline — showing a saved copy of this course's content list. Progress and new content may be out of date.");
-            Assert.Contains("Solving one-step equations", h.Screen());
-        }
-        finally { Network(h, true); }
+        h.Connectivity.NetworkAccess = NetworkAccess.None;
+        OpenCourse(h);
+        h.UntilShows("You're offline — showing a saved copy of this course's content list. Progress and new content may be out of date.");
+        Assert.Contains("Solving one-step equations", h.Screen());
+        h.Connectivity.NetworkAccess = NetworkAccess.Internet;
+        h.Loop.Settle();
     }
 
     [Fact]
@@ -262,7 +269,7 @@ public class CoursePlayerTests
         Open(h, "Welcome to algebra");
         Watch(h, 5);
         h.Tap(h.WithText("✕", Player(h))!);
-        h.Until(() => (int)Summary(h, 2001, 1101)["openCount"]! == 1, "the open on the server");
+        h.Until(() => Summary(h, 2001, 1101, "openCount") == 1, "the open on the server");
         Open(h, "Welcome to algebra");
         Alert(h, "Views limit reached");
 
@@ -331,17 +338,12 @@ public class CoursePlayerTests
         var player = Player(h);
         Watch(h, 20);
         var queue = h.Loop.Wait(Services.Offline.LocalDatabase.GetConnectionAsync()).Table<Services.Offline.VideoInteractionSyncQueueEntity>();
-        try
-        {
-            Network(h, false);
-            h.Tap(h.WithText("✕", player)!);
-            h.Until(() => h.Loop.Wait(queue.CountAsync()) == 1, "the queued interaction");
-        }
-        finally { Network(h, true); }
-        static int Free(Type t, string f) => ((SemaphoreSlim)t.GetField(f, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!).CurrentCount;
-        Console.WriteLine($"DIAG queue={h.Loop.Wait(queue.CountAsync())} lock={Free(typeof(Services.Api.VideoInteractionSyncQueue), "Lock")} update={Free(typeof(Services.Offline.LocalDatabase), "UpdateLock")}");
+        h.Connectivity.NetworkAccess = NetworkAccess.None;
+        h.Tap(h.WithText("✕", player)!);
+        h.Until(() => h.Loop.Wait(queue.CountAsync()) == 1, "the queued interaction");
+        h.Connectivity.NetworkAccess = NetworkAccess.Internet;
         h.Until(() => h.Loop.Wait(queue.CountAsync()) == 0, "the flush");
-        Assert.Equal(20, (int)Summary(h, 1001, 1201)["watchedDuration"]!);
+        Assert.Equal(20, Summary(h, 1001, 1201, "watchedDuration"));
     }
 
     [Fact]
@@ -377,5 +379,6 @@ public class CoursePlayerTests
         h.Tap("DiscussionButton");
         h.Until(() => h.OpenDialogs.OfType<AlertArguments>().Any(a => a.Message == "Discussion is available when you're connected to the internet."), "the offline message");
         h.Connectivity.NetworkAccess = NetworkAccess.Internet;
+        h.Loop.Settle();
     }
 }

@@ -22,16 +22,21 @@ public class ExamTests
     }
 
     /// Opens the exam as the course player does for an exam item.
-    public static void OpenExam(HeadlessHost h, int contentId, string button = "Start Exam")
+    public static void OpenExam(HeadlessHost h, int contentId, string button = "Start Exam", Components.ProctoringMonitor? monitor = null)
     {
-        h.Loop.Wait(h.CurrentPage.Navigation.PushAsync(new ExamPage(contentId, null)));
+        h.Loop.Wait(h.CurrentPage.Navigation.PushAsync(new ExamPage(contentId, monitor)));
         h.UntilShows(button);
     }
 
-    public static void Enter(HeadlessHost h, string text)
+    /// From the app's start: signs in, views Foundations of Algebra and taps the exam's row.
+    public static HeadlessHost FromCoursePlayer(string exam, HeadlessHost? h = null)
     {
-        ((IVisualTreeElement)h.Find<Element>("AnswerInputContainer")).GetVisualTreeDescendants().OfType<InputView>().Single().Text = text;
-        h.Loop.Settle();
+        h ??= SignedIn();
+        h.Until(() => h.WithText("View Course") is not null, "the course card");
+        h.Tap("View Course");
+        h.Until(() => h.CurrentPage is CoursePlayerPage && h.WithText(exam) is not null, "the course's contents");
+        h.Tap(h.WithText(exam, h.Find<Element>("ContentListContainer"))!);
+        return h;
     }
 
     static void Next(HeadlessHost h, string question)
@@ -42,9 +47,17 @@ public class ExamTests
 
     static string Timer(HeadlessHost h) => h.Find<Label>("TimerLabel").Text;
 
-    /// Answers all seven questions right, one of each type.
-    public static void AnswerAll(HeadlessHost h)
+    [Fact]
+    public void Take_an_exam_answering_each_type_and_see_the_result()
     {
+        var h = FromCoursePlayer("Algebra Checkpoint");
+        h.Until(() => h.CurrentPage is ExamPage, "the exam");
+        foreach (var shown in new[] { "Algebra Checkpoint", "Answer every question.", "30 min", "1/3", "Latest attempt", "40% — Failed" })
+            h.UntilShows(shown);
+
+        h.Tap("StartButton");
+        h.UntilShows("Solve for x: 2x + 3 = 11");
+        Assert.Matches(@"^29:[45]\d$", Timer(h));
         h.Tap("x = 4");
         Next(h, "The graph of y = 3x + 1 is a straight line.");
         h.Tap("True");
@@ -52,36 +65,22 @@ public class ExamTests
         h.Tap("2");
         h.Tap("11");
         Next(h, "What is the value of 3² + 4²?");
-        Enter(h, "25");
+        h.Type("AnswerEntry", "25");
         Next(h, "is called a ______ expression.");
         Assert.Contains("Quadratic expressions", h.Screen());
-        Enter(h, " Quadratic ");
+        h.Type("AnswerEditor", " Quadratic ");
         Next(h, "describe the graph of a quadratic expression.");
-        Enter(h, "It is a U-shaped curve called a parabola.");
+        h.Type("AnswerEditor", "It is a U-shaped curve called a parabola.");
         Next(h, "Match each term with its meaning.");
-        Enter(h, "a-2, B-1, C-3");
-    }
-
-    [Fact]
-    public void Take_an_exam_answering_each_type_and_see_the_result()
-    {
-        var h = SignedIn();
-        OpenExam(h, Checkpoint);
-        foreach (var shown in new[] { "Algebra Checkpoint", "30 min", "1/3", "Latest attempt", "40% — Failed" })
-            h.UntilShows(shown);
-
-        h.Tap("StartButton");
-        h.UntilShows("Solve for x: 2x + 3 = 11");
-        Assert.Matches(@"^29:[45]\d$", Timer(h));
-        AnswerAll(h);
+        h.Type("MatchEditor", "a-2, B-1, C-3");
         h.Tap("SubmitButton");
         h.UntilShows("Exam submitted");
         foreach (var shown in new[] { "Passed", "100%", "10/10 marks · 7 correct · 0 incorrect" })
             h.UntilShows(shown);
 
         h.Tap("DoneButton");
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the exam closed");
-        OpenExam(h, Checkpoint);
+        h.Until(() => h.CurrentPage is CoursePlayerPage, "the exam closed");
+        h.Tap(h.WithText("Algebra Checkpoint", h.Find<Element>("ContentListContainer"))!);
         h.UntilShows("2/3");
         h.UntilShows("100% — Passed");
     }
@@ -101,17 +100,17 @@ public class ExamTests
         h.UntilShows("Section B: Reading");
         h.Tap(h.WithText("7", navigator)!);
         h.UntilShows("Match each term with its meaning.");
-        Enter(h, "A goes with 2");
+        h.Type("MatchEditor", "A goes with 2");
         h.Tap("PreviousButton");
         h.UntilShows("describe the graph of a quadratic expression.");
         h.UntilShows("Couldn't save your answer: write each pair as letter-number, for example A-2, B-1.");
 
-        Enter(h, "A straight line.");
+        h.Type("AnswerEditor", "A straight line.");
         h.Tap("NextButton");
         h.UntilShows("Match each term with its meaning.");
         Assert.False(h.Find<Element>("TakingStatusBorder") is VisualElement { IsVisible: true });
         Assert.Contains("A goes with 2", h.Screen());
-        Enter(h, "A-1, B-2, C-3");
+        h.Type("MatchEditor", "A-1, B-2, C-3");
         h.Tap("SubmitButton");
         h.UntilShows("Not Passed");
         h.UntilShows("0%");

@@ -13,7 +13,7 @@ public class LiveTests
         return http.GetStringAsync(url).GetAwaiter().GetResult();
     }
 
-    static int Viewers(string id) => Live.Attendance(id).GetProperty("youTube").GetArrayLength();
+    static int Viewers(string id) => LiveClasses.Attendance(id).GetProperty("youTube").GetArrayLength();
 
     static WebView OpenPolynomials(HeadlessHost h)
     {
@@ -25,7 +25,7 @@ public class LiveTests
     /// Signs in the course player's learner and opens Organic Chemistry, whose last section holds its live classes.
     static HeadlessHost OpenChemistry()
     {
-        Live.Reset();
+        LiveClasses.Reset();
         var h = Driver.Start().SignIn("learner@example.com", "Learner@123");
         CourseCard? Card() => ((IVisualTreeElement)h.CurrentPage).GetVisualTreeDescendants().OfType<CourseCard>().FirstOrDefault(c => h.WithText("Organic Chemistry Essentials", c) is not null);
         h.Until(() => h.CurrentPage is Layout.MainLayout && Card() is not null, "the course card");
@@ -39,8 +39,8 @@ public class LiveTests
     [Fact]
     public void Youtube_class_plays_in_the_app_with_its_chat_and_leaves_on_close()
     {
-        Live.Reset();
-        var h = Live.OpenSchedule();
+        LiveClasses.Reset();
+        var h = LiveClasses.OpenSchedule();
         var player = OpenPolynomials(h);
 
         h.Until(() => player.Source is UrlWebViewSource, "the player page");
@@ -48,7 +48,7 @@ public class LiveTests
         Assert.Matches(@"^http://localhost:\d+/live\?v=pQ7rT2vWx9A$", url);
         Assert.Contains("videoId:\"pQ7rT2vWx9A\"", Get(url));
         Assert.Equal("Polynomials Q&A", h.Find<Label>("TitleLabel").Text);
-        h.Until(() => Viewers(Live.Polynomials) == 1, "the viewer at the server");
+        h.Until(() => Viewers(LiveClasses.Polynomials) == 1, "the viewer at the server");
 
         h.Until(() => h.Find<Border>("ChatToggleButton").IsVisible, "the chat button");
         h.Tap("ChatToggleButton");
@@ -57,14 +57,14 @@ public class LiveTests
 
         h.Tap(h.WithText("✕")!);
         h.Until(() => h.CurrentPage is Layout.MainLayout, "the schedule again");
-        h.Until(() => Viewers(Live.Polynomials) == 0, "the leave at the server");
+        h.Until(() => Viewers(LiveClasses.Polynomials) == 0, "the leave at the server");
     }
 
     [Fact]
     public void Chat_token_is_renewed_before_it_expires_and_pushed_into_the_open_panel()
     {
-        Live.Reset();
-        var h = Live.OpenSchedule();
+        LiveClasses.Reset();
+        var h = LiveClasses.OpenSchedule();
         OpenPolynomials(h);
         h.Until(() => h.Find<Border>("ChatToggleButton").IsVisible, "the chat button");
         h.Tap("ChatToggleButton");
@@ -78,20 +78,20 @@ public class LiveTests
         h.Until(() => Pushed() != "", "the new token in the chat");
         var pushed = Pushed();
         Assert.NotEqual(first, pushed);
-        Assert.Contains("welsatroChatSetToken", Get($"https://app.example/riochat/embed/live-{Live.Polynomials.Replace("-", "")}?token={pushed}"));
+        Assert.Contains("welsatroChatSetToken", Get($"https://app.example/riochat/embed/live-{LiveClasses.Polynomials.Replace("-", "")}?token={pushed}"));
     }
 
     [Fact]
     public void Player_shows_the_ended_overlay_when_the_session_ends_or_had_already_ended()
     {
-        Live.Reset();
-        var h = Live.OpenSchedule();
+        LiveClasses.Reset();
+        var h = LiveClasses.OpenSchedule();
         var player = OpenPolynomials(h);
         h.Until(() => player.Source is UrlWebViewSource, "the player page");
         var scripts = new List<string>();
         h.EvaluateJavaScript = js => { scripts.Add(js); return null; };
 
-        Live.SetStatus(Live.Polynomials, "Ended");
+        LiveClasses.SetStatus(LiveClasses.Polynomials, "Ended");
         h.Loop.Timers.Single(t => t.IsRunning && t.Interval == TimeSpan.FromSeconds(30)).Fire();
         h.UntilShows("This live stream has ended.");
         Assert.Contains(scripts, s => s.Contains("welsatroStopPlayer()"));
@@ -109,8 +109,8 @@ public class LiveTests
     [Fact]
     public void Player_keeps_to_youtube_embeds_and_offers_the_browser_when_the_stream_cannot_play()
     {
-        Live.Reset();
-        var h = Live.OpenSchedule();
+        LiveClasses.Reset();
+        var h = LiveClasses.OpenSchedule();
         var player = OpenPolynomials(h);
         WebNavigatingEventArgs Go(string url)
         {
@@ -128,7 +128,7 @@ public class LiveTests
         h.Tap(h.WithText("Open externally")!);
         h.Until(() => h.CurrentPage is Layout.MainLayout, "the schedule again");
         Assert.Contains(h.Recorder.Calls.OfType<Uri>(), u => u.AbsoluteUri == "https://www.youtube.com/live/pQ7rT2vWx9A");
-        h.Until(() => Viewers(Live.Polynomials) == 0, "the leave at the server");
+        h.Until(() => Viewers(LiveClasses.Polynomials) == 0, "the leave at the server");
     }
 
     [Fact]
@@ -151,9 +151,9 @@ public class LiveTests
         h.Until(() => h.Zoom.Joins.Count == 1, "the Zoom join");
         Assert.Equal(("88901234567", "305117", "Kabir Singh"), h.Zoom.Joins[0]);
         const string Mechanisms = "c9e6d931-72af-45f2-922b-694ae755fa4c";
-        Assert.Equal("learner@example.com", Live.Attendance(Mechanisms).GetProperty("zoom")[0].GetString());
+        Assert.Equal("learner@example.com", LiveClasses.Attendance(Mechanisms).GetProperty("zoom")[0].GetString());
         h.Zoom.EndMeeting();
-        h.Until(() => Live.Attendance(Mechanisms).GetProperty("zoom").GetArrayLength() == 0, "the seat given back");
+        h.Until(() => LiveClasses.Attendance(Mechanisms).GetProperty("zoom").GetArrayLength() == 0, "the seat given back");
 
         OpenItem(h, "Lab demo");
         h.UntilShows("This live session isn't available to join right now.");

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Headless;
 using WelriNix.Maui.Student.Components;
 using WelriNix.Maui.Student.Pages;
-using WelriNix.Maui.Student.Pages.Sections;
 using WelriNix.Maui.Student.Services.Api;
 using Xunit;
 
@@ -11,6 +10,8 @@ namespace WelriNix.Maui.Student.Tests;
 
 public class ProctoringTests
 {
+    const string Final = "Algebra Final (proctored)";
+
     /// A camera shot: PNG bytes that differ per name, so the same file matches itself and no other.
     static FileResult Photo(string name, bool face = true)
     {
@@ -49,18 +50,35 @@ public class ProctoringTests
     }
 
     [Fact]
-    public void Security_setup_takes_three_captures_uploads_them_and_shows_verified()
+    public void Proctored_exam_sends_to_security_setup_then_verification_refuses_another_face_and_opens_it_for_the_enrolled_one()
     {
-        var h = Enrol();
+        var h = ExamTests.FromCoursePlayer(Final);
+        h.Until(() => h.CurrentPage is Layout.MainLayout, "the settings");
+        h.UntilShows("This content requires proctoring. Please set up 2FA Authentication before continuing.");
+        Enrol(h);
         var identity = h.Loop.Wait(new ProctoringApiService().GetProctoringIdentityAsync()).Data!;
-        var photo = new HttpClient().GetByteArrayAsync(identity.PhotoUrl).Result;
-        Assert.Equal(File.ReadAllBytes(Photo("asha-center").FullPath), photo);
+        Assert.Equal(File.ReadAllBytes(Photo("asha-center").FullPath), new HttpClient().GetByteArrayAsync(identity.PhotoUrl).Result);
         var signature = JsonDocument.Parse(Convert.FromBase64String(new HttpClient().GetStringAsync(identity.SignatureUrl).Result)).RootElement;
-        Assert.Equal(128, signature.GetProperty("LeftEmbedding").GetArrayLength());
+        Assert.Equal(128, signature.GetProperty("RightEmbedding").GetArrayLength());
 
-        h.Tap("DashboardNavItem");
-        OpenSecurity(h);
-        h.UntilShows("Verified");
+        h.Tap("CoursesNavItem");
+        ExamTests.FromCoursePlayer(Final, h);
+        h.UntilShows("Identity Verification");
+        h.Recorder.NextFile = Photo("ravi-center");
+        h.Tap("Verify Identity");
+        h.Until(() => System.Text.RegularExpressions.Regex.IsMatch(h.Screen(),
+            @"This face doesn't match the registered user for this account \(\d+% match, 45% required\)\. Only the enrolled user can open this content\."), "the mismatch");
+        h.Until(() => h.WithText("Identity Verification") is null, "the verification closed");
+        Assert.IsType<CoursePlayerPage>(h.CurrentPage);
+
+        h.Tap(h.WithText(Final, h.Find<Element>("ContentListContainer"))!);
+        h.UntilShows("Identity Verification");
+        h.Recorder.NextFile = Photo("asha-center");
+        h.Tap("Verify Identity");
+        h.Until(() => h.CurrentPage is ExamPage, "the exam");
+        h.UntilShows("Algebra Final");
+        h.Tap("StartButton");
+        h.UntilShows("x² − 9 = (x − 3)(x + 3)");
     }
 
     [Fact]
@@ -82,41 +100,14 @@ public class ProctoringTests
         h.UntilShows("Couldn't check status");
     }
 
-    /// Shows the verification before proctored content; returns its answer and the screen it ended on.
-    static (bool? Verified, string Screen) Verify(HeadlessHost h, string photoUrl, FileResult live)
-    {
-        bool? verified = null;
-        h.Loop.Wait(h.CurrentPage.Navigation.PushAsync(new ContentPage { Content = new ProctoringVerificationView(photoUrl, ok => verified = ok) }));
-        h.Recorder.NextFile = live;
-        h.Tap("Verify Identity");
-        h.Until(() => verified is not null, "the verification result");
-        var screen = h.Screen();
-        h.Loop.Wait(h.CurrentPage.Navigation.PopAsync());
-        return (verified, screen);
-    }
-
-    [Fact]
-    public void Verification_passes_the_enrolled_face_and_refuses_another()
-    {
-        var h = Enrol();
-        var photoUrl = h.Loop.Wait(new ProctoringApiService().GetProctoringIdentityAsync()).Data!.PhotoUrl!;
-
-        var (verified, screen) = Verify(h, photoUrl, Photo("ravi-center"));
-        Assert.False(verified);
-        Assert.Matches(@"This face doesn't match the registered user for this account \(\d+% match, 45% required\)\. Only the enrolled user can open this content\.", screen);
-        (verified, screen) = Verify(h, photoUrl, Photo("asha-center"));
-        Assert.True(verified);
-        Assert.Contains("Identity verified (100% match).", screen);
-    }
-
     [Fact]
     public void Monitor_warns_then_pauses_the_exam_and_resumes_it_when_the_face_is_back()
     {
         var h = Enrol();
         var monitor = new ProctoringMonitor();
         monitor.Start(h.Loop, ExamTests.Checkpoint);
-        h.Loop.Wait(h.CurrentPage.Navigation.PushAsync(new ExamPage(ExamTests.Checkpoint, monitor)));
-        h.Tap("Start Exam");
+        ExamTests.OpenExam(h, ExamTests.Checkpoint, monitor: monitor);
+        h.Tap("StartButton");
         h.UntilShows("Solve for x: 2x + 3 = 11");
         var snapshot = h.Loop.Timers.Last(t => t.Interval == TimeSpan.FromSeconds(20));
         void Snap(FileResult photo) { h.Recorder.NextFile = photo; snapshot.Fire(); h.Loop.Settle(); }

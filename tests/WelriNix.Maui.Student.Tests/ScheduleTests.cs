@@ -1,13 +1,12 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Headless;
-using WelriNix.Maui.Student.Pages.Sections;
 using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
 
 /// The seeded live sessions (stubs/Backend/seed.json) and the stand-in's host controls.
-public static class Live
+public static class LiveClasses
 {
     public const string Quadratic = "7d0617f5-1527-414e-b9a6-0a8f6c396a8d", Polynomials = "b8c5c72f-22fb-4e19-b426-389f5a375111",
         BatchB = "d1fdaabc-7b3c-49e3-bc75-370448ce82a3";
@@ -59,23 +58,23 @@ public class ScheduleTests
     [Fact]
     public void Schedule_lists_live_classes_and_joins_a_zoom_class_in_the_app()
     {
-        Live.Reset();
-        var h = Live.OpenSchedule();
+        LiveClasses.Reset();
+        var h = LiveClasses.OpenSchedule();
 
         h.Join("Quadratic Equations Live");
         h.Until(() => h.Zoom.Joins.Count == 1, "the Zoom join");
         Assert.Equal(("81234567890", "482913", "Asha Verma"), h.Zoom.Joins[0]);
-        Assert.Equal(Driver.StudentEmail, Live.Attendance(Live.Quadratic).GetProperty("zoom")[0].GetString());
+        Assert.Equal(Driver.StudentEmail, LiveClasses.Attendance(LiveClasses.Quadratic).GetProperty("zoom")[0].GetString());
 
         h.Zoom.EndMeeting();
-        h.Until(() => Live.Attendance(Live.Quadratic).GetProperty("zoom").GetArrayLength() == 0, "the seat given back");
+        h.Until(() => LiveClasses.Attendance(LiveClasses.Quadratic).GetProperty("zoom").GetArrayLength() == 0, "the seat given back");
     }
 
     [Fact]
     public void Tabs_split_sessions_by_state_and_join_shows_only_on_live_or_starting_sessions_with_a_link()
     {
-        Live.Reset();
-        var h = Live.OpenSchedule();
+        LiveClasses.Reset();
+        var h = LiveClasses.OpenSchedule();
         string Row(string title) => string.Join("|", ((IVisualTreeElement)h.Row(title)).GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text));
 
         Assert.Matches(@"^Quadratic Equations Live\|Live\|Quadratics · .* · 60 min\|Z\|Zoom\|Join$", Row("Quadratic Equations Live"));
@@ -93,7 +92,7 @@ public class ScheduleTests
         Assert.Contains("Office Hours", h.Screen());
         Assert.DoesNotContain("Coordinate Geometry Workshop", h.Screen());
 
-        Live.SetStatus(Live.Quadratic, "Ended");
+        LiveClasses.SetStatus(LiveClasses.Quadratic, "Ended");
         h.Tap("PastTabBorder");
         h.UntilShows("Number Systems Recap");
         Assert.Matches(@"^Quadratic Equations Live\|Ended\|.*\|Ended$", Row("Quadratic Equations Live"));
@@ -105,13 +104,13 @@ public class ScheduleTests
     [Fact]
     public void Join_falls_back_to_the_linked_session_when_full_sends_other_links_to_the_browser_and_refuses_locked_courses()
     {
-        Live.Reset();
-        var h = Live.OpenSchedule();
+        LiveClasses.Reset();
+        var h = LiveClasses.OpenSchedule();
 
         h.Join("Linear Inequalities (Batch A)");
         h.Until(() => h.Zoom.Joins.Count == 1, "the Zoom join");
         Assert.Equal(("84567890123", "771204", "Asha Verma"), h.Zoom.Joins[0]);
-        h.Until(() => Live.Attendance(Live.BatchB).GetProperty("zoom").GetArrayLength() == 1, "the seat in batch B");
+        h.Until(() => LiveClasses.Attendance(LiveClasses.BatchB).GetProperty("zoom").GetArrayLength() == 1, "the seat in batch B");
 
         h.Join("Doubt Clearing Hour");
         h.Until(() => h.Recorder.Calls.OfType<Uri>().Any(u => u.Host == "meet.example"), "the browser");
@@ -120,7 +119,7 @@ public class ScheduleTests
         h.Until(() => h.Status().Contains("doesn't have a meeting number"), "the meeting-number message");
         Assert.Single(h.Zoom.Joins);
 
-        Live.LockCourseFromAnotherDevice();
+        LiveClasses.LockCourseFromAnotherDevice();
         h.Join("Quadratic Equations Live");
         h.Until(() => h.Status() == "This course is locked to Asha's iPad. You can't join its live sessions on this device until the download is removed there.", "the lock message");
         Assert.Single(h.Zoom.Joins);

@@ -20,7 +20,7 @@ public class SettingsTests
     [Fact]
     public void Profile_shows_the_signed_in_user_and_saves_the_changes()
     {
-        var h = Shell.SignedIn();
+        var h = ShellSteps.SignedIn();
         var profile = Tab<SettingsProfileTab>(h, "ProfileTabItem");
         Assert.Equal(["Asha Verma", Driver.StudentEmail, "+919876543210"], All<Entry>(profile).Select(e => e.Text));
         Assert.Equal("Class 11 student who loves algebra.", All<Editor>(profile)[0].Text);
@@ -33,14 +33,14 @@ public class SettingsTests
         h.Type(All<Picker>(profile)[0], "Female");
         h.Tap("Save Change");
         h.UntilShows("Your changes have been saved.");
-        var me = Shell.Call("api/auth/me", HttpMethod.Get, h).GetProperty("data");
+        var me = ShellSteps.Call("api/auth/me", HttpMethod.Get, h).GetProperty("data");
         Assert.Equal(("Asha Sharma", "Preparing for the board exams.", 1), (me.GetProperty("fullName").GetString(), me.GetProperty("bio").GetString(), me.GetProperty("gender").GetInt32()));
     }
 
     [Fact]
     public void Profile_bio_stops_at_200_characters_a_refused_save_shows_the_server_message_and_cancel_restores()
     {
-        var h = Shell.SignedIn();
+        var h = ShellSteps.SignedIn();
         var profile = Tab<SettingsProfileTab>(h, "ProfileTabItem");
         var (name, phone, bio) = (All<Entry>(profile)[0], All<Entry>(profile)[2], All<Editor>(profile)[0]);
         h.Type(bio, new string('x', 250));
@@ -61,7 +61,7 @@ public class SettingsTests
     [Fact]
     public void Devices_mark_this_device_about_shows_the_app_and_device_and_the_placeholders_say_what_is_missing()
     {
-        var h = Shell.SignedIn("limit@example.com", () => Shell.Call("_test/users/limit@example.com/max-devices/2"));
+        var h = ShellSteps.SignedIn("limit@example.com", () => ShellSteps.Call("_test/users/limit@example.com/max-devices/2"));
         h.Offline();
         Tab<DevicesTab>(h, "DevicesTabItem");
         h.UntilShows("Couldn't load your devices");
@@ -85,7 +85,7 @@ public class SettingsTests
     [Fact]
     public void Content_view_choice_is_kept_and_the_course_player_opens_in_it()
     {
-        var h = Shell.SignedIn();
+        var h = ShellSteps.SignedIn();
         Tab<CourseContentViewTab>(h, "CourseContentViewTabItem");
         h.UntilShows("Content is grouped by the sections set up for the course.");
         h.Tap("TreeOption");

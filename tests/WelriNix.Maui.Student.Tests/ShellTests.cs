@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using Headless;
 using WelriNix.Maui.Student.Pages.Sections;
@@ -7,14 +6,14 @@ using Xunit;
 namespace WelriNix.Maui.Student.Tests;
 
 /// The main shell's screens (J9-J12, J27, J28) from the seed's state.
-static class Shell
+static class ShellSteps
 {
     static readonly HttpClient Http = new() { BaseAddress = new("https://api.learning.example/") };
 
     /// A route of the stand-in; as: the signed-in app whose token it carries. Returns the envelope.
-    public static JsonElement Call(string path, HttpMethod? method = null, HeadlessHost? @as = null, object? body = null)
+    public static JsonElement Call(string path, HttpMethod? method = null, HeadlessHost? @as = null)
     {
-        using var request = new HttpRequestMessage(method ?? HttpMethod.Post, path) { Content = body is null ? null : JsonContent.Create(body) };
+        using var request = new HttpRequestMessage(method ?? HttpMethod.Post, path);
         if (@as is not null) request.Headers.Authorization = new("Bearer", @as.SecureStorage.Values["welrinix_auth_token"]);
         using var r = Task.Run(() => Http.SendAsync(request)).Result;
         return JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.Clone();
@@ -29,11 +28,10 @@ static class Shell
         return h;
     }
 
-    public static T Open<T>(this HeadlessHost h, string navItem) where T : View
+    public static void Open<T>(this HeadlessHost h, string navItem) where T : View
     {
         h.Tap(navItem);
         h.Until(() => h.Find<ContentView>("SectionHost").Content is T, typeof(T).Name);
-        return (T)h.Find<ContentView>("SectionHost").Content;
     }
 
     public static void Offline(this HeadlessHost h, bool offline = true)
@@ -52,7 +50,7 @@ public class ShellTests
     [Fact]
     public void Dashboard_shows_stats_live_classes_continue_learning_exams_and_the_promo_banner()
     {
-        var h = Shell.SignedIn();
+        var h = ShellSteps.SignedIn();
         h.Open<DashboardSection>("DashboardNavItem");
         h.Until(() => h.Find<Label>("ExamsTakenLabel").Text == "2", "the exam results");
 
@@ -73,7 +71,7 @@ public class ShellTests
     [Fact]
     public void Dashboard_error_offers_retry_and_offline_the_last_dashboard_shows_with_the_banner()
     {
-        var h = Shell.SignedIn("limit@example.com");
+        var h = ShellSteps.SignedIn("limit@example.com");
         h.Offline();
         h.Open<DashboardSection>("DashboardNavItem");
         h.UntilShows("Couldn't reach the server. Check your connection.");

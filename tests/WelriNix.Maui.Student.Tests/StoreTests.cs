@@ -7,8 +7,10 @@ using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
 
-public class StoreTests
+public class StoreTests : IDisposable
 {
+    public void Dispose() => Backend("_test/reset");
+
     static JsonElement Backend(string path) => Task.Run(async () =>
     {
         using var http = new HttpClient();

@@ -1,4 +1,5 @@
 using WelriNix.Maui.Student.Services.Api;
+using WelriNix.Maui.Student.Services.Hybrid;
 using WelriNix.Maui.Student.Services.Vision;
 
 namespace WelriNix.Maui.Student.Pages.Sections;
@@ -200,6 +201,7 @@ public partial class TwoFactorSetupView : ContentView
                 return;
             }
 
+            await new FaceSignatureStorageService().SaveAsync(signature);
             // A non-null error on success is shown as a non-error message, so the service text
             // takes priority over the default wording.
             ShowStatus(error ?? "Face verification saved successfully.", isError: false);

@@ -282,6 +282,11 @@ public static class OfflineContentDownloader
             {
                 Directory.Delete(dir, recursive: true);
             }
+            var scormDir = Path.Combine(FileSystem.AppDataDirectory, "scorm_offline", courseContentId.ToString());
+            if (Directory.Exists(scormDir))
+            {
+                Directory.Delete(scormDir, recursive: true);
+            }
         }
         catch (Exception)
         {

@@ -296,7 +296,7 @@ public class OfflineDownloadManager
 
     public static bool LocalContentExists(OfflineDownloadRecord record)
     {
-        if (record.ContentType.Trim().ToLowerInvariant() == "pdf")
+        if (record.ContentType.Trim().ToLowerInvariant() is "pdf" or "scorm")
         {
             return File.Exists(record.LocalPath);
         }
