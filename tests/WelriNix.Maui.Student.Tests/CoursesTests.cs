@@ -13,15 +13,14 @@ public class CoursesTests
 
     static HeadlessHost MyCourses()
     {
-        var h = ShellSteps.SignedIn();
+        var h = Driver.StartSignedIn();
         h.Until(() => Cards(h).Length == 5, "the course cards");
         return h;
     }
 
     static string Alert(HeadlessHost h)
     {
-        h.Until(() => h.OpenDialogs.Any(), "a dialog");
-        var shown = HeadlessHost.Describe(h.OpenDialogs.First());
+        var shown = h.Dialog();
         h.Answer("OK");
         return shown;
     }
@@ -72,7 +71,7 @@ public class CoursesTests
             Assert.Equal($"[alert] Course unavailable: {why} [ | OK]", Alert(h));
         }
 
-        ShellSteps.Call("api/UserAccess/activate/1002", @as: h);
+        Driver.StandIn(HttpMethod.Post, "api/UserAccess/activate/1002", @as: h);
         h.Tap(Card(h, "Organic Chemistry Essentials").FindByName<Border>("CardBorder"));
         Assert.Equal("[alert] Couldn't activate course: This course is already active. [ | OK]", Alert(h));
     }
@@ -81,18 +80,18 @@ public class CoursesTests
     public void The_device_check_restricts_an_unregistered_an_over_the_limit_and_a_deactivated_device()
     {
         const string email = "limit@example.com";
-        var h = ShellSteps.SignedIn(email);
+        var h = Driver.StartSignedIn(email);
         h.UntilShows("This device isn't registered on your account. Please sign in again.");
 
-        ShellSteps.Call($"_test/users/{email}/max-devices/2");
+        Driver.StandIn(HttpMethod.Post, $"_test/users/{email}/max-devices/2");
         h.Open<CoursesSection>("CoursesNavItem");
         h.Until(() => Cards(h).Length == 1, "the course list");
 
-        ShellSteps.Call($"_test/users/{email}/max-devices/1");
+        Driver.StandIn(HttpMethod.Post, $"_test/users/{email}/max-devices/1");
         h.Open<CoursesSection>("CoursesNavItem");
         h.UntilShows("You've reached the maximum of 1 registered devices. Please contact your admin or faculty to remove a device and continue.");
 
-        ShellSteps.Call($"_test/users/{email}/devices/{h.Preferences.Get("welrinix_device_id", "")}/deactivate");
+        Driver.StandIn(HttpMethod.Post, $"_test/users/{email}/devices/{h.Preferences.Get(Driver.DeviceIdKey, "")}/deactivate");
         h.Open<CoursesSection>("CoursesNavItem");
         h.UntilShows("This device has been deactivated. Please contact support or use a different device.");
     }

@@ -1,6 +1,4 @@
-using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text.Json.Nodes;
 using Headless;
 using Microsoft.Maui.Controls.Internals;
 using WelriNix.Maui.Student.Pages;
@@ -15,39 +13,14 @@ public class DownloadsTests
 {
     const string Algebra = "Foundations of Algebra", Welcome = "Welcome to algebra", Audio = "Equations explained (audio)",
         Handbook = "Course handbook", Scorm = "Balance the scale (interactive)", TwoStep = "Two-step equations";
-    static readonly HttpClient Http = new(new HttpClientHandler { Proxy = new System.Net.WebProxy(Environment.GetEnvironmentVariable("HTTPS_PROXY"), true) });
 
-    static JsonNode? Call(string url, object? body = null, string? token = null, string? device = null)
+    /// The app signed in (the stand-in at its seed, then before), the course open, no downloads left from other tests.
+    static HeadlessHost OpenCourse(string email = Driver.StudentEmail, string password = Driver.StudentPassword, string title = Algebra, Action<HeadlessHost>? before = null)
     {
-        using var request = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, url.StartsWith("http") ? url : "https://api.learning.example/" + url);
-        if (token is not null) request.Headers.Authorization = new("Bearer", token);
-        if (device is not null) request.Headers.Add("X-Device-Id", device);
-        if (body is not null) request.Content = JsonContent.Create(body);
-        using var response = Http.Send(request);
-        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode}");
-        return JsonNode.Parse(response.Content.ReadAsStream())?["data"];
-    }
-
-    /// Another device of the student ("Pixel 8"), calling the backend as its app would.
-    static Func<string, object, JsonNode?> OtherDevice()
-    {
-        var token = (string)Call("https://learning-api.example/api/auth/login", new { email = Driver.StudentEmail, password = Driver.StudentPassword })!["token"]!;
-        var id = Guid.NewGuid().ToString();
-        return (url, body) => Call(url, body, token, id);
-    }
-
-    /// The stand-in at its seed (then <paramref name="first"/>), the app signed in, the course open, no downloads left from other tests.
-    static HeadlessHost OpenCourse(string email = Driver.StudentEmail, string password = Driver.StudentPassword, string title = Algebra, Action? first = null)
-    {
-        Call("_test/reset", new { });
-        first?.Invoke();
-        var h = Driver.Start().SignIn(email, password);
-        h.Until(() => h.CurrentPage is Layout.MainLayout && h.WithText(title) is not null, $"the {title} card");
+        var h = Driver.StartSignedIn(email, password, before);
+        h.Until(() => h.Card(title) is not null, $"the {title} card");
         Clean(h);
-        var card = ((IVisualTreeElement)h.CurrentPage).GetVisualTreeDescendants().OfType<CourseCard>().First(c => h.WithText(title, c) is not null);
-        h.Tap(h.Find<Button>("ViewCourseButton", card));
-        h.Until(() => h.CurrentPage is CoursePlayerPage && !h.Find<VisualElement>("ListLoadingView").IsVisible, "the course");
-        return h;
+        return h.OpenCourse(title);
     }
 
     static Guid User => Services.Api.ActiveUserTracker.CurrentUserId!.Value;
@@ -76,15 +49,9 @@ public class DownloadsTests
         h.Until(() => Glyph(h, lesson).Text == "🗑", $"{lesson} downloaded");
     }
 
-    static void Alert(HeadlessHost h, string title, string button = "OK")
-    {
-        h.Until(() => h.OpenDialogs.OfType<AlertArguments>().Any(a => a.Title == title), $"the alert '{title}'");
-        h.Answer(button);
-    }
-
     /// The device holding the course's download lock, as My Courses tells the app.
     static string? LockHolder(HeadlessHost h, long access = 1001) =>
-        (string?)Call("https://learning-api.example/api/UserAccess/my-courses", null, h.SecureStorage.Values["welrinix_auth_token"], h.Preferences.Get("welrinix_device_id", ""))!
+        (string?)Driver.StandIn(HttpMethod.Get, "https://learning-api.example/api/UserAccess/my-courses", @as: h)!
             .AsArray().Single(a => (long)a!["id"]! == access)!["downloadLockDeviceId"];
 
     static void Downloads(HeadlessHost h)
@@ -122,7 +89,7 @@ public class DownloadsTests
         h.Until(() => Glyph(h, Welcome).Text == "🗑", "the video downloaded");
         Assert.Equal(["Requesting license…", "Preparing download…"], status.Take(2));
         Assert.Equal("Downloading… 100% (20/20 segments)", status.Last());
-        Assert.Equal(h.Preferences.Get("welrinix_device_id", ""), LockHolder(h));
+        Assert.Equal(h.Preferences.Get(Driver.DeviceIdKey, ""), LockHolder(h));
 
         var video = Record(h, Welcome)!;
         Assert.Equal(("video", "480p", 20, "61825da5-7b4c-444d-b8ef-ad6db1a589ea"), (video.ContentType, video.DefaultQuality, video.SegmentCount, video.CourseId));
@@ -130,7 +97,7 @@ public class DownloadsTests
         using var aes = Aes.Create();
         aes.Key = key;
         var stored = File.ReadAllBytes(Path.Combine(Folder(h, 1101), "480p", "segment_7.ts.enc"));
-        var plain = Http.GetByteArrayAsync("https://media.example/_test/hls/1101/480p/7").Result;
+        var plain = Driver.GetBytes("https://media.example/_test/hls/1101/480p/7");
         Assert.NotEqual(plain, stored);
         Assert.Equal(plain, aes.DecryptCbc(stored, Convert.FromHexString(video.IvHex!)));
 
@@ -153,10 +120,10 @@ public class DownloadsTests
         Download(h, Handbook);
         Download(h, Scorm);
         h.Tap(Glyph(h, Welcome));
-        Alert(h, "Remove download?", "Cancel");
+        h.Alert("Remove download?", "Cancel");
         Assert.Equal("🗑", Glyph(h, Welcome).Text);
         h.Tap(Glyph(h, Welcome));
-        Alert(h, "Remove download?", "Remove");
+        h.Alert("Remove download?", "Remove");
         h.Until(() => Glyph(h, Welcome).Text == "↓", "the video removed");
         Assert.False(Directory.Exists(Folder(h, 1101)));
         Assert.Null(Record(h, Welcome));
@@ -164,13 +131,13 @@ public class DownloadsTests
 
         Downloads(h);
         Delete(h, Scorm);
-        Alert(h, "Delete download", "Delete");
+        h.Alert("Delete download", "Delete");
         h.Until(() => h.WithText(Scorm, h.Find<Element>("DownloadsListContainer")) is null, "the SCORM row gone");
         Assert.False(Directory.Exists(ScormFolder(h)));
         Assert.NotNull(LockHolder(h));
 
         Delete(h, Handbook);
-        Alert(h, "Delete download", "Delete");
+        h.Alert("Delete download", "Delete");
         h.UntilShows("No downloads yet");
         Assert.Empty(Records(h));
         Assert.False(Directory.Exists(Folder(h, 1102)));
@@ -185,7 +152,7 @@ public class DownloadsTests
         Download(h, Handbook);
         Download(h, Scorm);
         h.Connectivity.NetworkAccess = NetworkAccess.None;
-        h.Tap(h.WithText(Welcome, h.Find<Element>("ContentListContainer"))!);
+        h.OpenItem(Welcome);
         h.Until(() => h.Find<ContentView>("PlayerHost") is { IsVisible: true, Content: VideoPlayerView }, "the player");
         Assert.Contains("/offline/", Src(h.Find<WebView>("PlayerWebView")));
         h.Connectivity.NetworkAccess = NetworkAccess.Internet;
@@ -198,8 +165,8 @@ public class DownloadsTests
         h.Until(() => h.CurrentPage is DownloadedContentPlayerPage && h.TryFind<WebView>("PlayerWebView") is not null, "the offline player");
         var src = Src(h.Find<WebView>("PlayerWebView"));
         Assert.StartsWith("http://localhost:", src);
-        Assert.Equal(20, Http.GetStringAsync(src).Result.Split('\n').Count(l => l.StartsWith("segment/")));
-        Assert.Equal(Http.GetByteArrayAsync("https://media.example/_test/hls/1101/480p/3").Result, Http.GetByteArrayAsync(new Uri(new Uri(src), "segment/3.ts")).Result);
+        Assert.Equal(20, Driver.Get(src).Split('\n').Count(l => l.StartsWith("segment/")));
+        Assert.Equal(Driver.GetBytes("https://media.example/_test/hls/1101/480p/3"), Driver.GetBytes(new Uri(new Uri(src), "segment/3.ts").AbsoluteUri));
         Assert.Equal(revalidations + 1, Revalidations());
 
         h.Connectivity.NetworkAccess = NetworkAccess.None;
@@ -210,11 +177,11 @@ public class DownloadsTests
         Downloads(h);
         Play(h, Handbook);
         h.Until(() => h.TryFind<WebView>("PdfWebView") is { Source: UrlWebViewSource }, "the PDF");
-        Assert.StartsWith("%PDF-1.4", Http.GetStringAsync(((UrlWebViewSource)h.Find<WebView>("PdfWebView").Source).Url).Result);
+        Assert.StartsWith("%PDF-1.4", Driver.Get(((UrlWebViewSource)h.Find<WebView>("PdfWebView").Source).Url));
         Downloads(h);
         Play(h, Scorm);
         h.Until(() => h.TryFind<WebView>("ScormWebView") is { Source: UrlWebViewSource }, "the SCORM package");
-        Assert.Contains("cmi.core.lesson_status", Http.GetStringAsync(new Uri(new Uri(((UrlWebViewSource)h.Find<WebView>("ScormWebView").Source).Url), "lesson.js")).Result);
+        Assert.Contains("cmi.core.lesson_status", Driver.Get(new Uri(new Uri(((UrlWebViewSource)h.Find<WebView>("ScormWebView").Source).Url), "lesson.js").AbsoluteUri));
         h.Connectivity.NetworkAccess = NetworkAccess.Internet;
         h.Loop.Settle();
         Clean(h);
@@ -223,39 +190,39 @@ public class DownloadsTests
     [Fact]
     public void Download_refuses_on_cancel_device_limit_lock_elsewhere_no_key_and_no_iv_and_after_watch_time()
     {
-        var other = OtherDevice();
+        var other = new Driver.OtherDevice();
         var h = OpenCourse();
         h.Tap(Glyph(h, Welcome));
         h.Answer("Cancel");
         Assert.Equal("↓", Glyph(h, Welcome).Text);
         Assert.Null(LockHolder(h));
 
-        var lease = (long)other("https://learning-api.example/api/playback/vod/1204", new { })!["leaseId"]!;
+        var lease = (long)other.Send("https://learning-api.example/api/playback/vod/1204", new { })!["leaseId"]!;
         h.Tap(Glyph(h, Welcome));
-        Alert(h, "Device limit reached");
-        other("https://api.student-app.example/api/playback-lease/checkin", new { leaseId = lease });
+        h.Alert("Device limit reached");
+        other.Send("https://api.student-app.example/api/playback-lease/checkin", new { leaseId = lease });
 
         object Lock(string action) => new { courseId = "61825da5-7b4c-444d-b8ef-ad6db1a589ea", deviceName = "Pixel 8", deviceId = "pixel-8", action };
-        other("https://api.student-app.example/api/playback/download-lock", Lock("lock"));
+        other.Send("https://api.student-app.example/api/playback/download-lock", Lock("lock"));
         h.Tap(Glyph(h, Handbook));
-        Alert(h, "Course locked to another device");
+        h.Alert("Course locked to another device");
         Assert.Equal("pixel-8", LockHolder(h));
-        other("https://api.student-app.example/api/playback/download-lock", Lock("unlock"));
+        other.Send("https://api.student-app.example/api/playback/download-lock", Lock("unlock"));
 
-        Call("_test/offline/contents/1101/withhold/key", new { });
+        Driver.StandIn(HttpMethod.Post, "_test/offline/contents/1101/withhold/key");
         h.Tap(Glyph(h, Welcome));
         h.Answer("720p");
         h.UntilShows("This content can't be downloaded (no encryption key available).");
-        Call("_test/offline/contents/1202/withhold/iv", new { });
+        Driver.StandIn(HttpMethod.Post, "_test/offline/contents/1202/withhold/iv");
         h.Tap(Glyph(h, Audio));
         h.UntilShows("Download failed — couldn't determine the decryption IV for this content.");
         Assert.Equal(("↓", "↓"), (Glyph(h, Welcome).Text, Glyph(h, Audio).Text));
         Assert.Empty(Records(h));
         h.Until(() => LockHolder(h) is null, "the lock released");
 
-        h = OpenCourse("learner@example.com", "Learner@123", "Physics: Mechanics", () => Call("_test/accesses/2002/downloads/true", new { }));
+        h = OpenCourse(Driver.LearnerEmail, Driver.LearnerPassword, "Physics: Mechanics", _ => Driver.StandIn(HttpMethod.Post, "_test/accesses/2002/downloads/true"));
         h.Tap(Glyph(h, "Motion in one dimension"));
-        Alert(h, "Watch time over");
+        h.Alert("Watch time over");
         Assert.Null(LockHolder(h, 2002));
     }
 
@@ -263,14 +230,14 @@ public class DownloadsTests
     public void A_second_download_is_queued_until_the_first_finishes()
     {
         var h = OpenCourse();
-        Call("_test/offline/hold/true", new { });
+        Driver.StandIn(HttpMethod.Post, "_test/offline/hold/true");
         h.Tap(Glyph(h, Welcome));
         h.Answer("480p");
         h.UntilShows("Requesting license…");
         h.Tap(Glyph(h, Handbook));
-        Alert(h, "Download queued");
+        h.Alert("Download queued");
         Assert.Equal(("…", "…"), (Glyph(h, Welcome).Text, Glyph(h, Handbook).Text));
-        Call("_test/offline/hold/false", new { });
+        Driver.StandIn(HttpMethod.Post, "_test/offline/hold/false");
         h.Until(() => Glyph(h, Welcome).Text == "🗑" && Glyph(h, Handbook).Text == "🗑", "both downloaded");
         Assert.Equal(2, Records(h).Count);
         Clean(h);
@@ -284,18 +251,18 @@ public class DownloadsTests
         Download(h, Audio);
         Download(h, TwoStep, "720p");
         Downloads(h);
-        var device = h.Preferences.Get("welrinix_device_id", "");
-        h.Preferences.Set("welrinix_device_id", Guid.NewGuid().ToString());
+        var device = h.Preferences.Get(Driver.DeviceIdKey, "");
+        h.Preferences.Set(Driver.DeviceIdKey, Guid.NewGuid().ToString());
         Play(h, Welcome);
         h.UntilShows("This download belongs to another device. Delete it from Downloads and download it again here to watch it on this device.");
-        h.Preferences.Set("welrinix_device_id", device);
+        h.Preferences.Set(Driver.DeviceIdKey, device);
 
-        Call($"_test/offline/licences/elapse?email={Driver.StudentEmail}&days=31", new { });
+        Driver.StandIn(HttpMethod.Post, $"_test/offline/licences/elapse?email={Driver.StudentEmail}&days=31");
         Downloads(h);
         Play(h, Audio);
         h.UntilShows("This download has expired. Delete it from Downloads and download it again to keep watching offline.");
 
-        Call($"_test/offline/licences/revoke?email={Driver.StudentEmail}", new { });
+        Driver.StandIn(HttpMethod.Post, $"_test/offline/licences/revoke?email={Driver.StudentEmail}");
         Downloads(h);
         Play(h, TwoStep);
         h.UntilShows("This download is no longer authorised on this device (it was cleared or moved to another device). Delete it from Downloads and download it again here to keep watching.");
@@ -306,17 +273,17 @@ public class DownloadsTests
     [Fact]
     public void Opening_a_download_checks_the_device_limit_its_file_its_expiry_and_the_device_key()
     {
-        var other = OtherDevice();
+        var other = new Driver.OtherDevice();
         var h = OpenCourse();
         Download(h, Welcome, "480p");
         Download(h, Audio);
         Download(h, TwoStep, "480p");
-        var lease = (long)other("https://learning-api.example/api/playback/vod/1201", new { })!["leaseId"]!;
+        var lease = (long)other.Send("https://learning-api.example/api/playback/vod/1201", new { })!["leaseId"]!;
         Downloads(h);
         Play(h, Welcome);
-        Alert(h, "Device limit reached");
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "back in Downloads");
-        other("https://api.student-app.example/api/playback-lease/checkin", new { leaseId = lease });
+        h.Alert("Device limit reached");
+        h.UntilMain("back in Downloads");
+        other.Send("https://api.student-app.example/api/playback-lease/checkin", new { leaseId = lease });
 
         Directory.Delete(Folder(h, 1101), true);
         Play(h, Welcome);

@@ -8,18 +8,7 @@ namespace WelriNix.Maui.Student.Tests;
 public class ExamTests
 {
     public const int Checkpoint = 9001, Quiz = 9002;
-    static readonly HttpClient Http = new();
-
-    public static void StandIn(string route) =>
-        Http.PostAsync($"https://api.learning.example/_test/{route}", null).Result.EnsureSuccessStatusCode();
-
-    public static HeadlessHost SignedIn(bool reset = true)
-    {
-        if (reset) StandIn("reset");
-        var h = Driver.Start().SignIn();
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the main layout");
-        return h;
-    }
+    static void Elapse(int seconds) => Driver.StandIn(HttpMethod.Post, $"_test/exam-attempts/elapse?email={Driver.StudentEmail}&seconds={seconds}");
 
     /// Opens the exam as the course player does for an exam item.
     public static void OpenExam(HeadlessHost h, int contentId, string button = "Start Exam", Components.ProctoringMonitor? monitor = null)
@@ -31,11 +20,8 @@ public class ExamTests
     /// From the app's start: signs in, views Foundations of Algebra and taps the exam's row.
     public static HeadlessHost FromCoursePlayer(string exam, HeadlessHost? h = null)
     {
-        h ??= SignedIn();
-        h.Until(() => h.WithText("View Course") is not null, "the course card");
-        h.Tap("View Course");
-        h.Until(() => h.CurrentPage is CoursePlayerPage && h.WithText(exam) is not null, "the course's contents");
-        h.Tap(h.WithText(exam, h.Find<Element>("ContentListContainer"))!);
+        h = (h ?? Driver.StartSignedIn()).OpenCourse();
+        h.OpenItem(exam);
         return h;
     }
 
@@ -88,7 +74,7 @@ public class ExamTests
     [Fact]
     public void Failed_save_banners_and_moves_on_navigator_jumps_by_section_and_the_score_counts_wrong_and_skipped()
     {
-        var h = SignedIn();
+        var h = Driver.StartSignedIn();
         OpenExam(h, Checkpoint);
         h.Tap("StartButton");
         h.UntilShows("Solve for x: 2x + 3 = 11");
@@ -120,16 +106,16 @@ public class ExamTests
     [Fact]
     public void Resume_keeps_answers_and_the_saved_remainder_a_new_install_takes_the_servers_and_time_up_submits()
     {
-        var h = SignedIn();
+        var h = Driver.StartSignedIn();
         OpenExam(h, Checkpoint);
         h.Tap("StartButton");
         h.UntilShows("Solve for x: 2x + 3 = 11");
         h.Tap("x = 4");
         Next(h, "The graph of y = 3x + 1 is a straight line.");
         h.Tap("CloseButton");
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the exam closed");
+        h.UntilMain("the exam closed");
 
-        StandIn($"exam-attempts/elapse?email={Driver.StudentEmail}&seconds=600");
+        Elapse(600);
         OpenExam(h, Checkpoint, "Resume Exam");
         h.UntilShows("In Progress");
         h.Tap("StartButton");
@@ -137,9 +123,9 @@ public class ExamTests
         Assert.Matches(@"^29:[45]\d$", Timer(h));
         Assert.Equal(FontAttributes.Bold, h.Find<Label>("x = 4").FontAttributes);
 
-        var other = SignedIn(reset: false);
+        var other = Driver.StartSignedIn(reset: false);
         OpenExam(other, Checkpoint, "Resume Exam");
-        StandIn($"exam-attempts/elapse?email={Driver.StudentEmail}&seconds={1200 - 4}");
+        Elapse(1200 - 4);
         other.Tap("StartButton");
         other.UntilShows("Solve for x: 2x + 3 = 11");
         Assert.Matches(@"^0:0\d$", Timer(other));
@@ -150,14 +136,14 @@ public class ExamTests
     [Fact]
     public void No_attempts_left_hides_start_and_a_second_display_blocks_the_exam()
     {
-        var h = SignedIn();
+        var h = Driver.StartSignedIn();
         OpenExam(h, Quiz, "Linear Equations Quiz");
         h.UntilShows("2/2");
         h.UntilShows("100% — Passed");
         Assert.Null(h.WithText("Start Exam"));
 
         h.Tap("CloseButton");
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the exam closed");
+        h.UntilMain("the exam closed");
         OpenExam(h, Checkpoint);
         SecondScreenDetection.DisplayCount = 2;
         try
@@ -166,7 +152,7 @@ public class ExamTests
         }
         finally { SecondScreenDetection.DisplayCount = 1; }
         h.Tap("Close Exam");
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the exam closed");
+        h.UntilMain("the exam closed");
     }
 
     static string Texts(HeadlessHost h, string name) =>
@@ -175,7 +161,7 @@ public class ExamTests
     [Fact]
     public void Exam_reports_show_the_tiles_and_each_exam_with_its_attempt_history()
     {
-        var h = SignedIn();
+        var h = Driver.StartSignedIn();
         h.Tap("ExamReportsNavItem");
         h.UntilShows("Overall Average");
         Assert.Equal("2 | Exams Taken | 3 | Total Attempts | 1 | Passed | 1 | Failed | 63% | Overall Average", Texts(h, "StatCardsGrid"));
@@ -192,15 +178,13 @@ public class ExamTests
     [Fact]
     public void Exam_reports_show_the_empty_state_and_a_load_error_with_retry()
     {
-        StandIn("reset");
-        var h = Driver.Start().SignIn("learner@example.com", "Learner@123");
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the main layout");
-        var token = h.SecureStorage.Values["welrinix_auth_token"];
-        h.SecureStorage.Values["welrinix_auth_token"] = token + "x";
+        var h = Driver.StartSignedIn(Driver.LearnerEmail, Driver.LearnerPassword);
+        var token = h.SecureStorage.Values[Driver.TokenKey];
+        h.SecureStorage.Values[Driver.TokenKey] = token + "x";
         h.Tap("ExamReportsNavItem");
         h.UntilShows("Your session has expired. Please sign in again.");
 
-        h.SecureStorage.Values["welrinix_auth_token"] = token;
+        h.SecureStorage.Values[Driver.TokenKey] = token;
         h.Tap("Tap to retry");
         h.UntilShows("No exams attempted yet");
         h.UntilShows("Once you attempt an exam in any course, your results will show up here.");

@@ -7,13 +7,7 @@ namespace WelriNix.Maui.Student.Tests;
 
 public class LiveTests
 {
-    static string Get(string url)
-    {
-        using var http = new HttpClient();
-        return http.GetStringAsync(url).GetAwaiter().GetResult();
-    }
-
-    static int Viewers(string id) => LiveClasses.Attendance(id).GetProperty("youTube").GetArrayLength();
+    static int Viewers(string id) => LiveClasses.Attendance(id)["youTube"]!.AsArray().Count;
 
     static WebView OpenPolynomials(HeadlessHost h)
     {
@@ -25,45 +19,37 @@ public class LiveTests
     /// Signs in the course player's learner and opens Organic Chemistry, whose last section holds its live classes.
     static HeadlessHost OpenChemistry()
     {
-        LiveClasses.Reset();
-        var h = Driver.Start().SignIn("learner@example.com", "Learner@123");
-        CourseCard? Card() => ((IVisualTreeElement)h.CurrentPage).GetVisualTreeDescendants().OfType<CourseCard>().FirstOrDefault(c => h.WithText("Organic Chemistry Essentials", c) is not null);
-        h.Until(() => h.CurrentPage is Layout.MainLayout && Card() is not null, "the course card");
-        h.Tap(h.Find<Button>("ViewCourseButton", Card()));
+        var h = Driver.StartSignedIn(Driver.LearnerEmail, Driver.LearnerPassword).OpenCourse("Organic Chemistry Essentials");
         h.UntilShows("Stereochemistry Q&A");
         return h;
     }
 
-    static void OpenItem(HeadlessHost h, string title) => h.Tap(h.WithText(title, h.Find<Element>("ContentListContainer"))!);
-
     [Fact]
     public void Youtube_class_plays_in_the_app_with_its_chat_and_leaves_on_close()
     {
-        LiveClasses.Reset();
         var h = LiveClasses.OpenSchedule();
         var player = OpenPolynomials(h);
 
         h.Until(() => player.Source is UrlWebViewSource, "the player page");
         var url = ((UrlWebViewSource)player.Source).Url;
         Assert.Matches(@"^http://localhost:\d+/live\?v=pQ7rT2vWx9A$", url);
-        Assert.Contains("videoId:\"pQ7rT2vWx9A\"", Get(url));
+        Assert.Contains("videoId:\"pQ7rT2vWx9A\"", Driver.Get(url));
         Assert.Equal("Polynomials Q&A", h.Find<Label>("TitleLabel").Text);
         h.Until(() => Viewers(LiveClasses.Polynomials) == 1, "the viewer at the server");
 
         h.Until(() => h.Find<Border>("ChatToggleButton").IsVisible, "the chat button");
         h.Tap("ChatToggleButton");
         var embed = Assert.IsType<UrlWebViewSource>(h.Find<WebView>("ChatWebView").Source).Url;
-        Assert.Contains("welsatroChatSetToken", Get(embed));
+        Assert.Contains("welsatroChatSetToken", Driver.Get(embed));
 
         h.Tap(h.WithText("✕")!);
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the schedule again");
+        h.UntilMain("the schedule again");
         h.Until(() => Viewers(LiveClasses.Polynomials) == 0, "the leave at the server");
     }
 
     [Fact]
     public void Chat_token_is_renewed_before_it_expires_and_pushed_into_the_open_panel()
     {
-        LiveClasses.Reset();
         var h = LiveClasses.OpenSchedule();
         OpenPolynomials(h);
         h.Until(() => h.Find<Border>("ChatToggleButton").IsVisible, "the chat button");
@@ -78,13 +64,12 @@ public class LiveTests
         h.Until(() => Pushed() != "", "the new token in the chat");
         var pushed = Pushed();
         Assert.NotEqual(first, pushed);
-        Assert.Contains("welsatroChatSetToken", Get($"https://app.example/riochat/embed/live-{LiveClasses.Polynomials.Replace("-", "")}?token={pushed}"));
+        Assert.Contains("welsatroChatSetToken", Driver.Get($"https://app.example/riochat/embed/live-{LiveClasses.Polynomials.Replace("-", "")}?token={pushed}"));
     }
 
     [Fact]
     public void Player_shows_the_ended_overlay_when_the_session_ends_or_had_already_ended()
     {
-        LiveClasses.Reset();
         var h = LiveClasses.OpenSchedule();
         var player = OpenPolynomials(h);
         h.Until(() => player.Source is UrlWebViewSource, "the player page");
@@ -98,7 +83,7 @@ public class LiveTests
         Assert.IsNotType<UrlWebViewSource>(player.Source);
 
         h.Tap(h.WithText("Close")!);
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the schedule again");
+        h.UntilMain("the schedule again");
         player = OpenPolynomials(h);                       // the list still shows it live
         h.UntilShows("This live stream has ended.");
         h.Loop.Settle();
@@ -109,7 +94,6 @@ public class LiveTests
     [Fact]
     public void Player_keeps_to_youtube_embeds_and_offers_the_browser_when_the_stream_cannot_play()
     {
-        LiveClasses.Reset();
         var h = LiveClasses.OpenSchedule();
         var player = OpenPolynomials(h);
         WebNavigatingEventArgs Go(string url)
@@ -126,7 +110,7 @@ public class LiveTests
         h.UntilShows("This stream can't be embedded (YouTube error 150).");
 
         h.Tap(h.WithText("Open externally")!);
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the schedule again");
+        h.UntilMain("the schedule again");
         Assert.Contains(h.Recorder.Calls.OfType<Uri>(), u => u.AbsoluteUri == "https://www.youtube.com/live/pQ7rT2vWx9A");
         h.Until(() => Viewers(LiveClasses.Polynomials) == 0, "the leave at the server");
     }
@@ -135,7 +119,7 @@ public class LiveTests
     public void A_live_item_of_the_course_player_opens_the_live_player()
     {
         var h = OpenChemistry();
-        OpenItem(h, "Stereochemistry Q&A");
+        h.OpenItem("Stereochemistry Q&A");
         h.Until(() => h.CurrentPage is LiveWebPlayerPage, "the live player");
         h.Until(() => h.Find<WebView>("LiveWebView").Source is UrlWebViewSource { Url: var u } && u.EndsWith("/live?v=sT3r3oChemQ"), "the player page");
         h.Until(() => Viewers("8a1f6360-d987-4b5d-bc0e-2adc051baa81") == 1, "the viewer at the server");
@@ -147,15 +131,15 @@ public class LiveTests
     public void A_zoom_item_joins_in_the_app_and_an_item_without_a_link_says_so()
     {
         var h = OpenChemistry();
-        OpenItem(h, "Reaction Mechanisms Live");
+        h.OpenItem("Reaction Mechanisms Live");
         h.Until(() => h.Zoom.Joins.Count == 1, "the Zoom join");
         Assert.Equal(("88901234567", "305117", "Kabir Singh"), h.Zoom.Joins[0]);
         const string Mechanisms = "c9e6d931-72af-45f2-922b-694ae755fa4c";
-        Assert.Equal("learner@example.com", LiveClasses.Attendance(Mechanisms).GetProperty("zoom")[0].GetString());
+        Assert.Equal(Driver.LearnerEmail, (string?)LiveClasses.Attendance(Mechanisms)["zoom"]![0]);
         h.Zoom.EndMeeting();
-        h.Until(() => LiveClasses.Attendance(Mechanisms).GetProperty("zoom").GetArrayLength() == 0, "the seat given back");
+        h.Until(() => LiveClasses.Attendance(Mechanisms)["zoom"]!.AsArray().Count == 0, "the seat given back");
 
-        OpenItem(h, "Lab demo");
+        h.OpenItem("Lab demo");
         h.UntilShows("This live session isn't available to join right now.");
     }
 }

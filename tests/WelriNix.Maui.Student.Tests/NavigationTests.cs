@@ -16,7 +16,7 @@ public class NavigationTests
     public void Every_nav_item_and_footer_link_opens_its_section()
     {
         var crashLogBefore = File.Exists(CrashLog) ? new FileInfo(CrashLog).Length : 0;
-        var h = ShellSteps.SignedIn();
+        var h = Driver.StartSignedIn();
         var host = h.Find<ContentView>("SectionHost");
         h.Until(() => Active(h) is ["Courses"], "My Courses marked active");
         Assert.Equal(("Asha Verma", "AV"), (h.Find<Label>("UserNameLabel").Text, h.Find<Label>("UserInitialsLabel").Text));
@@ -72,9 +72,7 @@ public class NavigationTests
     [Fact]
     public void On_a_phone_the_hamburger_opens_the_drawer_and_a_choice_or_the_backdrop_closes_it()
     {
-        ShellSteps.Call("_test/reset");
-        var h = HeadlessHost.Start(MauiProgram.CreateMauiApp, beforeStart: p => p.DeviceInfo.Idiom = DeviceIdiom.Phone).SignIn();
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the main layout");
+        var h = Driver.StartSignedIn(before: p => p.DeviceInfo.Idiom = DeviceIdiom.Phone);
         bool Drawer() => h.Find<Grid>("SidebarPanel").IsVisible && h.Find<BoxView>("DrawerBackdrop").IsVisible;
         Assert.False(Drawer() || h.Find<Element>("AppFooterView") is VisualElement { IsVisible: true });
 

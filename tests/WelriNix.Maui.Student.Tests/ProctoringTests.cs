@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using Headless;
 using WelriNix.Maui.Student.Components;
@@ -22,7 +21,7 @@ public class ProctoringTests
 
     static HeadlessHost OpenSecurity(HeadlessHost? h = null)
     {
-        h ??= ExamTests.SignedIn();
+        h ??= Driver.StartSignedIn();
         h.Tap("SettingsNavItem");
         h.Tap("SecurityTabItem");
         h.UntilShows("2FA Authentication");
@@ -53,12 +52,12 @@ public class ProctoringTests
     public void Proctored_exam_sends_to_security_setup_then_verification_refuses_another_face_and_opens_it_for_the_enrolled_one()
     {
         var h = ExamTests.FromCoursePlayer(Final);
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the settings");
+        h.UntilMain("the settings");
         h.UntilShows("This content requires proctoring. Please set up 2FA Authentication before continuing.");
         Enrol(h);
         var identity = h.Loop.Wait(new ProctoringApiService().GetProctoringIdentityAsync()).Data!;
-        Assert.Equal(File.ReadAllBytes(Photo("asha-center").FullPath), new HttpClient().GetByteArrayAsync(identity.PhotoUrl).Result);
-        var signature = JsonDocument.Parse(Convert.FromBase64String(new HttpClient().GetStringAsync(identity.SignatureUrl).Result)).RootElement;
+        Assert.Equal(File.ReadAllBytes(Photo("asha-center").FullPath), Driver.GetBytes(identity.PhotoUrl!));
+        var signature = JsonDocument.Parse(Convert.FromBase64String(Driver.Get(identity.SignatureUrl!))).RootElement;
         Assert.Equal(128, signature.GetProperty("RightEmbedding").GetArrayLength());
 
         h.Tap("CoursesNavItem");
@@ -94,7 +93,7 @@ public class ProctoringTests
         h.Tap("Cancel");
         h.Until(() => !h.Find<ContentView>("SetupHost").IsVisible, "the setup closed");
 
-        h.SecureStorage.Values["welrinix_auth_token"] += "x";
+        h.SecureStorage.Values[Driver.TokenKey] += "x";
         h.Tap("DashboardNavItem");
         OpenSecurity(h);
         h.UntilShows("Couldn't check status");
@@ -129,11 +128,11 @@ public class ProctoringTests
 
         monitor.Stop();
         h.Loop.Settle();
-        var session = new HttpClient().GetFromJsonAsync<JsonElement>($"https://api.learning.example/_test/proctoring/{Driver.StudentEmail}").Result.GetProperty("data")[0];
-        Assert.Equal("ended", session.GetProperty("status").GetString());
-        var events = session.GetProperty("events").EnumerateArray().ToList();
-        Assert.Equal(["No face detected", "No face detected", "No face detected", null], events.Select(e => e.GetProperty("note").GetString()));
-        Assert.Equal(100, events[3].GetProperty("matchScore").GetDouble(), 3);
-        Assert.All(events, e => Assert.StartsWith("https://media.example/proctoring/", e.GetProperty("snapshotUrl").GetString()));
+        var session = Driver.StandIn(HttpMethod.Get, $"_test/proctoring/{Driver.StudentEmail}")![0]!;
+        Assert.Equal("ended", (string?)session["status"]);
+        var events = session["events"]!.AsArray().ToList();
+        Assert.Equal(["No face detected", "No face detected", "No face detected", null], events.Select(e => (string?)e!["note"]));
+        Assert.Equal(100, (double)events[3]!["matchScore"]!, 3);
+        Assert.All(events, e => Assert.StartsWith("https://media.example/proctoring/", (string?)e!["snapshotUrl"]));
     }
 }

@@ -1,5 +1,4 @@
-using System.Net.Http.Json;
-using System.Text.Json;
+using System.Text.Json.Nodes;
 using Headless;
 using Xunit;
 
@@ -10,32 +9,15 @@ public static class LiveClasses
 {
     public const string Quadratic = "7d0617f5-1527-414e-b9a6-0a8f6c396a8d", Polynomials = "b8c5c72f-22fb-4e19-b426-389f5a375111",
         BatchB = "d1fdaabc-7b3c-49e3-bc75-370448ce82a3";
-    static readonly HttpClient Http = new() { BaseAddress = new Uri("https://api.learning.example/") };
-
-    public static JsonElement Backend(string path, object? body = null)
-    {
-        using var r = (body is null ? Http.GetAsync(path) : Http.PostAsJsonAsync(path, body)).GetAwaiter().GetResult();
-        return r.Content.ReadFromJsonAsync<JsonElement>().GetAwaiter().GetResult().GetProperty("data");
-    }
-
-    public static void Reset() => Backend("_test/reset", new { });
 
     /// The student's other device takes the course's download lock, through the API as that device would.
-    public static void LockCourseFromAnotherDevice()
-    {
-        var token = Backend("api/auth/login", new { email = Driver.StudentEmail, password = Driver.StudentPassword }).GetProperty("token").GetString();
-        using var lockRequest = new HttpRequestMessage(HttpMethod.Post, "api/playback/download-lock")
-        {
-            Content = JsonContent.Create(new { courseId = "61825da5-7b4c-444d-b8ef-ad6db1a589ea", deviceId = "5b0e1c7e-other-device", deviceName = "Asha's iPad", action = "lock" }),
-            Headers = { Authorization = new("Bearer", token) },
-        };
-        Http.Send(lockRequest).EnsureSuccessStatusCode();
-    }
+    public static void LockCourseFromAnotherDevice() => new Driver.OtherDevice().Send("api/playback/download-lock",
+        new { courseId = "61825da5-7b4c-444d-b8ef-ad6db1a589ea", deviceId = "5b0e1c7e-other-device", deviceName = "Asha's iPad", action = "lock" });
 
-    public static void SetStatus(string id, string status) => Backend($"_test/live-sessions/{id}/status", new { status });
+    public static void SetStatus(string id, string status) => Driver.StandIn(HttpMethod.Post, $"_test/live-sessions/{id}/status", new { status });
 
     /// Who the stand-in has in a session: { status, zoom: [email], youTube: [{email, deviceInfo}] }.
-    public static JsonElement Attendance(string id) => Backend($"_test/live-sessions/{id}");
+    public static JsonNode Attendance(string id) => Driver.StandIn(HttpMethod.Get, $"_test/live-sessions/{id}")!;
 
     public static HeadlessHost OpenSchedule()
     {
@@ -58,22 +40,20 @@ public class ScheduleTests
     [Fact]
     public void Schedule_lists_live_classes_and_joins_a_zoom_class_in_the_app()
     {
-        LiveClasses.Reset();
         var h = LiveClasses.OpenSchedule();
 
         h.Join("Quadratic Equations Live");
         h.Until(() => h.Zoom.Joins.Count == 1, "the Zoom join");
         Assert.Equal(("81234567890", "482913", "Asha Verma"), h.Zoom.Joins[0]);
-        Assert.Equal(Driver.StudentEmail, LiveClasses.Attendance(LiveClasses.Quadratic).GetProperty("zoom")[0].GetString());
+        Assert.Equal(Driver.StudentEmail, (string?)LiveClasses.Attendance(LiveClasses.Quadratic)["zoom"]![0]);
 
         h.Zoom.EndMeeting();
-        h.Until(() => LiveClasses.Attendance(LiveClasses.Quadratic).GetProperty("zoom").GetArrayLength() == 0, "the seat given back");
+        h.Until(() => LiveClasses.Attendance(LiveClasses.Quadratic)["zoom"]!.AsArray().Count == 0, "the seat given back");
     }
 
     [Fact]
     public void Tabs_split_sessions_by_state_and_join_shows_only_on_live_or_starting_sessions_with_a_link()
     {
-        LiveClasses.Reset();
         var h = LiveClasses.OpenSchedule();
         string Row(string title) => string.Join("|", ((IVisualTreeElement)h.Row(title)).GetVisualTreeDescendants().OfType<Label>().Select(l => l.Text));
 
@@ -104,13 +84,12 @@ public class ScheduleTests
     [Fact]
     public void Join_falls_back_to_the_linked_session_when_full_sends_other_links_to_the_browser_and_refuses_locked_courses()
     {
-        LiveClasses.Reset();
         var h = LiveClasses.OpenSchedule();
 
         h.Join("Linear Inequalities (Batch A)");
         h.Until(() => h.Zoom.Joins.Count == 1, "the Zoom join");
         Assert.Equal(("84567890123", "771204", "Asha Verma"), h.Zoom.Joins[0]);
-        h.Until(() => LiveClasses.Attendance(LiveClasses.BatchB).GetProperty("zoom").GetArrayLength() == 1, "the seat in batch B");
+        h.Until(() => LiveClasses.Attendance(LiveClasses.BatchB)["zoom"]!.AsArray().Count == 1, "the seat in batch B");
 
         h.Join("Doubt Clearing Hour");
         h.Until(() => h.Recorder.Calls.OfType<Uri>().Any(u => u.Host == "meet.example"), "the browser");

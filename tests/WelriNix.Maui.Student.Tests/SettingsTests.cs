@@ -20,7 +20,7 @@ public class SettingsTests
     [Fact]
     public void Profile_shows_the_signed_in_user_and_saves_the_changes()
     {
-        var h = ShellSteps.SignedIn();
+        var h = Driver.StartSignedIn();
         var profile = Tab<SettingsProfileTab>(h, "ProfileTabItem");
         Assert.Equal(["Asha Verma", Driver.StudentEmail, "+919876543210"], All<Entry>(profile).Select(e => e.Text));
         Assert.Equal("Class 11 student who loves algebra.", All<Editor>(profile)[0].Text);
@@ -33,14 +33,14 @@ public class SettingsTests
         h.Type(All<Picker>(profile)[0], "Female");
         h.Tap("Save Change");
         h.UntilShows("Your changes have been saved.");
-        var me = ShellSteps.Call("api/auth/me", HttpMethod.Get, h).GetProperty("data");
-        Assert.Equal(("Asha Sharma", "Preparing for the board exams.", 1), (me.GetProperty("fullName").GetString(), me.GetProperty("bio").GetString(), me.GetProperty("gender").GetInt32()));
+        var me = Driver.StandIn(HttpMethod.Get, "api/auth/me", @as: h)!;
+        Assert.Equal(("Asha Sharma", "Preparing for the board exams.", 1), ((string?)me["fullName"], (string?)me["bio"], (int)me["gender"]!));
     }
 
     [Fact]
     public void Profile_bio_stops_at_200_characters_a_refused_save_shows_the_server_message_and_cancel_restores()
     {
-        var h = ShellSteps.SignedIn();
+        var h = Driver.StartSignedIn();
         var profile = Tab<SettingsProfileTab>(h, "ProfileTabItem");
         var (name, phone, bio) = (All<Entry>(profile)[0], All<Entry>(profile)[2], All<Editor>(profile)[0]);
         h.Type(bio, new string('x', 250));
@@ -61,7 +61,7 @@ public class SettingsTests
     [Fact]
     public void Devices_mark_this_device_about_shows_the_app_and_device_and_the_placeholders_say_what_is_missing()
     {
-        var h = ShellSteps.SignedIn("limit@example.com", () => ShellSteps.Call("_test/users/limit@example.com/max-devices/2"));
+        var h = Driver.StartSignedIn("limit@example.com", before: _ => Driver.StandIn(HttpMethod.Post, "_test/users/limit@example.com/max-devices/2"));
         h.Offline();
         Tab<DevicesTab>(h, "DevicesTabItem");
         h.UntilShows("Couldn't load your devices");
@@ -85,14 +85,13 @@ public class SettingsTests
     [Fact]
     public void Content_view_choice_is_kept_and_the_course_player_opens_in_it()
     {
-        var h = ShellSteps.SignedIn();
+        var h = Driver.StartSignedIn();
         Tab<CourseContentViewTab>(h, "CourseContentViewTabItem");
         h.UntilShows("Content is grouped by the sections set up for the course.");
         h.Tap("TreeOption");
         h.UntilShows("Content is grouped by its subject and topic classification.");
 
-        var next = Driver.Start(h);
-        next.Until(() => next.CurrentPage is Layout.MainLayout, "the main layout");
+        var next = Driver.Start(h).UntilMain();
         Tab<CourseContentViewTab>(next, "CourseContentViewTabItem");
         next.UntilShows("Content is grouped by its subject and topic classification.");
 

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Headless;
 using WelriNix.Maui.Student.Pages.Sections;
 using Xunit;
@@ -6,51 +5,12 @@ using Xunit;
 namespace WelriNix.Maui.Student.Tests;
 
 /// The main shell's screens (J9-J12, J27, J28) from the seed's state.
-static class ShellSteps
-{
-    static readonly HttpClient Http = new() { BaseAddress = new("https://api.learning.example/") };
-
-    /// A route of the stand-in; as: the signed-in app whose token it carries. Returns the envelope.
-    public static JsonElement Call(string path, HttpMethod? method = null, HeadlessHost? @as = null)
-    {
-        using var request = new HttpRequestMessage(method ?? HttpMethod.Post, path);
-        if (@as is not null) request.Headers.Authorization = new("Bearer", @as.SecureStorage.Values["welrinix_auth_token"]);
-        using var r = Task.Run(() => Http.SendAsync(request)).Result;
-        return JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.Clone();
-    }
-
-    public static HeadlessHost SignedIn(string email = Driver.StudentEmail, Action? before = null)
-    {
-        Call("_test/reset");
-        before?.Invoke();
-        var h = Driver.Start().SignIn(email);
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the main layout");
-        return h;
-    }
-
-    public static void Open<T>(this HeadlessHost h, string navItem) where T : View
-    {
-        h.Tap(navItem);
-        h.Until(() => h.Find<ContentView>("SectionHost").Content is T, typeof(T).Name);
-    }
-
-    public static void Offline(this HeadlessHost h, bool offline = true)
-    {
-        h.Connectivity.NetworkAccess = offline ? NetworkAccess.None : NetworkAccess.Internet;
-        h.Loop.Settle();
-    }
-
-    /// What a screen reader says for each child of a container.
-    public static string[] Described(this HeadlessHost h, string container) =>
-        [.. h.Find<Microsoft.Maui.Controls.Layout>(container).Children.OfType<BindableObject>().Select(SemanticProperties.GetDescription)];
-}
-
 public class ShellTests
 {
     [Fact]
     public void Dashboard_shows_stats_live_classes_continue_learning_exams_and_the_promo_banner()
     {
-        var h = ShellSteps.SignedIn();
+        var h = Driver.StartSignedIn();
         h.Open<DashboardSection>("DashboardNavItem");
         h.Until(() => h.Find<Label>("ExamsTakenLabel").Text == "2", "the exam results");
 
@@ -71,7 +31,7 @@ public class ShellTests
     [Fact]
     public void Dashboard_error_offers_retry_and_offline_the_last_dashboard_shows_with_the_banner()
     {
-        var h = ShellSteps.SignedIn("limit@example.com");
+        var h = Driver.StartSignedIn("limit@example.com");
         h.Offline();
         h.Open<DashboardSection>("DashboardNavItem");
         h.UntilShows("Couldn't reach the server. Check your connection.");

@@ -1,6 +1,5 @@
-using System.Net.Http.Json;
 using System.Reflection;
-using System.Text.Json;
+using System.Text.Json.Nodes;
 using Headless;
 using WelriNix.Maui.Student.Layout;
 using WelriNix.Maui.Student.Pages;
@@ -12,43 +11,19 @@ namespace WelriNix.Maui.Student.Tests;
 /// Sign-in and account jobs (J1-J8, J29, J32) against the backend stand-in.
 public class SignInTests
 {
-    static readonly HttpClient Backend = new() { BaseAddress = new("https://api.learning.example/") };
-    const string Token = "welrinix_auth_token", Refresh = "welrinix_refresh_token";
+    const string Token = Driver.TokenKey, Refresh = "welrinix_refresh_token";
+    static readonly Action<HeadlessHost> Android = o => o.DeviceInfo.Platform = DevicePlatform.Android;
 
-    static JsonElement Call(string path, object? body = null)
-    {
-        using var r = Task.Run(() => body is null ? Backend.GetAsync(path) : Backend.PostAsJsonAsync(path, body)).Result;
-        return JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("data").Clone();
-    }
+    static string Otp(string recipient) => (string)Driver.StandIn(HttpMethod.Get, "_test/otp/last?recipient=" + Uri.EscapeDataString(recipient))!;
 
-    static string Otp(string recipient) => Call("_test/otp/last?recipient=" + Uri.EscapeDataString(recipient)).GetString()!;
-
-    static void Reset() => Call("_test/reset", new { });
-
-    static HeadlessHost Start(HeadlessHost? previous = null, DevicePlatform? platform = null, bool offline = false) =>
-        HeadlessHost.Start(MauiProgram.CreateMauiApp, previous, h =>
-        {
-            if (platform is { } p) h.DeviceInfo.Platform = p;
-            if (offline) h.Connectivity.NetworkAccess = NetworkAccess.None;
-        });
-
-    static void UntilMain(HeadlessHost h) => h.Until(() => h.CurrentPage is MainLayout, "the main layout");
-
-    static string Dialog(HeadlessHost h)
-    {
-        h.Until(() => h.OpenDialogs.Any(), "a dialog");
-        return HeadlessHost.Describe(h.OpenDialogs.First());
-    }
-
-    static JsonElement Session(Guid id) =>
-        Call($"_test/users/{Driver.StudentEmail}").GetProperty("sessions").EnumerateArray().Single(s => s.GetProperty("id").GetGuid() == id);
+    static JsonNode Session(Guid id) =>
+        Driver.StandIn(HttpMethod.Get, $"_test/users/{Driver.StudentEmail}")!["sessions"]!.AsArray().Single(s => (Guid)s!["id"]! == id)!;
 
     [Fact]
     public void A_stored_session_signs_in_at_the_next_start()
     {
         var h = Driver.StartSignedIn();
-        var next = Driver.Start(h);
-        UntilMain(next);
+        var next = Driver.Start(h).UntilMain();
         next.UntilShows("Welcome back, Asha!");
     }
 
@@ -59,11 +34,10 @@ public class SignInTests
         var stored = h.SecureStorage.Values;
         var spent = stored[Refresh];
         stored[Token] = "not-a-token";
-        UntilMain(Driver.Start(h));
+        Driver.Start(h).UntilMain();
         Assert.NotEqual(spent, stored[Refresh]);
 
-        var offline = Start(h, offline: true);
-        UntilMain(offline);
+        var offline = Driver.Start(h, o => o.Connectivity.NetworkAccess = NetworkAccess.None).UntilMain();
         offline.UntilShows("Welcome back, Asha!");
 
         (stored[Token], stored[Refresh]) = ("not-a-token", spent);
@@ -91,14 +65,14 @@ public class SignInTests
 
         h.Tap("RememberMeCheckBox");
         h.SignIn();
-        UntilMain(h);
+        h.UntilMain();
         h.SecureStorage.Values.TryRemove(Token, out _);
         var next = Driver.Start(h);
         Assert.Equal(Driver.StudentEmail, next.Find<Entry>("EmailEntry").Text);
         Assert.Equal(Driver.StudentPassword, next.Find<Entry>("PasswordEntry").Text);
         next.Tap("RememberMeCheckBox");
         next.Tap("LoginSubmitButtonBorder");
-        UntilMain(next);
+        next.UntilMain();
         Assert.False(h.SecureStorage.Values.ContainsKey("welrinix_saved_password"));
     }
 
@@ -111,7 +85,7 @@ public class SignInTests
         h.UntilShows("We sent a 6-digit code to student@example.com. It's valid for 10 minutes.");
         h.Type("LoginOtpBoxes", Otp(Driver.StudentEmail));
         h.Tap("VerifyLoginOtpButtonBorder");
-        UntilMain(h);
+        h.UntilMain();
     }
 
     [Fact]
@@ -143,33 +117,29 @@ public class SignInTests
         h.UntilShows("Incorrect or expired code. Please try again.");
         h.Type("LoginOtpBoxes", Otp(Driver.StudentEmail));
         h.Tap("VerifyLoginOtpButtonBorder");
-        UntilMain(h);
+        h.UntilMain();
     }
 
     [Fact]
     public void Forgot_password_by_email_resets_it_then_only_the_new_password_signs_in()
     {
-        try
-        {
-            var h = Driver.Start();
-            h.Type("ForgotPasswordIdentifierEntry", Driver.StudentEmail);
-            h.Tap("SendResetCodeButtonBorder");
-            h.UntilShows("We sent a 6-digit code to student@example.com. It's valid for 10 minutes.");
-            h.Type("ResetPasswordOtpBoxes", Otp(Driver.StudentEmail));
-            h.Tap("VerifyResetOtpButtonBorder");
-            h.Type("ResetNewPasswordEntry", "Renewed@456");
-            h.Type("ResetConfirmPasswordEntry", "Renewed@456");
-            h.Tap("ResetPasswordSubmitButtonBorder");
-            h.UntilShows("Password reset");
+        var h = Driver.Start();
+        h.Type("ForgotPasswordIdentifierEntry", Driver.StudentEmail);
+        h.Tap("SendResetCodeButtonBorder");
+        h.UntilShows("We sent a 6-digit code to student@example.com. It's valid for 10 minutes.");
+        h.Type("ResetPasswordOtpBoxes", Otp(Driver.StudentEmail));
+        h.Tap("VerifyResetOtpButtonBorder");
+        h.Type("ResetNewPasswordEntry", "Renewed@456");
+        h.Type("ResetConfirmPasswordEntry", "Renewed@456");
+        h.Tap("ResetPasswordSubmitButtonBorder");
+        h.UntilShows("Password reset");
 
-            h.Type("PasswordEntry", Driver.StudentPassword);
-            h.Tap("LoginSubmitButtonBorder");
-            h.UntilShows("Invalid email or password.");
-            h.Type("PasswordEntry", "Renewed@456");
-            h.Tap("LoginSubmitButtonBorder");
-            UntilMain(h);
-        }
-        finally { Reset(); }
+        h.Type("PasswordEntry", Driver.StudentPassword);
+        h.Tap("LoginSubmitButtonBorder");
+        h.UntilShows("Invalid email or password.");
+        h.Type("PasswordEntry", "Renewed@456");
+        h.Tap("LoginSubmitButtonBorder");
+        h.UntilMain();
     }
 
     [Fact]
@@ -204,72 +174,64 @@ public class SignInTests
     {
         Assert.False(HeadlessHost.IsShown(Driver.Start().Find<Border>("GoogleButtonBorder")));
 
-        var h = Start(platform: DevicePlatform.Android);
+        var h = Driver.Start(before: Android);
         Assert.True(HeadlessHost.IsShown(h.Find<Border>("GoogleButtonBorder")));
         h.Recorder.CompleteSignIn = false;
         h.Tap("GoogleButtonBorder");
         h.UntilShows("Google sign-in was cancelled.");
         h.Recorder.CompleteSignIn = true;
         h.Tap("GoogleButtonBorder");
-        UntilMain(h);
+        h.UntilMain();
         h.UntilShows("Welcome back, Asha!");
     }
 
     [Fact]
     public void An_unconfirmed_mobile_number_is_verified_after_sign_in_before_my_courses()
     {
-        try
-        {
-            var h = Driver.Start();
-            h.SignIn("newstudent@example.com");
-            h.Until(() => h.CurrentPage is MobileVerificationPage, "mobile verification");
-            h.Tap("SendOtpButton");
-            h.UntilShows("Select a country and enter your mobile number.");
-            h.Type("PhoneEntry", "98123 45678");
-            h.Tap("SendOtpButton");
-            h.UntilShows("We've sent a 6-digit code to your mobile number.");
-            h.Tap("VerifyButton");
-            h.UntilShows("Enter the 6-digit code we sent you.");
-            h.Type("OtpEntry", Otp("+919812345678"));
-            h.Tap("VerifyButton");
-            UntilMain(h);
-            h.UntilShows("Welcome back, Neha!");
-        }
-        finally { Reset(); }
+        var h = Driver.Start();
+        h.SignIn("newstudent@example.com");
+        h.Until(() => h.CurrentPage is MobileVerificationPage, "mobile verification");
+        h.Tap("SendOtpButton");
+        h.UntilShows("Select a country and enter your mobile number.");
+        h.Type("PhoneEntry", "98123 45678");
+        h.Tap("SendOtpButton");
+        h.UntilShows("We've sent a 6-digit code to your mobile number.");
+        h.Tap("VerifyButton");
+        h.UntilShows("Enter the 6-digit code we sent you.");
+        h.Type("OtpEntry", Otp("+919812345678"));
+        h.Tap("VerifyButton");
+        h.UntilMain();
+        h.UntilShows("Welcome back, Neha!");
     }
 
     [Fact]
     public void Register_with_a_picked_country_code_creates_the_account_and_signs_in()
     {
-        try
-        {
-            var h = Start(platform: DevicePlatform.Android);
-            h.Tap("CreateAccountTabBorder");
-            h.Type("RegisterFirstNameEntry", "Ravi");
-            h.Type("RegisterLastNameEntry", "Kumar");
-            h.Type("RegisterEmailEntry", "ravi.kumar@example.com");
-            h.Tap("RegisterCountryCodeLabel");
-            h.Type("CountryCodeSearchEntry", "uk");
-            h.Type("CountryCodeList", "UK");
-            h.UntilShows("+44");
-            h.Type("RegisterPhoneEntry", "7700900123");
-            h.Type("RegisterPasswordEntry", "Learn2024!");
-            h.Type("RegisterConfirmPasswordEntry", "Learn2024!");
-            h.Tap("RegisterTermsCheckBox");
-            h.Tap("SendRegisterOtpButtonBorder");
-            h.UntilShows("We sent a 6-digit code to ravi.kumar@example.com.");
-            h.Type("RegisterEmailOtpBoxes", Otp("ravi.kumar@example.com"));
-            h.Tap("VerifyAndCreateButtonBorder");
-            UntilMain(h);
-            h.UntilShows("Welcome back, Ravi!");
-        }
-        finally { Reset(); }
+        var h = Driver.Start(before: Android);
+        h.Tap("CreateAccountTabBorder");
+        h.Type("RegisterFirstNameEntry", "Ravi");
+        h.Type("RegisterLastNameEntry", "Kumar");
+        h.Type("RegisterEmailEntry", "ravi.kumar@example.com");
+        h.Tap("RegisterCountryCodeLabel");
+        h.Type("CountryCodeSearchEntry", "uk");
+        h.Type("CountryCodeList", "UK");
+        h.UntilShows("+44");
+        h.Type("RegisterPhoneEntry", "7700900123");
+        h.Type("RegisterPasswordEntry", "Learn2024!");
+        h.Type("RegisterConfirmPasswordEntry", "Learn2024!");
+        h.Tap("RegisterTermsCheckBox");
+        h.Tap("SendRegisterOtpButtonBorder");
+        h.UntilShows("We sent a 6-digit code to ravi.kumar@example.com.");
+        h.Type("RegisterEmailOtpBoxes", Otp("ravi.kumar@example.com"));
+        h.Tap("VerifyAndCreateButtonBorder");
+        h.UntilMain();
+        h.UntilShows("Welcome back, Ravi!");
     }
 
     [Fact]
     public void Register_checks_email_password_match_terms_taken_email_and_both_codes_for_Indian_numbers()
     {
-        var h = Start(platform: DevicePlatform.Android);
+        var h = Driver.Start(before: Android);
         h.Tap("CreateAccountTabBorder");
         h.Type("RegisterFirstNameEntry", "Ravi");
         h.Type("RegisterEmailEntry", "ravi");
@@ -297,19 +259,14 @@ public class SignInTests
     [Fact]
     public void A_mandatory_newer_version_blocks_at_start_and_Update_Now_opens_its_page()
     {
-        Call("_test/app-versions", new { platformKey = "maccatalyst", platformName = "macOS", latestVersion = "7.1", minSupportedVersion = "6.0",
-            isMandatoryUpdate = true, updateUrl = "https://portal.example/download/mac", releaseNotes = "Faster video start." });
-        try
-        {
-            typeof(AppUpdateGate).GetField("_checkedThisLaunch", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
-            var h = Driver.StartSignedIn();
-            Assert.StartsWith("[alert] Update Required: A new version (7.1) is available. Please update to continue.", Dialog(h));
-            Assert.Contains("Faster video start.", Dialog(h));
-            h.Answer("Update Now");
-            Assert.Contains(new Uri("https://portal.example/download/mac"), h.Recorder.Calls.OfType<Uri>());
-            Assert.StartsWith("[alert] Update Required", Dialog(h));
-        }
-        finally { Reset(); }
+        typeof(AppUpdateGate).GetField("_checkedThisLaunch", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        var h = Driver.StartSignedIn(before: _ => Driver.StandIn(HttpMethod.Post, "_test/app-versions", new { platformKey = "maccatalyst", platformName = "macOS",
+            latestVersion = "7.1", minSupportedVersion = "6.0", isMandatoryUpdate = true, updateUrl = "https://portal.example/download/mac", releaseNotes = "Faster video start." }));
+        Assert.StartsWith("[alert] Update Required: A new version (7.1) is available. Please update to continue.", h.Dialog());
+        Assert.Contains("Faster video start.", h.Dialog());
+        h.Answer("Update Now");
+        Assert.Contains(new Uri("https://portal.example/download/mac"), h.Recorder.Calls.OfType<Uri>());
+        Assert.StartsWith("[alert] Update Required", h.Dialog());
     }
 
     [Fact]
@@ -319,7 +276,7 @@ public class SignInTests
         h.Tap("SettingsNavItem");
         h.Tap("AboutTabItem");
         h.Tap("Check for Updates");
-        Assert.StartsWith("[alert] You're up to date", Dialog(h));
+        Assert.StartsWith("[alert] You're up to date", h.Dialog());
     }
 
     [Fact]
@@ -334,7 +291,7 @@ public class SignInTests
         h.Tap("LogoutButton");
         h.Answer("Log out");
         h.Until(() => h.CurrentPage is LoginPage, "the login screen");
-        Assert.Equal("logout", Session(session).GetProperty("endReason").GetString());
+        Assert.Equal("logout", (string?)Session(session)["endReason"]);
         Assert.False(h.SecureStorage.Values.ContainsKey(Token));
         Assert.IsType<LoginPage>(Driver.Start(h).CurrentPage);
     }
@@ -345,6 +302,6 @@ public class SignInTests
         var h = Driver.StartSignedIn();
         var session = ActiveSessionTracker.CurrentSessionId!.Value;
         ((IWindow)h.Window).Destroying();
-        h.Until(() => Session(session).GetProperty("endReason").GetString() == "app_closed", "the session ended");
+        h.Until(() => (string?)Session(session)["endReason"] == "app_closed", "the session ended");
     }
 }

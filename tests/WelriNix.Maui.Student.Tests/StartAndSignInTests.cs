@@ -19,7 +19,7 @@ public class StartAndSignInTests
         Assert.IsType<Pages.LoginPage>(h.CurrentPage);
 
         h.SignIn();
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the main layout");
+        h.UntilMain();
         h.UntilShows("Welcome back, Asha!");
         h.UntilShows("Foundations of Algebra");
     }

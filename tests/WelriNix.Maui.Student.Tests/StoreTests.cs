@@ -1,5 +1,4 @@
-using System.Net.Http.Json;
-using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Headless;
 using WelriNix.Maui.Student.Pages;
@@ -7,20 +6,12 @@ using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
 
-public class StoreTests : IDisposable
+public class StoreTests
 {
-    public void Dispose() => Backend("_test/reset");
-
-    static JsonElement Backend(string path) => Task.Run(async () =>
-    {
-        using var http = new HttpClient();
-        var res = await http.PostAsync("https://api.student-app.example/" + path, null);
-        return (await res.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
-    }).Result;
+    static JsonNode Paid(HeadlessHost h) => Driver.StandIn(HttpMethod.Post, $"_test/orders/{GatewayOrderId(h)}/paid")!;
 
     static HeadlessHost OpenStore()
     {
-        Backend("_test/reset");
         var h = Driver.StartSignedIn();
         AppNavigation.RequestSection("store");
         h.UntilShows("Page 1 of 2");
@@ -169,7 +160,7 @@ public class StoreTests : IDisposable
 
         h.Tap("Browse Store");
         h.Until(() => h.CurrentPage is ProductDetailPage, "the product");
-        h.SecureStorage.Remove("welrinix_auth_token");
+        h.SecureStorage.Remove(Driver.TokenKey);
         h.Tap("AddToCartButton");
         h.UntilShows("[alert] Cart: Please sign in to use the cart.");
     }
@@ -178,8 +169,8 @@ public class StoreTests : IDisposable
     public void Checkout_and_pay_then_see_the_order()
     {
         var h = AtPayment();
-        var paid = Backend($"_test/orders/{GatewayOrderId(h)}/paid");
-        string Get(string name) => paid.GetProperty(name).GetString()!;
+        var paid = Paid(h);
+        string Get(string name) => (string)paid[name]!;
         GatewayNavigates(h, $"rzpresult://success?pid={Get("razorpayPaymentId")}&oid={Get("razorpayOrderId")}&sig={Get("razorpaySignature")}");
         h.Until(() => h.CurrentPage is OrderSuccessPage, "the order success page");
         var screen = h.Screen();
@@ -187,7 +178,7 @@ public class StoreTests : IDisposable
             Assert.Contains(text, screen);
 
         h.Tap("Go to My Courses");
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the main layout");
+        h.UntilMain();
     }
 
     [Fact]
@@ -203,8 +194,8 @@ public class StoreTests : IDisposable
         BackToCheckout(h);
 
         AtPayment(h);
-        var paid = Backend($"_test/orders/{GatewayOrderId(h)}/paid");
-        GatewayNavigates(h, $"rzpresult://success?pid={paid.GetProperty("razorpayPaymentId")}&oid={GatewayOrderId(h)}&sig=forged");
+        var paid = Paid(h);
+        GatewayNavigates(h, $"rzpresult://success?pid={paid["razorpayPaymentId"]}&oid={GatewayOrderId(h)}&sig=forged");
         h.UntilShows("[alert] Payment: Payment verification failed: the signature doesn't match.");
         BackToCheckout(h);
 
@@ -222,7 +213,6 @@ public class StoreTests : IDisposable
     [Fact]
     public void Purchase_history_lists_the_orders()
     {
-        Backend("_test/reset");
         var h = Driver.StartSignedIn();
         h.Tap("PurchaseHistoryNavItem");
         h.UntilShows("Foundations of Algebra");
@@ -235,8 +225,7 @@ public class StoreTests : IDisposable
     [Fact]
     public void Purchase_history_shows_empty_and_error_states()
     {
-        var h = Driver.Start().SignIn("limit@example.com");
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the main layout");
+        var h = Driver.StartSignedIn("limit@example.com");
         h.Tap("PurchaseHistoryNavItem");
         h.UntilShows("No purchases yet");
 

@@ -10,9 +10,9 @@ public class SupportTests
 {
     const string Message = "The quiz page freezes when I press Submit.";
 
-    static HeadlessHost OpenSupport()
+    static HeadlessHost OpenSupport(Action<HeadlessHost>? before = null)
     {
-        var h = Driver.StartSignedIn();
+        var h = Driver.StartSignedIn(before: before);
         h.Tap("SupportNavItem");
         h.Until(() => h.Find<ContentView>("SectionHost").Content is SupportSection, "the support section");
         return h;
@@ -23,12 +23,6 @@ public class SupportTests
         var path = Path.Combine(Directory.CreateTempSubdirectory("support-").FullName, name);
         File.WriteAllBytes(path, [.. "%PDF-1.4\n"u8, .. new byte[size]]);
         h.Recorder.NextFile = new FileResult(path, type);
-    }
-
-    static void StandIn(string path)
-    {
-        using var http = new HttpClient();
-        http.PostAsync("https://api.learning.example/" + path, null).Result.EnsureSuccessStatusCode();
     }
 
     static void Fill(HeadlessHost h, string message = Message)
@@ -103,21 +97,16 @@ public class SupportTests
     [Fact]
     public void Recaptcha_asked_for_by_the_config_blocks_submit_until_the_widget_has_a_token()
     {
-        StandIn("_test/recaptcha/contact-form/true");
-        try
-        {
-            var h = OpenSupport();
-            h.Until(() => HeadlessHost.IsShown(h.Find<RecaptchaWebView>("SupportRecaptchaBridge")), "the reCAPTCHA widget");
-            Fill(h);
-            h.Tap("SubmitButton");
-            h.UntilShows("Please complete the verification check above before submitting.");
+        var h = OpenSupport(_ => Driver.StandIn(HttpMethod.Post, "_test/recaptcha/contact-form/true"));
+        h.Until(() => HeadlessHost.IsShown(h.Find<RecaptchaWebView>("SupportRecaptchaBridge")), "the reCAPTCHA widget");
+        Fill(h);
+        h.Tap("SubmitButton");
+        h.UntilShows("Please complete the verification check above before submitting.");
 
-            h.EvaluateJavaScript = js => js.Contains("welsatroRecaptchaToken") ? "token-from-the-widget" : null;
-            h.Loop.Pump(1500);
-            h.Tap("SubmitButton");
-            h.UntilShows("has been submitted!");
-        }
-        finally { StandIn("_test/recaptcha/contact-form/false"); }
+        h.EvaluateJavaScript = js => js.Contains("welsatroRecaptchaToken") ? "token-from-the-widget" : null;
+        h.Loop.Pump(1500);
+        h.Tap("SubmitButton");
+        h.UntilShows("has been submitted!");
     }
 
     [Fact]
@@ -138,6 +127,6 @@ public class SupportTests
         var image = ((IVisualTreeElement)h.CurrentPage).GetVisualTreeDescendants().OfType<Image>().Single();
         Assert.EndsWith("/player-error.png", ((UriImageSource)image.Source).Uri.AbsoluteUri);
         h.Tap(h.WithText("✕")!);
-        h.Until(() => h.CurrentPage is Layout.MainLayout, "the support section again");
+        h.UntilMain("the support section again");
     }
 }
