@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using WelriNix.Maui.Student.Services.Offline;
 
 namespace WelriNix.Maui.Student.Components;
 
@@ -41,15 +42,7 @@ public static class RecaptchaLocalServer
         try
         {
             if (_listener is not null) return _port;
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://localhost:{_port}/");
-            listener.Start();
-            _listener = listener;
-            _ = Task.Run(ServeLoopAsync);
+            _listener = LocalHttpListener.Start(HandleRequestAsync, out _port);
             return _port;
         }
         finally
@@ -58,53 +51,25 @@ public static class RecaptchaLocalServer
         }
     }
 
-    private static async Task ServeLoopAsync()
-    {
-        while (_listener is { IsListening: true } listener)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await listener.GetContextAsync();
-            }
-            catch (Exception)
-            {
-                break;
-            }
-            _ = Task.Run(() => HandleRequestAsync(context));
-        }
-    }
-
     private static async Task HandleRequestAsync(HttpListenerContext context)
     {
-        try
+        var q = context.Request.QueryString;
+        // Values reach the script as JSON strings, which also escapes any "<" in them.
+        string? html = context.Request.Url?.AbsolutePath switch
         {
-            var q = context.Request.QueryString;
-            // Values reach the script as JSON strings, which also escapes any "<" in them.
-            string? html = context.Request.Url?.AbsolutePath switch
-            {
-                "/live" when !string.IsNullOrEmpty(q["v"]) => LivePlayerHtml.Replace("__VIDEO_ID__", JsonSerializer.Serialize(q["v"])),
-                "/recaptcha" when !string.IsNullOrEmpty(q["k"]) => RecaptchaHtml.Replace("__SITE_KEY__", JsonSerializer.Serialize(q["k"])),
-                _ => null,
-            };
-            if (html is null)
-            {
-                context.Response.StatusCode = 404;
-                return;
-            }
-            byte[] bytes = Encoding.UTF8.GetBytes(html);
-            context.Response.ContentType = "text/html; charset=utf-8";
-            context.Response.ContentLength64 = bytes.Length;
-            await context.Response.OutputStream.WriteAsync(bytes);
-        }
-        catch (Exception)
+            "/live" when !string.IsNullOrEmpty(q["v"]) => LivePlayerHtml.Replace("__VIDEO_ID__", JsonSerializer.Serialize(q["v"])),
+            "/recaptcha" when !string.IsNullOrEmpty(q["k"]) => RecaptchaHtml.Replace("__SITE_KEY__", JsonSerializer.Serialize(q["k"])),
+            _ => null,
+        };
+        if (html is null)
         {
-            try { context.Response.StatusCode = 500; } catch (Exception) { }
+            context.Response.StatusCode = 404;
+            return;
         }
-        finally
-        {
-            try { context.Response.OutputStream.Close(); } catch (Exception) { }
-        }
+        byte[] bytes = Encoding.UTF8.GetBytes(html);
+        context.Response.ContentType = "text/html; charset=utf-8";
+        context.Response.ContentLength64 = bytes.Length;
+        await context.Response.OutputStream.WriteAsync(bytes);
     }
 
     private const string LivePlayerHtml = @"<!DOCTYPE html><html><head><meta name=""viewport"" content=""width=device-width,initial-scale=1""><style>html,body{margin:0;width:100%;height:100%;background:#000;overflow:hidden}#p{width:100%;height:100%}</style></head><body><div id=""p""></div><script>

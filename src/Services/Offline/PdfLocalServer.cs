@@ -40,15 +40,7 @@ public static class PdfLocalServer
         try
         {
             if (_listener is not null) return _port;
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://localhost:{_port}/");
-            listener.Start();
-            _listener = listener;
-            _ = Task.Run(ServeLoopAsync);
+            _listener = LocalHttpListener.Start(HandleRequestAsync, out _port);
             return _port;
         }
         finally
@@ -57,50 +49,22 @@ public static class PdfLocalServer
         }
     }
 
-    private static async Task ServeLoopAsync()
-    {
-        while (_listener is { IsListening: true } listener)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await listener.GetContextAsync();
-            }
-            catch (Exception)
-            {
-                break;
-            }
-            _ = Task.Run(() => HandleRequestAsync(context));
-        }
-    }
-
     private static async Task HandleRequestAsync(HttpListenerContext context)
     {
-        try
+        // Expected: /pdf/{id}.pdf
+        string[] parts = (context.Request.Url?.AbsolutePath ?? string.Empty).Trim('/').Split('/');
+        if (parts.Length == 2 && parts[0] == "pdf"
+            && ServedFiles.TryGetValue(Path.GetFileNameWithoutExtension(parts[1]), out string? path)
+            && File.Exists(path))
         {
-            // Expected: /pdf/{id}.pdf
-            string[] parts = (context.Request.Url?.AbsolutePath ?? string.Empty).Trim('/').Split('/');
-            if (parts.Length == 2 && parts[0] == "pdf"
-                && ServedFiles.TryGetValue(Path.GetFileNameWithoutExtension(parts[1]), out string? path)
-                && File.Exists(path))
-            {
-                await using var file = File.OpenRead(path);
-                context.Response.ContentType = "application/pdf";
-                context.Response.ContentLength64 = file.Length;
-                await file.CopyToAsync(context.Response.OutputStream);
-            }
-            else
-            {
-                context.Response.StatusCode = 404;
-            }
+            await using var file = File.OpenRead(path);
+            context.Response.ContentType = "application/pdf";
+            context.Response.ContentLength64 = file.Length;
+            await file.CopyToAsync(context.Response.OutputStream);
         }
-        catch (Exception)
+        else
         {
-            try { context.Response.StatusCode = 500; } catch (Exception) { }
-        }
-        finally
-        {
-            try { context.Response.OutputStream.Close(); } catch (Exception) { }
+            context.Response.StatusCode = 404;
         }
     }
 }

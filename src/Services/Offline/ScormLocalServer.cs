@@ -61,15 +61,7 @@ public sealed class ScormLocalServer : IAsyncDisposable
             }
         }
 
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://localhost:{port}/");
-        listener.Start();
-        _listener = listener;
-        _ = Task.Run(() => ServeLoopAsync(listener));
+        _listener = LocalHttpListener.Start(HandleRequestAsync, out int port);
         return $"http://localhost:{port}/{entryPoint.TrimStart('/')}";
     });
 
@@ -81,91 +73,63 @@ public sealed class ScormLocalServer : IAsyncDisposable
         return ValueTask.CompletedTask;
     }
 
-    private async Task ServeLoopAsync(HttpListener listener)
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await listener.GetContextAsync();
-            }
-            catch (Exception)
-            {
-                break;
-            }
-            _ = Task.Run(() => HandleRequestAsync(context));
-        }
-    }
-
     private async Task HandleRequestAsync(HttpListenerContext context)
     {
-        try
+        string path = Uri.UnescapeDataString((context.Request.Url?.AbsolutePath ?? string.Empty).TrimStart('/'));
+        if (path.StartsWith("__scorm/", StringComparison.Ordinal) && context.Request.HttpMethod == "POST")
         {
-            string path = Uri.UnescapeDataString((context.Request.Url?.AbsolutePath ?? string.Empty).TrimStart('/'));
-            if (path.StartsWith("__scorm/", StringComparison.Ordinal) && context.Request.HttpMethod == "POST")
+            using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
+            string body = await reader.ReadToEndAsync();
+            switch (path["__scorm/".Length..])
             {
-                using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-                string body = await reader.ReadToEndAsync();
-                switch (path["__scorm/".Length..])
-                {
-                    case "set":
-                        if (JsonSerializer.Deserialize<string[]>(body) is { Length: 2 } pair)
-                            ScormValueSet?.Invoke(pair[0], pair[1]);
-                        break;
-                    case "commit":
-                        ScormCommit?.Invoke();
-                        break;
-                    case "finish":
-                        ScormFinish?.Invoke();
-                        break;
-                    default:
-                        context.Response.StatusCode = 404;
-                        break;
-                }
-                return;
+                case "set":
+                    if (JsonSerializer.Deserialize<string[]>(body) is { Length: 2 } pair)
+                        ScormValueSet?.Invoke(pair[0], pair[1]);
+                    break;
+                case "commit":
+                    ScormCommit?.Invoke();
+                    break;
+                case "finish":
+                    ScormFinish?.Invoke();
+                    break;
+                default:
+                    context.Response.StatusCode = 404;
+                    break;
             }
+            return;
+        }
 
-            if (!_files.TryGetValue(path, out byte[]? bytes))
-            {
-                context.Response.StatusCode = 404;
-                return;
-            }
+        if (!_files.TryGetValue(path, out byte[]? bytes))
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
 
-            string ext = Path.GetExtension(path).ToLowerInvariant();
-            if (ext is ".html" or ".htm")
-            {
-                string html = Encoding.UTF8.GetString(bytes);
-                Match head = Regex.Match(html, @"<head\b[^>]*>", RegexOptions.IgnoreCase);
-                bytes = Encoding.UTF8.GetBytes(html.Insert(head.Success ? head.Index + head.Length : 0, ApiShim));
-            }
-            context.Response.ContentType = ext switch
-            {
-                ".html" or ".htm" => "text/html; charset=utf-8",
-                ".js" => "application/javascript",
-                ".css" => "text/css",
-                ".json" => "application/json",
-                ".xml" => "application/xml",
-                ".svg" => "image/svg+xml",
-                ".png" => "image/png",
-                ".jpg" or ".jpeg" => "image/jpeg",
-                ".gif" => "image/gif",
-                ".mp4" => "video/mp4",
-                ".mp3" => "audio/mpeg",
-                ".woff" => "font/woff",
-                ".woff2" => "font/woff2",
-                _ => "application/octet-stream",
-            };
-            context.Response.ContentLength64 = bytes.Length;
-            await context.Response.OutputStream.WriteAsync(bytes);
-        }
-        catch (Exception)
+        string ext = Path.GetExtension(path).ToLowerInvariant();
+        if (ext is ".html" or ".htm")
         {
-            try { context.Response.StatusCode = 500; } catch (Exception) { }
+            string html = Encoding.UTF8.GetString(bytes);
+            Match head = Regex.Match(html, @"<head\b[^>]*>", RegexOptions.IgnoreCase);
+            bytes = Encoding.UTF8.GetBytes(html.Insert(head.Success ? head.Index + head.Length : 0, ApiShim));
         }
-        finally
+        context.Response.ContentType = ext switch
         {
-            try { context.Response.OutputStream.Close(); } catch (Exception) { }
-        }
+            ".html" or ".htm" => "text/html; charset=utf-8",
+            ".js" => "application/javascript",
+            ".css" => "text/css",
+            ".json" => "application/json",
+            ".xml" => "application/xml",
+            ".svg" => "image/svg+xml",
+            ".png" => "image/png",
+            ".jpg" or ".jpeg" => "image/jpeg",
+            ".gif" => "image/gif",
+            ".mp4" => "video/mp4",
+            ".mp3" => "audio/mpeg",
+            ".woff" => "font/woff",
+            ".woff2" => "font/woff2",
+            _ => "application/octet-stream",
+        };
+        context.Response.ContentLength64 = bytes.Length;
+        await context.Response.OutputStream.WriteAsync(bytes);
     }
 }
