@@ -608,8 +608,8 @@ public partial class LoginPage : ContentPage
         PasswordToggleIcon.Open = false;
         HideStatus();
         _loginCaptchaToken = null;
-        GoogleButtonBorder.IsVisible = true;
-        LoginEmailDividerGrid.IsVisible = true;
+        GoogleButtonBorder.IsVisible = !AppPlatform.IsApple;
+        LoginEmailDividerGrid.IsVisible = !AppPlatform.IsApple;
         LoginHeadingSection.IsVisible = true;
         AuthTabsBar.IsVisible = true;
         PasswordLoginContainer.IsVisible = true;

@@ -41,8 +41,8 @@ public partial class LoginPage : ContentPage
 	{
 		ResetForgotPasswordState();
 
-		GoogleButtonBorder.IsVisible = true;
-		LoginEmailDividerGrid.IsVisible = true;
+		GoogleButtonBorder.IsVisible = !AppPlatform.IsApple;
+		LoginEmailDividerGrid.IsVisible = !AppPlatform.IsApple;
 		LoginHeadingSection.IsVisible = true;
 		AuthTabsBar.IsVisible = true;
 

@@ -194,12 +194,6 @@ public partial class LoginPage : ContentPage
 			return;
 		}
 
-		if (string.IsNullOrWhiteSpace(RegisterPhoneEntry.Text))
-		{
-			ShowRegisterStatus("Please enter your mobile number.");
-			return;
-		}
-
 		var password = RegisterPasswordEntry.Text;
 		var confirmPassword = RegisterConfirmPasswordEntry.Text;
 
@@ -225,12 +219,6 @@ public partial class LoginPage : ContentPage
 			return;
 		}
 
-		if (!RegisterTermsCheckBox.IsChecked)
-		{
-			ShowRegisterStatus("Please accept the terms to continue.");
-			return;
-		}
-
 		// The inline check is shown whenever the server has a site key, so its token is then needed.
 		if (!string.IsNullOrEmpty(_recaptchaConfig?.SiteKey) && string.IsNullOrWhiteSpace(_registerCaptchaToken))
 		{
@@ -238,6 +226,8 @@ public partial class LoginPage : ContentPage
 			return;
 		}
 
+		// Disabled before the request so the handler cannot be re-entered while the request is
+		// pending.
 		_isSendingOtp = true;
 		SendOtpButtonLabel.Text = "Sending…";
 		SendRegisterOtpButtonBorder.IsEnabled = false;
@@ -253,6 +243,7 @@ public partial class LoginPage : ContentPage
 			});
 			if (!success)
 			{
+				// The server message, when present, wins.
 				ShowRegisterStatus(error ?? "Couldn't send the codes. Please try again.");
 				// The token was spent on this attempt, so a new check is needed for the next one.
 				RefreshRegisterCaptcha();
@@ -279,6 +270,7 @@ public partial class LoginPage : ContentPage
 		}
 		finally
 		{
+			// Restored whatever the result, so every outcome leaves the button usable.
 			_isSendingOtp = false;
 			SendOtpButtonLabel.Text = "Send OTP";
 			SendRegisterOtpButtonBorder.IsEnabled = true;
@@ -300,13 +292,6 @@ public partial class LoginPage : ContentPage
 		if (string.IsNullOrWhiteSpace(emailOtp) || (phoneOtp is not null && string.IsNullOrWhiteSpace(phoneOtp)))
 		{
 			ShowRegisterOtpStatus("Please enter the verification code.");
-			return;
-		}
-
-		// The recipients are the ones the codes went to; they are null after ResetRegisterFormState.
-		if (string.IsNullOrWhiteSpace(_registerOtpEmail) || string.IsNullOrWhiteSpace(_registerOtpPhone))
-		{
-			ShowRegisterOtpStatus("Please go back and re-enter your details.");
 			return;
 		}
 

@@ -160,7 +160,7 @@ public static partial class AccountEndpoints
         {
             var recipient = body.Recipient?.Trim() ?? "";
             if (ResetUser(body.Channel, recipient, store) is null)
-                return Api.Fail(404, body.Channel == "sms" ? "No account found with that mobile number." : "No account found with that email address.");
+                return Api.FailBool(404, body.Channel == "sms" ? "No account found with that mobile number." : "No account found with that email address.");
             codes.Send("reset", recipient, recipient);
             return Api.Ok(true, "Reset code sent.");
         });
@@ -173,11 +173,11 @@ public static partial class AccountEndpoints
         auth.MapPost("reset-password-otp", (ResetOtpRequest body, Store store, AccountStore codes) =>
         {
             var recipient = body.Recipient?.Trim() ?? "";
-            if ((body.NewPassword?.Length ?? 0) < 8) return Api.Fail(400, "Password must be at least 8 characters.");
-            if (body.NewPassword != body.ConfirmPassword) return Api.Fail(400, "Passwords don't match.");
+            if ((body.NewPassword?.Length ?? 0) < 8) return Api.FailBool(400, "Password must be at least 8 characters.");
+            if (body.NewPassword != body.ConfirmPassword) return Api.FailBool(400, "Passwords don't match.");
             if (ResetUser(body.Channel, recipient, store) is not { } user
                 || codes.Check("reset", recipient, body.OtpCode, mustBeVerified: true) is null)
-                return Api.Fail(400, WrongCode);
+                return Api.FailBool(400, WrongCode);
             store.SetPassword(user, body.NewPassword!);
             store.ClearLoginFailures(recipient);
             return Api.Ok(true, "Your password has been reset. Please log in with your new password.");
@@ -191,7 +191,7 @@ public static partial class AccountEndpoints
         me.MapPost("verify-phone-send-otp", (PhoneOtpRequest body, HttpContext ctx, AccountStore codes) =>
         {
             var phone = body.PhoneNumber?.Trim() ?? "";
-            if (!E164().IsMatch(phone)) return Api.Fail(400, "Enter a valid mobile number with its country code.");
+            if (!E164().IsMatch(phone)) return Api.FailBool(400, "Enter a valid mobile number with its country code.");
             codes.Send("phone", ctx.CurrentUser().Id.ToString(), phone);
             return Api.Ok(true, "Code sent to your mobile number.");
         });
@@ -199,7 +199,7 @@ public static partial class AccountEndpoints
         me.MapPost("verify-phone-confirm", (PhoneOtpRequest body, HttpContext ctx, Store store, AccountStore codes) =>
         {
             var user = ctx.CurrentUser();
-            if (codes.Check("phone", user.Id.ToString(), body.Code) is not { } phone) return Api.Fail(400, WrongCode);
+            if (codes.Check("phone", user.Id.ToString(), body.Code) is not { } phone) return Api.FailBool(400, WrongCode);
             store.ConfirmPhone(user, phone);
             return Api.Ok(true, "Your mobile number is verified.");
         });

@@ -102,7 +102,7 @@ public static class PlayerEndpoints
             !x.Content.ContentType.Equals("scorm", StringComparison.OrdinalIgnoreCase)
                 ? Api.Fail(400, "This content is not a SCORM package.")
                 : Api.Ok(new ScormPlaybackDto(ccid, x.Content.ContentId, x.Content.Title, $"{MediaBase}api/playback/scorm-package/{ccid}?t={store.MediaToken(ccid, 0)}",
-                    Convert.ToHexString(store.ContentKey(ccid)), "index.html", "1.2", a.WatermarkEnabled, a.WatermarkText, store.ScormPackage(x.Content).Length))));
+                    Convert.ToHexString(store.ContentKey(ccid)), "index.html", "1.2", a.WatermarkEnabled, Watermark(a.WatermarkText, ctx.CurrentUser()), store.ScormPackage(x.Content).Length))));
 
         // The tree of one course level, with the contents (of the user's courses) tagged to it.
         api.MapGet("CourseLevels/tree", (Guid courseLevelId, bool? includeContents, HttpContext ctx, Store store) =>
@@ -136,6 +136,12 @@ public static class PlayerEndpoints
 
     private static Dictionary<string, string> QualityUrls(int ccid, string token) =>
         new[] { "index" }.Concat(VideoQualities).ToDictionary(q => q, q => $"{MediaBase}hls/{ccid}/{(q == "index" ? "master" : q)}.m3u8?t={token}");
+
+    /// <summary>The SCORM answer carries the watermark resolved for the user: each token (email, phone, name) replaced by its value.</summary>
+    private static string? Watermark(string? tokens, User u) => tokens is null ? null : string.Join(" + ", tokens
+        .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        .Select(t => t.ToLowerInvariant() switch { "email" => u.Email, "phone" => u.PhoneNumber, "name" => u.FullName, _ => null })
+        .Where(v => !string.IsNullOrWhiteSpace(v)));
 
     private static string Capitalize(string s) => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..];
 

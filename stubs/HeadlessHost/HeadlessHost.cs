@@ -4,6 +4,7 @@
 // a recorded launcher/share/pickers, and lets a script or test drive the screens by x:Name.
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Text.Json;
 using System.Web;
 using Microsoft.Maui.Animations;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
@@ -87,22 +88,35 @@ public sealed class ElementHandler() : ElementHandler<IElement, object>(new Prop
 }
 
 // ---- Essentials stand-ins (registered in DI; MauiAppBuilder.Build copies them into the static facades) ----
+/// In memory; given a file (HEADLESS_DATA), also kept there after each change and read back at the next start.
 public sealed class MemPreferences : IPreferences
 {
     readonly ConcurrentDictionary<(string?, string), object> _d = new();
+    readonly string? _file;
+    public MemPreferences(string? file = null)
+    {
+        _file = file;
+        if (File.Exists(file))
+            foreach (var (shared, key, type, value) in JsonSerializer.Deserialize<List<(string?, string, string, string)>>(File.ReadAllText(file), Stored)!)
+                _d[(shared, key)] = JsonSerializer.Deserialize(value, Type.GetType(type)!)!;
+    }
+    static readonly JsonSerializerOptions Stored = new() { IncludeFields = true };
+    void Save() { if (_file != null) File.WriteAllText(_file, JsonSerializer.Serialize(_d.Select(p => (p.Key.Item1, p.Key.Item2, p.Value.GetType().FullName!, JsonSerializer.Serialize(p.Value))).ToList(), Stored)); }
     public bool ContainsKey(string key, string? shared = null) => _d.ContainsKey((shared, key));
-    public void Remove(string key, string? shared = null) => _d.TryRemove((shared, key), out _);
-    public void Clear(string? shared = null) { foreach (var k in _d.Keys.Where(k => k.Item1 == shared)) _d.TryRemove(k, out _); }
-    public void Set<T>(string key, T value, string? shared = null) { if (value is null) Remove(key, shared); else _d[(shared, key)] = value; }
+    public void Remove(string key, string? shared = null) { _d.TryRemove((shared, key), out _); Save(); }
+    public void Clear(string? shared = null) { foreach (var k in _d.Keys.Where(k => k.Item1 == shared)) _d.TryRemove(k, out _); Save(); }
+    public void Set<T>(string key, T value, string? shared = null) { if (value is null) Remove(key, shared); else { _d[(shared, key)] = value; Save(); } }
     public T Get<T>(string key, T defaultValue, string? shared = null) => _d.TryGetValue((shared, key), out var v) && v is T t ? t : defaultValue;
 }
-public sealed class MemSecureStorage : ISecureStorage
+/// In memory; given a file (HEADLESS_DATA), also kept there in plain text, as the device's keychain would keep it.
+public sealed class MemSecureStorage(string? file = null) : ISecureStorage
 {
-    public readonly ConcurrentDictionary<string, string> Values = new();
+    public readonly ConcurrentDictionary<string, string> Values = File.Exists(file) ? JsonSerializer.Deserialize<ConcurrentDictionary<string, string>>(File.ReadAllText(file))! : new();
+    void Save() { if (file != null) File.WriteAllText(file, JsonSerializer.Serialize(Values)); }
     public Task<string?> GetAsync(string key) => Task.FromResult(Values.TryGetValue(key, out var v) ? v : null);
-    public Task SetAsync(string key, string value) { Values[key] = value; return Task.CompletedTask; }
-    public bool Remove(string key) => Values.TryRemove(key, out _);
-    public void RemoveAll() => Values.Clear();
+    public Task SetAsync(string key, string value) { Values[key] = value; Save(); return Task.CompletedTask; }
+    public bool Remove(string key) { var removed = Values.TryRemove(key, out _); Save(); return removed; }
+    public void RemoveAll() { Values.Clear(); Save(); }
 }
 public sealed class DirFileSystem(string root) : IFileSystem
 {
@@ -139,7 +153,8 @@ public sealed class FakeDeviceInfo : IDeviceInfo
     public Version Version => Version.Parse(VersionString);
     public DevicePlatform Platform { get; set; } = DevicePlatform.Create(Env("HEADLESS_PLATFORM", "MacCatalyst") switch
     { var p when p.Equals("ios", StringComparison.OrdinalIgnoreCase) => "iOS", var p when p.Equals("maccatalyst", StringComparison.OrdinalIgnoreCase) => "MacCatalyst", var p => char.ToUpperInvariant(p[0]) + p[1..].ToLowerInvariant() });
-    public DeviceIdiom Idiom { get; set; } = DeviceIdiom.Create(Env("HEADLESS_IDIOM", "Desktop"));
+    public DeviceIdiom Idiom { get; set; } = new[] { DeviceIdiom.Phone, DeviceIdiom.Tablet, DeviceIdiom.Desktop, DeviceIdiom.TV, DeviceIdiom.Watch }
+        .FirstOrDefault(i => i.ToString().Equals(Env("HEADLESS_IDIOM", "Desktop"), StringComparison.OrdinalIgnoreCase), DeviceIdiom.Create(Env("HEADLESS_IDIOM", "Desktop")));
     public DeviceType DeviceType { get; set; } = DeviceType.Virtual;
     static string Env(string name, string fallback) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : fallback;
 }
@@ -247,12 +262,14 @@ public sealed class HeadlessHost : IPlatformApplication
 
     /// previous: a host whose stored preferences, secure storage and files carry over, as on a device
     /// between two starts of the app.
+    /// HEADLESS_DATA=DIR keeps them in DIR, where the next start finds them; unset, each start begins empty.
     HeadlessHost(HeadlessHost? previous)
     {
         Ticker = new(Loop);
-        Preferences = previous?.Preferences ?? new();
-        SecureStorage = previous?.SecureStorage ?? new();
-        FileSystem = previous?.FileSystem ?? new(Directory.CreateTempSubdirectory("headless-").FullName);
+        var data = Environment.GetEnvironmentVariable("HEADLESS_DATA") is { Length: > 0 } dir ? Directory.CreateDirectory(dir).FullName : null;
+        Preferences = previous?.Preferences ?? new(data is null ? null : Path.Combine(data, "preferences.json"));
+        SecureStorage = previous?.SecureStorage ?? new(data is null ? null : Path.Combine(data, "secure-storage.json"));
+        FileSystem = previous?.FileSystem ?? new(data ?? Directory.CreateTempSubdirectory("headless-").FullName);
     }
 
     /// createMauiApp = the app's MauiProgram.CreateMauiApp, given a hook that it calls just before builder.Build().
@@ -315,19 +332,52 @@ public sealed class HeadlessHost : IPlatformApplication
         }
     }
 
-    /// By x:Name: the page's name scope, else a visible descendant whose StyleId (= x:Name) matches.
+    /// By x:Name: the page's name scope, else a visible descendant named so (Names).
     public T Find<T>(string name, Element? root = null) where T : Element
         => TryFind<T>(name, root) ?? (WithText(name, root) as T) ?? throw new KeyNotFoundException($"{typeof(T).Name} '{name}' on {(root ?? CurrentPage).GetType().Name}");
     public T? TryFind<T>(string name, Element? root = null) where T : Element
     {
         root ??= CurrentPage;
-        var all = ((IVisualTreeElement)root).GetVisualTreeDescendants().OfType<T>().Where(e => e.StyleId == name).ToList();
+        var all = Names(root).Where(n => n.Value == name).Select(n => n.Key).OfType<T>().ToList();
         return all.FirstOrDefault(IsShown) ?? root.FindByName<T>(name) ?? all.FirstOrDefault();
     }
+
+    /// The named elements under root, in tree order: by StyleId (= x:Name), else by the field or property
+    /// of the app's page or view that holds the element (what x:Name gives XAML, for views built in code).
+    public static Dictionary<Element, string> Names(Element root)
+    {
+        var tree = ((IVisualTreeElement)root).GetVisualTreeDescendants().OfType<Element>().ToList();
+        var held = new Dictionary<Element, string>();
+        foreach (var owner in tree)
+            foreach (var m in HeldMembers(owner.GetType()))
+            {
+                object? value;
+                try { value = m is FieldInfo f ? f.GetValue(owner) : ((PropertyInfo)m).GetValue(owner); } catch { continue; }
+                if (value is Element e) held.TryAdd(e, m.Name);
+            }
+        var names = new Dictionary<Element, string>();
+        foreach (var e in tree)
+            if (!string.IsNullOrEmpty(e.StyleId) && e.StyleId != e.GetType().FullName) names[e] = e.StyleId;
+            else if (held.TryGetValue(e, out var name)) names[e] = name;
+        return names;
+    }
+    static readonly ConcurrentDictionary<Type, MemberInfo[]> Held = new();
+    static MemberInfo[] HeldMembers(Type type) => Held.GetOrAdd(type, t =>
+    {
+        const BindingFlags Own = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        var members = new List<MemberInfo>();
+        for (; t != null && t.Assembly != typeof(Element).Assembly; t = t.BaseType)
+            members.AddRange(t.GetFields(Own).Where(f => typeof(Element).IsAssignableFrom(f.FieldType) && !f.Name.Contains('<')));
+        for (t = type; t != null && t.Assembly != typeof(Element).Assembly; t = t.BaseType)
+            members.AddRange(t.GetProperties(Own).Where(p => typeof(Element).IsAssignableFrom(p.PropertyType) && p.GetIndexParameters().Length == 0 && p.CanRead));
+        return [.. members];
+    });
+
     /// A visible label or button that shows this text (for links that carry no x:Name).
-    public Element? WithText(string text, Element? root = null)
+    public Element? WithText(string text, Element? root = null) => AllWithText(text, root).FirstOrDefault();
+    public IEnumerable<Element> AllWithText(string text, Element? root = null)
         => ((IVisualTreeElement)(root ?? CurrentPage)).GetVisualTreeDescendants().OfType<Element>()
-            .FirstOrDefault(e => IsShown(e) && ((e as Label)?.Text == text || (e as Button)?.Text == text));
+            .Where(e => IsShown(e) && ((e as Label)?.Text == text || (e as Button)?.Text == text));
     public static bool IsShown(Element e)
     {
         for (Element? p = e; p != null; p = p.Parent)
@@ -351,9 +401,10 @@ public sealed class HeadlessHost : IPlatformApplication
                 var prop = e.GetType().GetProperty("Text") is { CanWrite: true } t ? t : e.GetType().GetProperty("Code");
                 if (prop is { CanWrite: true }) prop.SetValue(e, text);
                 else
-                {   // a control made of boxes: fill its entries one character each
-                    var boxes = ((IVisualTreeElement)e).GetVisualTreeDescendants().OfType<Entry>().ToList();
-                    for (var i = 0; i < boxes.Count; i++) boxes[i].Text = i < text.Length ? text[i].ToString() : "";
+                {   // a container with one field types into it; a control made of boxes fills its entries one character each
+                    var boxes = ((IVisualTreeElement)e).GetVisualTreeDescendants().OfType<InputView>().Where(IsShown).ToList();
+                    if (boxes.Count == 1) boxes[0].Text = text;
+                    else for (var i = 0; i < boxes.Count; i++) boxes[i].Text = i < text.Length ? text[i].ToString() : "";
                 }
                 break;
         }

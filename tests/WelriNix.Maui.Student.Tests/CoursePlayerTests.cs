@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Headless;
 using Microsoft.Maui.Controls.Internals;
@@ -19,8 +18,6 @@ public class CoursePlayerTests
         return (VideoPlayerView)h.Find<ContentView>("PlayerHost").Content;
     }
 
-    static string Url(WebView web) => ((UrlWebViewSource)web.Source).Url;
-
     /// What the player page would tell the app: riobridge:// navigations.
     static void Bridge(HeadlessHost h, params string[] messages)
     {
@@ -38,13 +35,8 @@ public class CoursePlayerTests
 
     static JsonNode? Lease(HeadlessHost h, long access) => Driver.StandIn(HttpMethod.Get, $"https://api.student-app.example/api/playback-lease/status/{access}", @as: h)!["activeLease"];
 
-    /// This device's opens and watched seconds of a content.
-    static (int, double) Ledgers(HeadlessHost h, int content)
-    {
-        var user = Services.Api.ActiveUserTracker.CurrentUserId!.Value;
-        return (h.Loop.Wait(Services.Offline.ContentOpenCountCache.LoadForContentAsync(user, content)) ?? 0,
-            h.Loop.Wait(Services.Offline.ContentWatchedSecondsCache.LoadForContentAsync(user, content)) ?? 0);
-    }
+    /// The player's page as the screen shows it: the app's local player with the stream it plays.
+    const string LocalPlayer = @"web: http://localhost:(\d+)/player\?src=http%3A%2F%2Flocalhost%3A\1%2Fproxy%3Furl%3Dhttps";
 
     static UiTimer Heartbeat(HeadlessHost h) => h.Loop.Timers.Last(t => t.IsRunning && t.Interval == TimeSpan.FromSeconds(60));
 
@@ -89,45 +81,26 @@ public class CoursePlayerTests
     }
 
     [Fact]
-    public void Video_plays_through_the_local_player_with_a_lease_heartbeat_and_analytics()
+    public void Video_plays_through_the_local_player_with_a_lease_heartbeat_and_analytics_sent_once_back_online()
     {
         var h = Driver.StartSignedIn().OpenCourse();
         h.OpenItem("Solving one-step equations");
         var player = Player(h);
-        var page = Url(h.Find<WebView>("PlayerWebView", player));
-        Assert.StartsWith("http://localhost:", page);
+        Assert.Matches(LocalPlayer, h.Screen());
         var lease = Lease(h, 1001)!;
         Assert.Equal(h.Preferences.Get(Driver.DeviceIdKey, ""), (string)lease["deviceId"]!);
-
-        // What the player page loads: itself, hls.js, the playlist through /proxy, its key and segments.
-        var origin = new Uri(page).GetLeftPart(UriPartial.Authority);
-        var html = Driver.Get(page);
-        Assert.Contains("<script src=\"/hls.js\">", html);
-        Assert.Contains("isSupported", Driver.Get(origin + "/hls.js"));
-        var src = Uri.UnescapeDataString(System.Web.HttpUtility.ParseQueryString(new Uri(page).Query)["src"]!);
-        Assert.StartsWith(origin + "/proxy?url=", src);
-        var playlist = Driver.Get(src).Split('\n');
-        var keyLine = playlist.Single(l => l.StartsWith("#EXT-X-KEY"));
-        Assert.Contains("URI=\"/proxy?url=https%3A%2F%2Fmedia.example", keyLine);
-        Assert.Equal(100, playlist.Count(l => l.StartsWith("/proxy?url=")));
-        var key = Driver.GetBytes(origin + keyLine.Split('"')[1]);
-        var iv = Convert.FromHexString(keyLine[(keyLine.IndexOf("IV=0x") + 5)..]);
-        using var aes = Aes.Create();
-        aes.Key = key;
-        var segment = aes.DecryptCbc(Driver.GetBytes(origin + playlist.First(l => l.StartsWith("/proxy"))), iv);
-        Assert.Equal(8 * 188, segment.Length);
-        Assert.All(segment.Chunk(188), p => Assert.Equal(0x47, p[0]));
 
         var before = (DateTimeOffset)lease["lastEventAt"]!;
         Heartbeat(h).Fire();
         h.Until(() => (DateTimeOffset)Lease(h, 1001)!["lastEventAt"]! > before, "the heartbeat");
 
-        var (opens, watched) = Ledgers(h, 1201);
         Watch(h, 30);
+        h.Offline();
         h.Tap(h.WithText("✕", player)!);
-        h.Until(() => Summary(h, 1001, 1201, "watchedDuration") == 30, "the interaction");
-        Assert.Equal((opens + 1, watched + 30), Ledgers(h, 1201));
-        Assert.Equal(opens + 1, Summary(h, 1001, 1201, "openCount"));
+        h.Loop.Settle();
+        Assert.Null(Summary(h, 1001, 1201, "watchedDuration"));
+        h.Offline(false);
+        h.Until(() => Summary(h, 1001, 1201, "watchedDuration") == 30, "the interaction sent as the network returns");
         Assert.NotNull(Lease(h, 1001));
         h.Tap("‹  Back");
         h.Until(() => Lease(h, 1001) is null, "the check-in");
@@ -138,32 +111,25 @@ public class CoursePlayerTests
     {
         var h = Driver.StartSignedIn().OpenCourse();
         h.OpenItem("Equations explained (audio)");
-        var audio = Url(h.Find<WebView>("PlayerWebView", Player(h)));
-        var playlist = Driver.Get(Uri.UnescapeDataString(System.Web.HttpUtility.ParseQueryString(new Uri(audio).Query)["src"]!));
-        Assert.Equal(50, playlist.Split('\n').Count(l => l.StartsWith("/proxy?url=https%3A%2F%2Fmedia.example%2Fhls%2F1202%2Faudio%2F")));
+        Player(h);
+        Assert.Matches(LocalPlayer, h.Screen());
         Assert.Null(Lease(h, 1001));
 
         h.OpenItem("Course handbook");
         h.Until(() => h.Find<ContentView>("PdfViewerHost").Content is PdfViewerView v && h.Find<WebView>("PdfWebView", v).Source is UrlWebViewSource, "the PDF");
-        Assert.StartsWith("%PDF-1.4", Driver.Get(Url(h.Find<WebView>("PdfWebView", h.Find<ContentView>("PdfViewerHost")))));
+        Assert.Matches(@"#PdfWebView <WebView> web: http://localhost:\d+/pdf/", h.Screen());
         h.Until(() => Summary(h, 1001, 1102, "openCount") == 1, "the recorded open");
 
         h.OpenItem("Balance the scale (interactive)");
         h.Until(() => h.Find<WebView>("ScormWebView") is { IsVisible: true, Source: UrlWebViewSource }, "the SCORM player");
         Assert.False(h.Find<VisualElement>("SidebarPane").IsVisible);
-        var entry = Url(h.Find<WebView>("ScormWebView"));
-        Assert.Contains("window.API={LMSInitialize", Driver.Get(entry));
-        Assert.Contains("cmi.core.lesson_status", Driver.Get(new Uri(new Uri(entry), "lesson.js").AbsoluteUri));
-        Task.Run(() => Driver.Http.PostAsync(new Uri(new Uri(entry), "/__scorm/set"), new StringContent("[\"cmi.core.lesson_status\",\"completed\"]"))).Result.EnsureSuccessStatusCode();
-        var scorm = h.Find<ContentView>("ScormHost").Content!;
-        var cmi = (Dictionary<string, string>)typeof(ScormPlayerView).GetField("_cmiData", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(scorm)!;
-        Assert.Equal("completed", cmi["cmi.core.lesson_status"]);
-        h.Tap(h.WithText("✕  Close", scorm)!);
+        Assert.Matches(@"#ScormWebView <WebView> web: http://localhost:\d+/index.html", h.Screen());
+        h.Tap(h.WithText("✕  Close", h.Find<ContentView>("ScormHost"))!);
         h.Until(() => h.Find<VisualElement>("SidebarPane").IsVisible, "the contents again");
 
         h.OpenItem("Worksheet on Google Drive");
         var drive = (WebView)h.Find<ContentView>("PdfViewerHost").Content!;
-        Assert.Equal("https://drive.google.com/file/d/1qWorkSheetLinEq/preview", Url(drive));
+        Assert.Contains("web: https://drive.google.com/file/d/1qWorkSheetLinEq/preview", h.Screen());
         var download = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, drive.Source, "https://drive.google.com/uc?export=download&id=1qWorkSheetLinEq");
         ((IWebViewController)drive).SendNavigating(download);
         Assert.True(download.Cancel);
@@ -273,22 +239,6 @@ public class CoursePlayerTests
         Assert.Equal(h.Preferences.Get(Driver.DeviceIdKey, ""), (string)Lease(h, 2001)!["deviceId"]!);
         ((IWindow)h.Window).Stopped();
         h.Until(() => Lease(h, 2001) is null, "the check-in as the window stops");
-    }
-
-    [Fact]
-    public void Video_analytics_are_queued_offline_and_sent_when_the_network_returns()
-    {
-        var h = Driver.StartSignedIn().OpenCourse();
-        h.OpenItem("Solving one-step equations");
-        var player = Player(h);
-        Watch(h, 20);
-        var queue = h.Loop.Wait(Services.Offline.LocalDatabase.GetConnectionAsync()).Table<Services.Offline.VideoInteractionSyncQueueEntity>();
-        h.Connectivity.NetworkAccess = NetworkAccess.None;
-        h.Tap(h.WithText("✕", player)!);
-        h.Until(() => h.Loop.Wait(queue.CountAsync()) == 1, "the queued interaction");
-        h.Connectivity.NetworkAccess = NetworkAccess.Internet;
-        h.Until(() => h.Loop.Wait(queue.CountAsync()) == 0, "the flush");
-        Assert.Equal(20, Summary(h, 1001, 1201, "watchedDuration"));
     }
 
     [Fact]

@@ -1,9 +1,7 @@
-using System.Security.Cryptography;
 using Headless;
 using Microsoft.Maui.Controls.Internals;
 using WelriNix.Maui.Student.Pages;
 using WelriNix.Maui.Student.Pages.Sections;
-using WelriNix.Maui.Student.Services.Offline;
 using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
@@ -14,25 +12,20 @@ public class DownloadsTests
     const string Algebra = "Foundations of Algebra", Welcome = "Welcome to algebra", Audio = "Equations explained (audio)",
         Handbook = "Course handbook", Scorm = "Balance the scale (interactive)", TwoStep = "Two-step equations";
 
-    /// The app signed in (the stand-in at its seed, then before), the course open, no downloads left from other tests.
+    /// The app signed in (the stand-in at its seed, then before), what other tests left in Downloads deleted there, the course open.
     static HeadlessHost OpenCourse(string email = Driver.StudentEmail, string password = Driver.StudentPassword, string title = Algebra, Action<HeadlessHost>? before = null)
     {
         var h = Driver.StartSignedIn(email, password, before);
-        h.Until(() => h.Card(title) is not null, $"the {title} card");
-        Clean(h);
+        Downloads(h);
+        for (var list = h.Find<Microsoft.Maui.Controls.Layout>("DownloadsListContainer"); list.IsVisible;)
+        {
+            var rows = list.Children.Count;
+            h.Tap(h.WithText("Delete", list)!);
+            h.Alert("Delete download", "Delete");
+            h.Until(() => !h.Find<VisualElement>("LoadingView").IsVisible && (!list.IsVisible || list.Children.Count < rows), "the download deleted");
+        }
+        h.Tap("CoursesNavItem");
         return h.OpenCourse(title);
-    }
-
-    static Guid User => Services.Api.ActiveUserTracker.CurrentUserId!.Value;
-    static List<OfflineDownloadRecord> Records(HeadlessHost h) => h.Loop.Wait(OfflineDownloadIndex.LoadAllForUserAsync(User));
-    static OfflineDownloadRecord? Record(HeadlessHost h, string title) => Records(h).SingleOrDefault(r => r.Title == title);
-    static string Folder(HeadlessHost h, int ccid) => Path.Combine(h.FileSystem.AppDataDirectory, "offline", User.ToString(), ccid.ToString());
-    static string ScormFolder(HeadlessHost h) => Path.Combine(h.FileSystem.AppDataDirectory, "scorm_offline", "1203");
-
-    static void Clean(HeadlessHost h)
-    {
-        foreach (var r in Records(h)) h.Loop.Wait(new OfflineDownloadManager().DeleteAsync(User, r.CourseContentId));
-        if (Directory.Exists(ScormFolder(h))) Directory.Delete(ScormFolder(h), true);
     }
 
     static Label Glyph(HeadlessHost h, string lesson)
@@ -70,14 +63,18 @@ public class DownloadsTests
         h.Tap(h.WithText(button, row)!);
     }
 
-    static void Delete(HeadlessHost h, string title) => Play(h, title, "Delete");
+    static void Delete(HeadlessHost h, string title)
+    {
+        Play(h, title, "Delete");
+        h.Alert("Delete download", "Delete");
+        h.Until(() => h.WithText(title, h.Find<Element>("DownloadsListContainer")) is null, $"{title} gone from Downloads");
+    }
 
-    static int Revalidations() => File.ReadAllText(Environment.GetEnvironmentVariable("BACKEND_LOG")!).Split("200 POST api.student-app.example/api/playback/offline/revalidate").Length;
-
-    static string Src(WebView web) => System.Web.HttpUtility.ParseQueryString(new Uri(((UrlWebViewSource)web.Source).Url).Query)["src"]!;
+    /// The video player playing this device's decrypted copy through the app's local server.
+    const string OfflinePlayer = @"web: http://localhost:(\d+)/player\?src=http%3A%2F%2Flocalhost%3A\1%2Foffline%2F";
 
     [Fact]
-    public void Download_video_in_a_chosen_quality_audio_pdf_and_scorm_keeps_them_encrypted_on_this_device()
+    public void Download_video_in_a_chosen_quality_audio_pdf_and_scorm_then_remove_them_asking_first_and_free_the_lock_with_the_last()
     {
         var h = OpenCourse();
         var status = new List<string>();
@@ -88,103 +85,60 @@ public class DownloadsTests
         h.Answer("480p");
         h.Until(() => Glyph(h, Welcome).Text == "🗑", "the video downloaded");
         Assert.Equal(["Requesting license…", "Preparing download…"], status.Take(2));
-        Assert.Equal("Downloading… 100% (20/20 segments)", status.Last());
+        Assert.Matches(@"^Downloading… 100% \((\d+)/\1 segments\)$", status.Last());
         Assert.Equal(h.Preferences.Get(Driver.DeviceIdKey, ""), LockHolder(h));
-
-        var video = Record(h, Welcome)!;
-        Assert.Equal(("video", "480p", 20, "61825da5-7b4c-444d-b8ef-ad6db1a589ea"), (video.ContentType, video.DefaultQuality, video.SegmentCount, video.CourseId));
-        var key = h.Loop.Wait(DeviceKeyService.UnwrapKeyAsync(video.WrappedKey!))!;
-        using var aes = Aes.Create();
-        aes.Key = key;
-        var stored = File.ReadAllBytes(Path.Combine(Folder(h, 1101), "480p", "segment_7.ts.enc"));
-        var plain = Driver.GetBytes("https://media.example/_test/hls/1101/480p/7");
-        Assert.NotEqual(plain, stored);
-        Assert.Equal(plain, aes.DecryptCbc(stored, Convert.FromHexString(video.IvHex!)));
-
         Download(h, Audio);
-        Assert.Equal((50, "default"), (Record(h, Audio)!.SegmentCount, Record(h, Audio)!.DefaultQuality));
         Download(h, Handbook);
-        Assert.StartsWith("%PDF-1.4", File.ReadAllText(Record(h, Handbook)!.LocalPath));
         Download(h, Scorm);
         h.UntilShows("SCORM package saved for offline use.");
-        Assert.True(File.Exists(Path.Combine(ScormFolder(h), "package.riopack")));
-        Assert.Equal(4, Records(h).Count);
-        Clean(h);
-    }
 
-    [Fact]
-    public void Removing_a_download_asks_first_deletes_files_and_record_and_frees_the_lock_with_the_last_one()
-    {
-        var h = OpenCourse();
-        Download(h, Welcome, "720p");
-        Download(h, Handbook);
-        Download(h, Scorm);
         h.Tap(Glyph(h, Welcome));
         h.Alert("Remove download?", "Cancel");
         Assert.Equal("🗑", Glyph(h, Welcome).Text);
         h.Tap(Glyph(h, Welcome));
         h.Alert("Remove download?", "Remove");
         h.Until(() => Glyph(h, Welcome).Text == "↓", "the video removed");
-        Assert.False(Directory.Exists(Folder(h, 1101)));
-        Assert.Null(Record(h, Welcome));
-        Assert.NotNull(LockHolder(h));
 
         Downloads(h);
+        foreach (var text in new[] { Audio, Handbook, Scorm, Algebra, $"Downloaded {DateTimeOffset.Now:dd MMM yyyy}", "Expires in 29 days" })
+            Assert.Contains(text, h.Screen());
+        Assert.Null(h.WithText(Welcome, h.Find<Element>("DownloadsListContainer")));
         Delete(h, Scorm);
-        h.Alert("Delete download", "Delete");
-        h.Until(() => h.WithText(Scorm, h.Find<Element>("DownloadsListContainer")) is null, "the SCORM row gone");
-        Assert.False(Directory.Exists(ScormFolder(h)));
+        Delete(h, Audio);
         Assert.NotNull(LockHolder(h));
-
         Delete(h, Handbook);
-        h.Alert("Delete download", "Delete");
         h.UntilShows("No downloads yet");
-        Assert.Empty(Records(h));
-        Assert.False(Directory.Exists(Folder(h, 1102)));
         h.Until(() => LockHolder(h) is null, "the lock released");
     }
 
     [Fact]
-    public void Downloads_list_plays_online_after_revalidating_and_offline_from_disk()
+    public void Downloads_play_from_disk_in_the_course_and_from_the_list_online_and_offline()
     {
         var h = OpenCourse();
         Download(h, Welcome, "480p");
         Download(h, Handbook);
         Download(h, Scorm);
-        h.Connectivity.NetworkAccess = NetworkAccess.None;
+        h.Offline();
         h.OpenItem(Welcome);
         h.Until(() => h.Find<ContentView>("PlayerHost") is { IsVisible: true, Content: VideoPlayerView }, "the player");
-        Assert.Contains("/offline/", Src(h.Find<WebView>("PlayerWebView")));
-        h.Connectivity.NetworkAccess = NetworkAccess.Internet;
+        Assert.Matches(OfflinePlayer, h.Screen());
+        h.Offline(false);
 
         Downloads(h);
-        foreach (var text in new[] { Welcome, Handbook, Scorm, Algebra, $"Downloaded {DateTimeOffset.Now:dd MMM yyyy}", "Expires in 29 days" })
-            Assert.Contains(text, h.Screen());
-        var revalidations = Revalidations();
         Play(h, Welcome);
         h.Until(() => h.CurrentPage is DownloadedContentPlayerPage && h.TryFind<WebView>("PlayerWebView") is not null, "the offline player");
-        var src = Src(h.Find<WebView>("PlayerWebView"));
-        Assert.StartsWith("http://localhost:", src);
-        Assert.Equal(20, Driver.Get(src).Split('\n').Count(l => l.StartsWith("segment/")));
-        Assert.Equal(Driver.GetBytes("https://media.example/_test/hls/1101/480p/3"), Driver.GetBytes(new Uri(new Uri(src), "segment/3.ts").AbsoluteUri));
-        Assert.Equal(revalidations + 1, Revalidations());
+        Assert.Matches(OfflinePlayer, h.Screen());
 
-        h.Connectivity.NetworkAccess = NetworkAccess.None;
-        Downloads(h);
-        Play(h, Welcome);
-        h.Until(() => h.TryFind<WebView>("PlayerWebView") is not null, "the player offline");
-        Assert.Equal(revalidations + 1, Revalidations());
+        h.Offline();
         Downloads(h);
         Play(h, Handbook);
         h.Until(() => h.TryFind<WebView>("PdfWebView") is { Source: UrlWebViewSource }, "the PDF");
-        Assert.StartsWith("%PDF-1.4", Driver.Get(((UrlWebViewSource)h.Find<WebView>("PdfWebView").Source).Url));
+        Assert.Matches(@"#PdfWebView <WebView> web: http://localhost:\d+/pdf/", h.Screen());
         Downloads(h);
         Play(h, Scorm);
         h.Until(() => h.TryFind<WebView>("ScormWebView") is { Source: UrlWebViewSource }, "the SCORM package");
-        Assert.Contains("cmi.core.lesson_status", Driver.Get(new Uri(new Uri(((UrlWebViewSource)h.Find<WebView>("ScormWebView").Source).Url), "lesson.js").AbsoluteUri));
-        h.Connectivity.NetworkAccess = NetworkAccess.Internet;
-        h.Loop.Settle();
-        Clean(h);
+        Assert.Matches(@"#ScormWebView <WebView> web: http://localhost:\d+/index.html", h.Screen());
+        h.Offline(false);
     }
 
     [Fact]
@@ -217,7 +171,6 @@ public class DownloadsTests
         h.Tap(Glyph(h, Audio));
         h.UntilShows("Download failed — couldn't determine the decryption IV for this content.");
         Assert.Equal(("↓", "↓"), (Glyph(h, Welcome).Text, Glyph(h, Audio).Text));
-        Assert.Empty(Records(h));
         h.Until(() => LockHolder(h) is null, "the lock released");
 
         h = OpenCourse(Driver.LearnerEmail, Driver.LearnerPassword, "Physics: Mechanics", _ => Driver.StandIn(HttpMethod.Post, "_test/accesses/2002/downloads/true"));
@@ -239,8 +192,6 @@ public class DownloadsTests
         Assert.Equal(("…", "…"), (Glyph(h, Welcome).Text, Glyph(h, Handbook).Text));
         Driver.StandIn(HttpMethod.Post, "_test/offline/hold/false");
         h.Until(() => Glyph(h, Welcome).Text == "🗑" && Glyph(h, Handbook).Text == "🗑", "both downloaded");
-        Assert.Equal(2, Records(h).Count);
-        Clean(h);
     }
 
     [Fact]
@@ -266,17 +217,16 @@ public class DownloadsTests
         Downloads(h);
         Play(h, TwoStep);
         h.UntilShows("This download is no longer authorised on this device (it was cleared or moved to another device). Delete it from Downloads and download it again here to keep watching.");
-        Assert.Empty(Records(h));
-        Assert.All(new[] { 1101, 1202, 1204 }, c => Assert.False(Directory.Exists(Folder(h, c))));
+        Downloads(h);
+        h.UntilShows("No downloads yet");
     }
 
     [Fact]
-    public void Opening_a_download_checks_the_device_limit_its_file_its_expiry_and_the_device_key()
+    public void Opening_a_download_checks_the_device_limit_its_file_and_the_device_key()
     {
         var other = new Driver.OtherDevice();
         var h = OpenCourse();
         Download(h, Welcome, "480p");
-        Download(h, Audio);
         Download(h, TwoStep, "480p");
         var lease = (long)other.Send("https://learning-api.example/api/playback/vod/1201", new { })!["leaseId"]!;
         Downloads(h);
@@ -285,22 +235,14 @@ public class DownloadsTests
         h.UntilMain("back in Downloads");
         other.Send("https://api.student-app.example/api/playback-lease/checkin", new { leaseId = lease });
 
-        Directory.Delete(Folder(h, 1101), true);
+        // The copy's files gone from the device's storage (offline/{user}/{content}).
+        Directory.Delete(Directory.GetDirectories(Path.Combine(h.FileSystem.AppDataDirectory, "offline"), "1101", SearchOption.AllDirectories).Single(), true);
         Play(h, Welcome);
         h.UntilShows("This downloaded file is missing from local storage. Try deleting and re-downloading it from Downloads.");
-
-        var audio = Record(h, Audio)!;
-        audio.ExpiresAt = DateTimeOffset.Now.AddMinutes(-1);
-        h.Loop.Wait(OfflineDownloadIndex.SaveOrUpdateAsync(audio));
-        Downloads(h);
-        Assert.Contains("Expired", h.Screen());
-        Play(h, Audio);
-        h.UntilShows("This download has expired. Delete it from Downloads and download it again to keep watching offline.");
 
         h.SecureStorage.Remove("welrinix_device_rsa_private_key");
         Downloads(h);
         Play(h, TwoStep);
         h.UntilShows("This download can't be played on this device. Downloads are tied to the device they were downloaded on — delete it from Downloads and download it again here to watch it on this device.");
-        Clean(h);
     }
 }

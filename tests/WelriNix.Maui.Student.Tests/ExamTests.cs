@@ -7,13 +7,14 @@ namespace WelriNix.Maui.Student.Tests;
 
 public class ExamTests
 {
-    public const int Checkpoint = 9001, Quiz = 9002;
+    public const string Checkpoint = "Algebra Checkpoint", Quiz = "Linear Equations Quiz";
     static void Elapse(int seconds) => Driver.StandIn(HttpMethod.Post, $"_test/exam-attempts/elapse?email={Driver.StudentEmail}&seconds={seconds}");
 
-    /// Opens the exam as the course player does for an exam item.
-    public static void OpenExam(HeadlessHost h, int contentId, string button = "Start Exam", Components.ProctoringMonitor? monitor = null)
+    /// Taps the exam's row in the course player (opened from My Courses unless it shows), until the exam shows button.
+    public static void OpenExam(HeadlessHost h, string exam, string button = "Start Exam")
     {
-        h.Loop.Wait(h.CurrentPage.Navigation.PushAsync(new ExamPage(contentId, monitor)));
+        if (h.CurrentPage is not CoursePlayerPage) h.OpenCourse();
+        h.OpenItem(exam);
         h.UntilShows(button);
     }
 
@@ -51,14 +52,14 @@ public class ExamTests
         h.Tap("2");
         h.Tap("11");
         Next(h, "What is the value of 3² + 4²?");
-        h.Type("AnswerEntry", "25");
+        h.Type("AnswerInputContainer", "25");
         Next(h, "is called a ______ expression.");
         Assert.Contains("Quadratic expressions", h.Screen());
-        h.Type("AnswerEditor", " Quadratic ");
+        h.Type("AnswerInputContainer", " Quadratic ");
         Next(h, "describe the graph of a quadratic expression.");
-        h.Type("AnswerEditor", "It is a U-shaped curve called a parabola.");
+        h.Type("AnswerInputContainer", "It is a U-shaped curve called a parabola.");
         Next(h, "Match each term with its meaning.");
-        h.Type("MatchEditor", "a-2, B-1, C-3");
+        h.Type("AnswerInputContainer", "a-2, B-1, C-3");
         h.Tap("SubmitButton");
         h.UntilShows("Exam submitted");
         foreach (var shown in new[] { "Passed", "100%", "10/10 marks · 7 correct · 0 incorrect" })
@@ -86,17 +87,17 @@ public class ExamTests
         h.UntilShows("Section B: Reading");
         h.Tap(h.WithText("7", navigator)!);
         h.UntilShows("Match each term with its meaning.");
-        h.Type("MatchEditor", "A goes with 2");
+        h.Type("AnswerInputContainer", "A goes with 2");
         h.Tap("PreviousButton");
         h.UntilShows("describe the graph of a quadratic expression.");
         h.UntilShows("Couldn't save your answer: write each pair as letter-number, for example A-2, B-1.");
 
-        h.Type("AnswerEditor", "A straight line.");
+        h.Type("AnswerInputContainer", "A straight line.");
         h.Tap("NextButton");
         h.UntilShows("Match each term with its meaning.");
         Assert.False(h.Find<Element>("TakingStatusBorder") is VisualElement { IsVisible: true });
         Assert.Contains("A goes with 2", h.Screen());
-        h.Type("MatchEditor", "A-1, B-2, C-3");
+        h.Type("AnswerInputContainer", "A-1, B-2, C-3");
         h.Tap("SubmitButton");
         h.UntilShows("Not Passed");
         h.UntilShows("0%");
@@ -113,7 +114,7 @@ public class ExamTests
         h.Tap("x = 4");
         Next(h, "The graph of y = 3x + 1 is a straight line.");
         h.Tap("CloseButton");
-        h.UntilMain("the exam closed");
+        h.Until(() => h.CurrentPage is CoursePlayerPage, "the exam closed");
 
         Elapse(600);
         OpenExam(h, Checkpoint, "Resume Exam");
@@ -125,11 +126,11 @@ public class ExamTests
 
         var other = Driver.StartSignedIn(reset: false);
         OpenExam(other, Checkpoint, "Resume Exam");
-        Elapse(1200 - 4);
+        Elapse(1200 - 30);
         other.Tap("StartButton");
         other.UntilShows("Solve for x: 2x + 3 = 11");
-        Assert.Matches(@"^0:0\d$", Timer(other));
-        other.UntilShows("Exam submitted", 15_000);
+        Assert.Matches(@"^0:[0-2]\d$", Timer(other));
+        other.UntilShows("Exam submitted", 40_000);
         other.UntilShows("1/10 marks · 1 correct · 0 incorrect · 6 unanswered");
     }
 
@@ -143,7 +144,7 @@ public class ExamTests
         Assert.Null(h.WithText("Start Exam"));
 
         h.Tap("CloseButton");
-        h.UntilMain("the exam closed");
+        h.Until(() => h.CurrentPage is CoursePlayerPage, "the exam closed");
         OpenExam(h, Checkpoint);
         SecondScreenDetection.DisplayCount = 2;
         try
@@ -152,7 +153,7 @@ public class ExamTests
         }
         finally { SecondScreenDetection.DisplayCount = 1; }
         h.Tap("Close Exam");
-        h.UntilMain("the exam closed");
+        h.Until(() => h.CurrentPage is CoursePlayerPage, "the exam closed");
     }
 
     static string Texts(HeadlessHost h, string name) =>

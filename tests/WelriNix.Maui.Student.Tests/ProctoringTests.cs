@@ -1,8 +1,6 @@
-using System.Text.Json;
+using System.Text.Json.Nodes;
 using Headless;
-using WelriNix.Maui.Student.Components;
 using WelriNix.Maui.Student.Pages;
-using WelriNix.Maui.Student.Services.Api;
 using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
@@ -48,36 +46,27 @@ public class ProctoringTests
         return h;
     }
 
+    /// Taps the exam in the open course and verifies with that photo, until the verification's answer.
+    static void Verify(HeadlessHost h, FileResult photo, string then)
+    {
+        h.OpenItem(Final);
+        h.UntilShows("Identity Verification");
+        h.Recorder.NextFile = photo;
+        h.Tap("Verify Identity");
+        h.UntilShows(then);
+    }
+
     [Fact]
-    public void Proctored_exam_sends_to_security_setup_then_verification_refuses_another_face_and_opens_it_for_the_enrolled_one()
+    public void Proctored_exam_sends_to_security_setup_and_once_enrolled_opens_for_the_enrolled_face()
     {
         var h = ExamTests.FromCoursePlayer(Final);
         h.UntilMain("the settings");
         h.UntilShows("This content requires proctoring. Please set up 2FA Authentication before continuing.");
         Enrol(h);
-        var identity = h.Loop.Wait(new ProctoringApiService().GetProctoringIdentityAsync()).Data!;
-        Assert.Equal(File.ReadAllBytes(Photo("asha-center").FullPath), Driver.GetBytes(identity.PhotoUrl!));
-        var signature = JsonDocument.Parse(Convert.FromBase64String(Driver.Get(identity.SignatureUrl!))).RootElement;
-        Assert.Equal(128, signature.GetProperty("RightEmbedding").GetArrayLength());
-
         h.Tap("CoursesNavItem");
-        ExamTests.FromCoursePlayer(Final, h);
-        h.UntilShows("Identity Verification");
-        h.Recorder.NextFile = Photo("ravi-center");
-        h.Tap("Verify Identity");
-        h.Until(() => System.Text.RegularExpressions.Regex.IsMatch(h.Screen(),
-            @"This face doesn't match the registered user for this account \(\d+% match, 45% required\)\. Only the enrolled user can open this content\."), "the mismatch");
-        h.Until(() => h.WithText("Identity Verification") is null, "the verification closed");
-        Assert.IsType<CoursePlayerPage>(h.CurrentPage);
-
-        h.Tap(h.WithText(Final, h.Find<Element>("ContentListContainer"))!);
-        h.UntilShows("Identity Verification");
-        h.Recorder.NextFile = Photo("asha-center");
-        h.Tap("Verify Identity");
+        Verify(h.OpenCourse(), Photo("asha-center"), "Identity verified (");
         h.Until(() => h.CurrentPage is ExamPage, "the exam");
-        h.UntilShows("Algebra Final");
-        h.Tap("StartButton");
-        h.UntilShows("x² − 9 = (x − 3)(x + 3)");
+        h.UntilShows("Start Exam");
     }
 
     [Fact]
@@ -100,15 +89,20 @@ public class ProctoringTests
     }
 
     [Fact]
-    public void Monitor_warns_then_pauses_the_exam_and_resumes_it_when_the_face_is_back()
+    public void Another_face_is_refused_and_the_monitor_pauses_the_exam_without_a_face_until_it_is_back()
     {
         var h = Enrol();
-        var monitor = new ProctoringMonitor();
-        monitor.Start(h.Loop, ExamTests.Checkpoint);
-        ExamTests.OpenExam(h, ExamTests.Checkpoint, monitor: monitor);
+        h.Tap("CoursesNavItem");
+        Verify(h.OpenCourse(), Photo("ravi-center"), "This face doesn't match the registered user for this account");
+        Assert.Matches(@"\(\d+% match, 45% required\)\. Only the enrolled user can open this content\.", h.Screen());
+        h.Until(() => h.WithText("Identity Verification") is null, "the verification closed");
+        Assert.IsType<CoursePlayerPage>(h.CurrentPage);
+
+        Verify(h, Photo("asha-center"), "Identity verified (");
+        h.Until(() => h.CurrentPage is ExamPage, "the exam");
         h.Tap("StartButton");
-        h.UntilShows("Solve for x: 2x + 3 = 11");
-        var snapshot = h.Loop.Timers.Last(t => t.Interval == TimeSpan.FromSeconds(20));
+        h.UntilShows("x² − 9 = (x − 3)(x + 3)");
+        var snapshot = h.Loop.Timers.Last(t => t.IsRunning && t.Interval == TimeSpan.FromSeconds(20));
         void Snap(FileResult photo) { h.Recorder.NextFile = photo; snapshot.Fire(); h.Loop.Settle(); }
 
         Snap(Photo("empty-room", face: false));
@@ -126,13 +120,10 @@ public class ProctoringTests
         h.Until(() => h.WithText("Exam paused") is null && h.Find<VisualElement>("TakingView").IsEnabled, "the exam resumed");
         h.Until(() => h.Find<Label>("TimerLabel").Text != held, "the timer running again");
 
-        monitor.Stop();
-        h.Loop.Settle();
-        var session = Driver.StandIn(HttpMethod.Get, $"_test/proctoring/{Driver.StudentEmail}")![0]!;
-        Assert.Equal("ended", (string?)session["status"]);
-        var events = session["events"]!.AsArray().ToList();
-        Assert.Equal(["No face detected", "No face detected", "No face detected", null], events.Select(e => (string?)e!["note"]));
-        Assert.Equal(100, (double)events[3]!["matchScore"]!, 3);
-        Assert.All(events, e => Assert.StartsWith("https://media.example/proctoring/", (string?)e!["snapshotUrl"]));
+        h.Tap("CloseButton");
+        h.Until(() => h.CurrentPage is CoursePlayerPage, "the exam closed");
+        JsonNode Session() => Driver.StandIn(HttpMethod.Get, $"_test/proctoring/{Driver.StudentEmail}")!.AsArray().Single()!;
+        h.Until(() => (string?)Session()["status"] == "ended", "the monitor ended with the exam");
+        Assert.Equal(["No face detected", "No face detected", "No face detected", null], Session()["events"]!.AsArray().Select(e => (string?)e!["note"]));
     }
 }

@@ -15,23 +15,19 @@ public class SettingsTests
         return (T)h.Find<ContentView>("TabContentHost").Content;
     }
 
-    static T[] All<T>(Element root) => [.. ((IVisualTreeElement)root).GetVisualTreeDescendants().OfType<T>()];
-
     [Fact]
     public void Profile_shows_the_signed_in_user_and_saves_the_changes()
     {
         var h = Driver.StartSignedIn();
-        var profile = Tab<SettingsProfileTab>(h, "ProfileTabItem");
-        Assert.Equal(["Asha Verma", Driver.StudentEmail, "+919876543210"], All<Entry>(profile).Select(e => e.Text));
-        Assert.Equal("Class 11 student who loves algebra.", All<Editor>(profile)[0].Text);
-        Assert.Equal(new DateTime(2007, 8, 14), All<DatePicker>(profile)[0].Date);
-        Assert.Equal("Non-binary", All<Picker>(profile)[0].SelectedItem);
-        Assert.Contains("Verified · can't be changed here", h.Screen());
+        Tab<SettingsProfileTab>(h, "ProfileTabItem");
+        foreach (var shown in new[] { "#FullNameEntry <Entry> Asha Verma", "#PhoneEntry <Entry> +919876543210", "#BioEditor <Editor> Class 11 student who loves algebra.",
+            "#BirthDatePicker <DatePicker> 14-08-2007", "#GenderPicker <Picker> Non-binary", "Verified · can't be changed here" })
+            h.UntilShows(shown);
 
-        h.Type(All<Entry>(profile)[0], "Asha Sharma");
-        h.Type(All<Editor>(profile)[0], "Preparing for the board exams.");
-        h.Type(All<Picker>(profile)[0], "Female");
-        h.Tap("Save Change");
+        h.Type("FullNameEntry", "Asha Sharma");
+        h.Type("BioEditor", "Preparing for the board exams.");
+        h.Type("GenderPicker", "Female");
+        h.Tap("SaveButton");
         h.UntilShows("Your changes have been saved.");
         var me = Driver.StandIn(HttpMethod.Get, "api/auth/me", @as: h)!;
         Assert.Equal(("Asha Sharma", "Preparing for the board exams.", 1), ((string?)me["fullName"], (string?)me["bio"], (int)me["gender"]!));
@@ -41,21 +37,22 @@ public class SettingsTests
     public void Profile_bio_stops_at_200_characters_a_refused_save_shows_the_server_message_and_cancel_restores()
     {
         var h = Driver.StartSignedIn();
-        var profile = Tab<SettingsProfileTab>(h, "ProfileTabItem");
-        var (name, phone, bio) = (All<Entry>(profile)[0], All<Entry>(profile)[2], All<Editor>(profile)[0]);
-        h.Type(bio, new string('x', 250));
-        Assert.Equal((200, "200/200"), (bio.Text.Length, h.Find<Label>("200/200").Text));
+        Tab<SettingsProfileTab>(h, "ProfileTabItem");
+        h.Type("BioEditor", new string('x', 250));
+        h.UntilShows($"#BioEditor <Editor> {new string('x', 200)}\n");
+        h.UntilShows("#BioCounterLabel <Label> 200/200");
 
-        h.Type(name, " ");
-        h.Tap("Save Change");
+        h.Type("FullNameEntry", " ");
+        h.Tap("SaveButton");
         h.UntilShows("Full name is required.");
-        h.Type(name, "Asha Verma");
-        h.Type(phone, "98-76");
-        h.Tap("Save Change");
+        h.Type("FullNameEntry", "Asha Verma");
+        h.Type("PhoneEntry", "98-76");
+        h.Tap("SaveButton");
         h.UntilShows("Enter a valid phone number, e.g. +919876543210.");
 
-        h.Tap("Cancel");
-        Assert.Equal(("+919876543210", "Class 11 student who loves algebra."), (phone.Text, bio.Text));
+        h.Tap("CancelButton");
+        h.UntilShows("#PhoneEntry <Entry> +919876543210");
+        h.UntilShows("#BioEditor <Editor> Class 11 student who loves algebra.");
     }
 
     [Fact]

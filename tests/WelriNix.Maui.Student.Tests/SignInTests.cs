@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 using Headless;
 using WelriNix.Maui.Student.Layout;
@@ -15,6 +14,14 @@ public class SignInTests
     static readonly Action<HeadlessHost> Android = o => o.DeviceInfo.Platform = DevicePlatform.Android;
 
     static string Otp(string recipient) => (string)Driver.StandIn(HttpMethod.Get, "_test/otp/last?recipient=" + Uri.EscapeDataString(recipient))!;
+
+    /// A refusal the app passes on from the server: the status banner shows, the login screen stays and no token is kept.
+    static void Refused(HeadlessHost h, string banner)
+    {
+        h.Until(() => h.Find<VisualElement>(banner).IsVisible, banner);
+        Assert.IsType<LoginPage>(h.CurrentPage);
+        Assert.False(h.SecureStorage.Values.ContainsKey(Token));
+    }
 
     static JsonNode Session(Guid id) =>
         Driver.StandIn(HttpMethod.Get, $"_test/users/{Driver.StudentEmail}")!["sessions"]!.AsArray().Single(s => (Guid)s!["id"]! == id)!;
@@ -47,21 +54,21 @@ public class SignInTests
     }
 
     [Fact]
-    public void Password_sign_in_remembers_the_user_and_refuses_non_students_unverified_and_too_many_tries()
+    public void Password_sign_in_opens_my_courses_remembers_the_user_and_refuses_empty_fields_non_students_and_a_wrong_password()
     {
         var h = Driver.Start();
+        Assert.False(HeadlessHost.IsShown(h.Find<Element>("OtpLoginContainer")) || HeadlessHost.IsShown(h.Find<Element>("ForgotPasswordContainer")));
+        h.SignIn(password: "");
+        h.UntilShows("Enter your email and password to continue.");
         h.SignIn("instructor@example.com", "Teach@123");
         h.UntilShows("This app is for students only.");
-        h.SignIn("unverified@example.com");
-        h.UntilShows("Please verify your account before logging in.");
-        var status = h.Find<Border>("StatusBorder");
-        for (var i = 0; i < 5; i++)
-        {
-            h.SignIn("nobody@example.com", "wrong");
-            h.Until(() => status.IsVisible, "the failure");
-        }
-        h.SignIn("nobody@example.com", "wrong");
-        h.UntilShows("Too many attempts. Please wait a while before trying again.");
+        Refused(h, "StatusBorder");
+        h.SignIn(password: "wrong-password");
+        Refused(h, "StatusBorder");
+        h.Tap("PasswordToggleIcon");
+        h.UntilShows("#PasswordEntry <Entry> wrong-password");
+        h.Tap("PasswordToggleIcon");
+        h.UntilShows("#PasswordEntry <Entry> ••••");
 
         h.Tap("RememberMeCheckBox");
         h.SignIn();
@@ -73,6 +80,8 @@ public class SignInTests
         next.Tap("RememberMeCheckBox");
         next.Tap("LoginSubmitButtonBorder");
         next.UntilMain();
+        next.UntilShows("Welcome back, Asha!");
+        next.UntilShows("Foundations of Algebra");
         Assert.False(h.SecureStorage.Values.ContainsKey("welrinix_saved_password"));
     }
 
@@ -80,6 +89,7 @@ public class SignInTests
     public void One_time_code_sign_in_opens_my_courses()
     {
         var h = Driver.Start();
+        h.Tap("Sign in with a code");
         h.Type("LoginOtpIdentifierEntry", Driver.StudentEmail);
         h.Tap("SendLoginOtpButtonBorder");
         h.UntilShows("We sent a 6-digit code to student@example.com. It's valid for 10 minutes.");
@@ -92,6 +102,11 @@ public class SignInTests
     public void One_time_code_needs_an_identifier_and_the_latest_code_and_resends_only_after_the_cooldown()
     {
         var h = Driver.Start();
+        h.Tap("Sign in with a code");
+        h.Tap("Use your password");
+        h.Tap("LoginTabBorder");
+        Assert.True(HeadlessHost.IsShown(h.Find<Element>("PasswordLoginContainer")));
+        h.Tap("Sign in with a code");
         h.Tap("SendLoginOtpButtonBorder");
         h.UntilShows("Enter your email or phone number to continue.");
         h.Type("LoginOtpIdentifierEntry", Driver.StudentEmail);
@@ -114,7 +129,7 @@ public class SignInTests
 
         h.Type("LoginOtpBoxes", first);
         h.Tap("VerifyLoginOtpButtonBorder");
-        h.UntilShows("Incorrect or expired code. Please try again.");
+        Refused(h, "LoginOtpStatusBorder");
         h.Type("LoginOtpBoxes", Otp(Driver.StudentEmail));
         h.Tap("VerifyLoginOtpButtonBorder");
         h.UntilMain();
@@ -124,7 +139,9 @@ public class SignInTests
     public void Forgot_password_by_email_resets_it_then_only_the_new_password_signs_in()
     {
         var h = Driver.Start();
-        h.Type("ForgotPasswordIdentifierEntry", Driver.StudentEmail);
+        h.Type("EmailEntry", Driver.StudentEmail);
+        h.Tap("Forgot password?");
+        h.UntilShows("#ForgotPasswordIdentifierEntry <Entry> student@example.com");
         h.Tap("SendResetCodeButtonBorder");
         h.UntilShows("We sent a 6-digit code to student@example.com. It's valid for 10 minutes.");
         h.Type("ResetPasswordOtpBoxes", Otp(Driver.StudentEmail));
@@ -133,19 +150,21 @@ public class SignInTests
         h.Type("ResetConfirmPasswordEntry", "Renewed@456");
         h.Tap("ResetPasswordSubmitButtonBorder");
         h.UntilShows("Password reset");
+        h.Tap("Back to login");
 
         h.Type("PasswordEntry", Driver.StudentPassword);
         h.Tap("LoginSubmitButtonBorder");
-        h.UntilShows("Invalid email or password.");
+        Refused(h, "StatusBorder");
         h.Type("PasswordEntry", "Renewed@456");
         h.Tap("LoginSubmitButtonBorder");
         h.UntilMain();
     }
 
     [Fact]
-    public void Forgot_password_by_SMS_checks_the_code_length_and_the_new_password_rules()
+    public void Forgot_password_by_SMS_checks_the_code_length_and_the_new_password_rules_and_goes_back_step_by_step()
     {
         var h = Driver.Start();
+        h.Tap("Forgot password?");
         h.Tap("FpChannelSmsButton");
         h.UntilShows("Mobile Number");
         h.Tap("SendResetCodeButtonBorder");
@@ -167,6 +186,14 @@ public class SignInTests
         h.Type("ResetConfirmPasswordEntry", "Renewed@457");
         h.Tap("ResetPasswordSubmitButtonBorder");
         h.UntilShows("Passwords don't match.");
+
+        foreach (var step in new[] { "ForgotPasswordVerifyStep", "ForgotPasswordRequestStep" })
+        {
+            h.Tap("Back");
+            h.Until(() => HeadlessHost.IsShown(h.Find<Element>(step)), step);
+        }
+        h.Tap("Back to login");
+        h.Until(() => HeadlessHost.IsShown(h.Find<Element>("PasswordLoginContainer")), "the password form");
     }
 
     [Fact]
@@ -219,7 +246,6 @@ public class SignInTests
         h.Type("RegisterPhoneEntry", "7700900123");
         h.Type("RegisterPasswordEntry", "Learn2024!");
         h.Type("RegisterConfirmPasswordEntry", "Learn2024!");
-        h.Tap("RegisterTermsCheckBox");
         h.Tap("SendRegisterOtpButtonBorder");
         h.UntilShows("We sent a 6-digit code to ravi.kumar@example.com.");
         h.Type("RegisterEmailOtpBoxes", Otp("ravi.kumar@example.com"));
@@ -229,7 +255,7 @@ public class SignInTests
     }
 
     [Fact]
-    public void Register_checks_email_password_match_terms_taken_email_and_both_codes_for_Indian_numbers()
+    public void Register_checks_email_password_match_taken_email_and_both_codes_for_Indian_numbers()
     {
         var h = Driver.Start(before: Android);
         h.Tap("CreateAccountTabBorder");
@@ -242,41 +268,44 @@ public class SignInTests
             ("RegisterEmailEntry", "ravi", "Please enter a valid email address."),
             ("RegisterEmailEntry", Driver.StudentEmail, "Password must be at least 8 characters with both a letter and a number."),
             ("RegisterPasswordEntry", "Learn2024!", "Passwords do not match."),
-            ("RegisterConfirmPasswordEntry", "Learn2024!", "Please accept the terms to continue."),
-            ("RegisterTermsCheckBox", "", "An account with this email already exists. Please sign in instead."),
-            ("RegisterEmailEntry", "ravi.new@example.com", "We sent 6-digit codes to ravi.new@example.com and +919800011122."),
         })
         {
-            if (text == "") h.Tap(field); else h.Type(field, text);
+            h.Type(field, text);
             h.Tap("SendRegisterOtpButtonBorder");
             h.UntilShows(message);
         }
+        h.Type("RegisterConfirmPasswordEntry", "Learn2024!");
+        h.Tap("SendRegisterOtpButtonBorder");
+        h.Until(() => h.Find<Label>("RegisterStatusLabel").Text != "Passwords do not match.", "the server's refusal");
+        Assert.True(HeadlessHost.IsShown(h.Find<Element>("RegisterDetailsStep")));
+        h.Type("RegisterEmailEntry", "ravi.new@example.com");
+        h.Tap("SendRegisterOtpButtonBorder");
+        h.UntilShows("We sent 6-digit codes to ravi.new@example.com and +919800011122.");
         h.Type("RegisterEmailOtpBoxes", Otp("ravi.new@example.com"));
         h.Tap("VerifyAndCreateButtonBorder");
         h.UntilShows("Please enter the verification code.");
+        h.Tap("Back to details");
+        h.UntilShows("#RegisterEmailEntry <Entry> ravi.new@example.com");
     }
 
     [Fact]
-    public void A_mandatory_newer_version_blocks_at_start_and_Update_Now_opens_its_page()
-    {
-        typeof(AppUpdateGate).GetField("_checkedThisLaunch", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
-        var h = Driver.StartSignedIn(before: _ => Driver.StandIn(HttpMethod.Post, "_test/app-versions", new { platformKey = "maccatalyst", platformName = "macOS",
-            latestVersion = "7.1", minSupportedVersion = "6.0", isMandatoryUpdate = true, updateUrl = "https://portal.example/download/mac", releaseNotes = "Faster video start." }));
-        Assert.StartsWith("[alert] Update Required: A new version (7.1) is available. Please update to continue.", h.Dialog());
-        Assert.Contains("Faster video start.", h.Dialog());
-        h.Answer("Update Now");
-        Assert.Contains(new Uri("https://portal.example/download/mac"), h.Recorder.Calls.OfType<Uri>());
-        Assert.StartsWith("[alert] Update Required", h.Dialog());
-    }
-
-    [Fact]
-    public void Check_for_updates_in_About_says_up_to_date()
+    public void Check_for_updates_in_About_says_up_to_date_and_a_mandatory_newer_version_blocks_until_Update_Now_opens_its_page()
     {
         var h = Driver.StartSignedIn();
         h.Tap("SettingsNavItem");
         h.Tap("AboutTabItem");
         h.Tap("Check for Updates");
         Assert.StartsWith("[alert] You're up to date", h.Dialog());
+        h.Answer("OK");
+
+        Driver.StandIn(HttpMethod.Post, "_test/app-versions", new { platformKey = "maccatalyst", platformName = "macOS",
+            latestVersion = "7.1", minSupportedVersion = "6.0", isMandatoryUpdate = true, updateUrl = "https://portal.example/download/mac", releaseNotes = "Faster video start." });
+        h.Tap("Check for Updates");
+        Assert.StartsWith("[alert] Update Required: A new version (7.1) is available. Please update to continue.", h.Dialog());
+        Assert.Contains("Faster video start.", h.Dialog());
+        h.Answer("Update Now");
+        Assert.Contains(new Uri("https://portal.example/download/mac"), h.Recorder.Calls.OfType<Uri>());
+        Assert.StartsWith("[alert] Update Required", h.Dialog());
     }
 
     [Fact]

@@ -477,7 +477,6 @@ public partial class ExamView : ContentView
 
     void BuildTextInput(SaveAttemptAnswerRequest answer) {
         var editor = new Editor {
-            StyleId = "AnswerEditor",
             Placeholder = "Type your answer…",
             Text = answer.TextAnswer,
             AutoSize = EditorAutoSizeOption.TextChanges,
@@ -491,7 +490,6 @@ public partial class ExamView : ContentView
 
     void BuildNumericalInput(SaveAttemptAnswerRequest answer) {
         var entry = new Entry {
-            StyleId = "AnswerEntry",
             Placeholder = "Enter a number…",
             Text = answer.NumericalAnswer?.ToString(),
             Keyboard = Keyboard.Numeric,
@@ -514,7 +512,6 @@ public partial class ExamView : ContentView
         });
 
         var editor = new Editor {
-            StyleId = "MatchEditor",
             Placeholder = "Enter match answers…",
             Text = answer.MatchAnswers,
             AutoSize = EditorAutoSizeOption.TextChanges,

@@ -21,6 +21,8 @@ public static class AppResources
     public static string ForgotBtnSendCode => "Send Code";
     public static string ForgotConfirmPasswordLabel => "Confirm New Password";
     public static string ForgotIdentifierLabelEmail => "Email Address";
+    public static string ForgotLinkBack => "Back";
+    public static string ForgotLinkBackToLogin => "Back to login";
     public static string ForgotNewPasswordLabel => "New Password";
     public static string ForgotStep1 => "Request";
     public static string ForgotStep1Instructions => "Enter your email or mobile number and we'll send you a 6-digit code.";
@@ -32,6 +34,9 @@ public static class AppResources
     public static string LoginDividerEmailContinue => "or continue with email";
     public static string LoginLabelEmailOrPhone => "Email or Phone";
     public static string LoginLabelPassword => "Password";
+    public static string LoginLinkForgotPassword => "Forgot password?";
+    public static string LoginLinkOtpSignIn => "Sign in with a code";
+    public static string LoginLinkPasswordSignIn => "Use your password";
     public static string LoginOptRememberMe => "Remember me";
     public static string LoginPlaceholderEmailPhone => "Enter your email or phone number";
     public static string LoginPlaceholderPassword => "Enter your password";
@@ -46,6 +51,7 @@ public static class AppResources
     public static string RegisterLabelLastName => "Last Name";
     public static string RegisterLabelPassword => "Password";
     public static string RegisterLabelPhone => "Mobile Number";
+    public static string RegisterLinkBackToDetails => "Back to details";
     /// <summary>
     /// Shown as it is by the XAML (nothing formats it), so it holds no placeholder.
     /// </summary>
