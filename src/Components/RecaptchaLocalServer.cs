@@ -19,36 +19,18 @@ namespace WelriNix.Maui.Student.Components;
 /// </summary>
 public static class RecaptchaLocalServer
 {
-    private static HttpListener? _listener;
-    private static int _port;
-    private static readonly SemaphoreSlim StartLock = new(1, 1);
+    private static readonly Lazy<int> Port = LocalHttpListener.OnFirstUse(HandleRequestAsync);
 
-    public static async Task<string> EnsureLivePlayerUrlAsync(string videoId)
+    public static Task<string> EnsureLivePlayerUrlAsync(string videoId)
     {
-        int port = await EnsureStartedAsync();
-        return $"http://localhost:{port}/live?v={Uri.EscapeDataString(videoId)}";
+        int port = Port.Value;
+        return Task.FromResult($"http://localhost:{port}/live?v={Uri.EscapeDataString(videoId)}");
     }
 
-    public static async Task<string> EnsureRecaptchaUrlAsync(string siteKey)
+    public static Task<string> EnsureRecaptchaUrlAsync(string siteKey)
     {
-        int port = await EnsureStartedAsync();
-        return $"http://localhost:{port}/recaptcha?k={Uri.EscapeDataString(siteKey)}";
-    }
-
-    private static async Task<int> EnsureStartedAsync()
-    {
-        if (_listener is not null) return _port;
-        await StartLock.WaitAsync();
-        try
-        {
-            if (_listener is not null) return _port;
-            _listener = LocalHttpListener.Start(HandleRequestAsync, out _port);
-            return _port;
-        }
-        finally
-        {
-            StartLock.Release();
-        }
+        int port = Port.Value;
+        return Task.FromResult($"http://localhost:{port}/recaptcha?k={Uri.EscapeDataString(siteKey)}");
     }
 
     private static async Task HandleRequestAsync(HttpListenerContext context)

@@ -1,6 +1,6 @@
 // Screen and touch stand-in on the console: starts the app headless, prints the current page (top
 // modal first) as its visible elements with x:Name and text, and any open dialog, then reads commands
-// from standard input: type NAME TEXT | tap NAME (or the text of a link; TEXT#N: the Nth shown with that text) | answer TEXT | wait MS | offline | online | pick PATH TYPE (the file the next picker returns, with the type the OS reports) | navigate URL (the page's web view goes there, as its script would) | displays N | sharing on|off | capture on|off (what the OS reports of displays, screen sharing and screen capture) | quit (closes the window, as the OS does when the user closes the app).
+// from standard input: type NAME TEXT | tap NAME (or the text of a link or button; TEXT#N: the Nth shown with that text) | answer TEXT | wait MS | offline | online | pick PATH TYPE (the file the next picker returns, with the type the OS reports) | navigate URL (the page's web view goes there, as its script would) | displays N | sharing on|off | capture on|off (what the OS reports of displays, screen sharing and screen capture) | quit (closes the window, as the OS does when the user closes the app).
 // What the launcher opened is printed after the screen as [launcher] ADDRESS.
 using System.Text;
 using WelriNix.Maui.Student;

@@ -22,6 +22,10 @@ internal static class LocalHttpListener
         return listener;
     }
 
+    /// <summary>A listener started once, on first use, for a server that lives as long as the app: its port.</summary>
+    public static Lazy<int> OnFirstUse(Func<HttpListenerContext, Task> handleRequest) =>
+        new(() => { Start(handleRequest, out int port); return port; });
+
     private static async Task ServeLoopAsync(HttpListener listener, Func<HttpListenerContext, Task> handleRequest)
     {
         while (listener.IsListening)

@@ -11,17 +11,15 @@ namespace WelriNix.Maui.Student.Services.Offline;
 /// </summary>
 public static class PdfLocalServer
 {
-    private static HttpListener? _listener;
-    private static int _port;
-    private static readonly SemaphoreSlim StartLock = new(1, 1);
+    private static readonly Lazy<int> Port = LocalHttpListener.OnFirstUse(HandleRequestAsync);
     private static readonly ConcurrentDictionary<string, string> ServedFiles = new();
 
-    public static async Task<string> GetUrlAsync(string localPath)
+    public static Task<string> GetUrlAsync(string localPath)
     {
-        int port = await EnsureStartedAsync();
+        int port = Port.Value;
         string id = Guid.NewGuid().ToString("N");
         ServedFiles[id] = localPath;
-        return $"http://localhost:{port}/pdf/{id}.pdf";
+        return Task.FromResult($"http://localhost:{port}/pdf/{id}.pdf");
     }
 
     /// <summary>Stops serving the file behind a URL returned by <see cref="GetUrlAsync"/>.</summary>
@@ -30,22 +28,6 @@ public static class PdfLocalServer
         if (Uri.TryCreate(url, UriKind.Absolute, out Uri? uri))
         {
             ServedFiles.TryRemove(Path.GetFileNameWithoutExtension(uri.AbsolutePath), out _);
-        }
-    }
-
-    private static async Task<int> EnsureStartedAsync()
-    {
-        if (_listener is not null) return _port;
-        await StartLock.WaitAsync();
-        try
-        {
-            if (_listener is not null) return _port;
-            _listener = LocalHttpListener.Start(HandleRequestAsync, out _port);
-            return _port;
-        }
-        finally
-        {
-            StartLock.Release();
         }
     }
 
