@@ -35,6 +35,11 @@ public partial class MainLayout : ContentPage
         // Swipe from left edge (≤32pt from screen edge) to just past the edge → open sidebar.
         var swipe     = new PanGestureRecognizer();
         bool atEdge   = false;
+        double pressX = double.MaxValue;
+
+        var pointer = new PointerGestureRecognizer();
+        pointer.PointerPressed += (_, pe) => pressX = pe.GetPosition(Content)?.X ?? double.MaxValue;
+        Content.GestureRecognizers.Add(pointer);
 
         swipe.PanUpdated += (_, e) =>
         {
@@ -42,7 +47,7 @@ public partial class MainLayout : ContentPage
             {
                 // The edge decision is made once, at Started. Gestures that are not at the edge
                 // are ignored until the next Started.
-                atEdge = e.TotalX <= 32;
+                atEdge = pressX <= 32;
                 if (atEdge)
                 {
                     DrawerBackdrop.Opacity      = 0;
