@@ -145,11 +145,12 @@ public partial class CartPage : ContentPage
             BackgroundColor = gray100,
         };
 
-        // A blank URL leaves the grey placeholder background showing. A non-blank but malformed
-        // URL makes the Uri constructor throw.
-        if (!string.IsNullOrWhiteSpace(item.PrimaryImageUrl))
+        // A blank URL leaves the grey placeholder background showing. A non-blank URL that is not
+        // absolute also leaves the placeholder showing.
+        if (!string.IsNullOrWhiteSpace(item.PrimaryImageUrl)
+            && Uri.TryCreate(item.PrimaryImageUrl, UriKind.Absolute, out var imageUri))
         {
-            thumb.Source = ImageSource.FromUri(new Uri(item.PrimaryImageUrl!));
+            thumb.Source = ImageSource.FromUri(imageUri);
         }
 
         var thumbBorder = new Border
