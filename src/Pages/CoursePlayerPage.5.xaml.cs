@@ -63,7 +63,7 @@ public partial class CoursePlayerPage : ContentPage
 			// Wide desktop / tablet: main column + sidebar column.
 			// Width depends on whether the window is roomy enough for the wider sidebar.
 			double sidebarWidth = width > 1100
-				? 740
+				? Math.Min(740, width - 800)
 				: 300;
 			BodyGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
 			// When collapsed, the column is set to zero width rather than removed, so the sidebar
