@@ -154,6 +154,7 @@ public partial class CoursePlayerPage : ContentPage
             {
                 ShowRightError(err ?? "Could not get SCORM download info.");
                 downloadLabel.Text = "↓";
+                if (lockAcquired) await ReleaseCourseLockIfNoDownloadsAsync(userId);
                 return;
             }
 
