@@ -59,6 +59,10 @@ public partial class LiveWebPlayerPage : ContentPage
     // the player is stopped so the user doesn't keep watching dead air.
     private IDispatcherTimer _liveStatusTimer;
 
+    // Which polling timers were running when the page disappeared, so they resume on return.
+    private bool _resumeLiveStatus;
+    private bool _resumeChatRefresh;
+
     public LiveWebPlayerPage(Guid liveSessionId, string videoId, string title, string joinUrl, bool allowSecondScreen, string watermarkText)
     {
         InitializeComponent();
@@ -628,6 +632,16 @@ public partial class LiveWebPlayerPage : ContentPage
 
         ScreenCaptureProtection.Reassert();
         Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(1200), () => ScreenCaptureProtection.Reassert());
+
+        if (!_tornDown)
+        {
+            if (_resumeLiveStatus)
+                _liveStatusTimer?.Start();
+            if (_resumeChatRefresh && _chatSession != null)
+                ScheduleChatRefresh(_chatSession.ExpiresAt);
+        }
+        _resumeLiveStatus = false;
+        _resumeChatRefresh = false;
     }
 
     protected override void OnDisappearing()
@@ -637,6 +651,10 @@ public partial class LiveWebPlayerPage : ContentPage
         _displayCheckTimer = null;
         _watermarkMoveTimer?.Stop();
         _watermarkMoveTimer = null;
+        _resumeLiveStatus = _liveStatusTimer?.IsRunning == true;
+        _liveStatusTimer?.Stop();
+        _resumeChatRefresh = _chatRefreshTimer?.IsRunning == true;
+        _chatRefreshTimer?.Stop();
         StopPlayer();
         // Treat navigate-away (back-swipe, modal dismissal) the same as an explicit leave —
         // tell the server, stop the iframe, and tear down the capture observer.
