@@ -372,6 +372,7 @@ public partial class LoginPage : ContentPage
 	{
 		_resetPasswordCooldownTimer?.Stop();
 		_resetPasswordCooldownTimer = null;
+		ForgotPasswordIdentifierEntry.IsEnabled = true;
 		HideForgotPasswordOtpStatus();
 		SetForgotStep(1);
 		await CrossFadeAsync(ForgotPasswordVerifyStep, ForgotPasswordRequestStep);
