@@ -156,12 +156,12 @@ public partial class ProductDetailPage : ContentPage
             ? cleanDescription
             : (product.ShortDescription ?? "No description available.");
 
-        // Prefers the primary image and otherwise uses the first media entry. new Uri throws if
-        // the string is not an absolute URI.
+        // Prefers the primary image and otherwise uses the first media entry. A string that is
+        // not an absolute URI leaves the hero image unset.
         var heroUrl = product.PrimaryImageUrl
             ?? product.Medias?.FirstOrDefault()?.Url;
-        if (!string.IsNullOrWhiteSpace(heroUrl))
-            HeroImage.Source = ImageSource.FromUri(new System.Uri(heroUrl));
+        if (!string.IsNullOrWhiteSpace(heroUrl) && System.Uri.TryCreate(heroUrl, System.UriKind.Absolute, out var heroUri))
+            HeroImage.Source = ImageSource.FromUri(heroUri);
 
         if (!product.IsFree && product.DiscountPercent > 0)
         {
