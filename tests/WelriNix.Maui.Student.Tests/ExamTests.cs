@@ -105,7 +105,7 @@ public class ExamTests
     }
 
     [Fact]
-    public void Resume_keeps_answers_and_the_saved_remainder_a_new_install_takes_the_servers_and_time_up_submits()
+    public void Resume_keeps_answers_and_takes_the_servers_remainder_and_time_up_submits()
     {
         var h = Driver.StartSignedIn();
         OpenExam(h, Checkpoint);
@@ -121,7 +121,7 @@ public class ExamTests
         h.UntilShows("In Progress");
         h.Tap("StartButton");
         h.UntilShows("Solve for x: 2x + 3 = 11");
-        Assert.Matches(@"^29:[45]\d$", Timer(h));
+        Assert.Matches(@"^19:[45]\d$", Timer(h));
         Assert.Equal(FontAttributes.Bold, h.Find<Label>("x = 4").FontAttributes);
 
         var other = Driver.StartSignedIn(reset: false);

@@ -39,9 +39,9 @@ public partial class ExamView : ContentView
     // Per-question multi-select state: the selected option indices, keyed by question.
     private readonly Dictionary<Guid, HashSet<int>> _selectedIndicesByQuestion = new();
 
-    // The exam timer. Counts down to a deadline taken from the locally cached
-    // seconds-remaining snapshot, else the server's remaining time, else the
-    // attempt's StartedAt + duration.
+    // The exam timer. Counts down to a deadline taken from the server's
+    // remaining time, else the attempt's StartedAt + duration, else the
+    // locally cached seconds-remaining snapshot.
     private IDispatcherTimer? _examTimer;
     private DateTimeOffset? _examDeadline;
     private bool _isSubmitting;
@@ -253,16 +253,15 @@ public partial class ExamView : ContentView
             TimerBadge.IsVisible = false;
             return;
         }
-        // Restore the seconds-remaining snapshot a prior launch already
-        // established, so a cold relaunch mid-exam keeps ticking from the
-        // student's actual elapsed time rather than resetting.
+        // The seconds-remaining snapshot a prior launch established is used
+        // only when the server reports neither remaining time nor a start time.
         var attemptId = _session?.AttemptId;
         var cached = attemptId is { } a ? ExamTimerStateCache.LoadRemaining(a) : null;
-        if (cached is { } cachedSeconds && cachedSeconds > 0)
+        if (cached is { } cachedSeconds && cachedSeconds > 0
+            && _session?.TimeRemainingSeconds is null && _session?.StartedAt is null)
         {
-            // The cached snapshot wins over the server's remaining time, so a relaunch resumes
-            // from the last locally saved tick; a cached 0 or negative value falls through to the
-            // server value instead.
+            // The cached snapshot is used only when the server gives no timing at all; a cached
+            // 0 or negative value falls through to the full-duration fallback instead.
             _examDeadline = DateTimeOffset.Now.AddSeconds(cachedSeconds);
         }
         else if (_session?.TimeRemainingSeconds is { } remainingSeconds && remainingSeconds > 0)
@@ -271,7 +270,7 @@ public partial class ExamView : ContentView
         }
         else if (_session?.StartedAt is { } startedAt)
         {
-            // Only reached when neither cached nor server seconds are positive; a StartedAt far
+            // Only reached when the server seconds are not positive; a StartedAt far
             // enough in the past yields a deadline already passed, so the first tick submits at
             // once.
             _examDeadline = startedAt.AddMinutes(durationMinutes.Value);
