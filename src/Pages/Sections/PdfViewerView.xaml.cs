@@ -12,6 +12,7 @@ public partial class PdfViewerView : ContentView
     private IDispatcherTimer? _displayCheckTimer;
     private IDispatcherTimer? _watermarkMoveTimer;
     private bool _blocked;
+    private bool _closed;
 
     private const uint WatermarkGlideDurationMs = 3000;
     private static readonly TimeSpan WatermarkMoveInterval = TimeSpan.FromSeconds(6);
@@ -114,6 +115,11 @@ public partial class PdfViewerView : ContentView
 
             // The download can take a while and the display check may block in the meantime. Stop
             // here so the file is never handed to the local server once blocked.
+            if (_closed)
+            {
+                Cleanup();
+                return;
+            }
             if (_blocked)
             {
                 return;
@@ -121,6 +127,11 @@ public partial class PdfViewerView : ContentView
 
             var serveUrl = await PdfLocalServer.GetUrlAsync(localPath);
             _serveUrl = serveUrl;
+            if (_closed)
+            {
+                Cleanup();
+                return;
+            }
 
             await Dispatcher.DispatchAsync(() =>
             {
@@ -282,6 +293,7 @@ public partial class PdfViewerView : ContentView
         _displayCheckTimer = null;
         _watermarkMoveTimer?.Stop();
         _watermarkMoveTimer = null;
+        _closed = true;
         Cleanup();
         _onClose();
     }
