@@ -20,6 +20,7 @@ public partial class ProctoringVerificationView : ContentView
     private readonly string _photoUrl;
     private readonly Action<bool> _onResult;
     private bool _isCapturing;
+    private bool _closed;
 
     public ProctoringVerificationView(string photoUrl, Action<bool> onResult)
     {
@@ -100,6 +101,7 @@ public partial class ProctoringVerificationView : ContentView
                 // The pause gives the student time to read the mismatch message before the host
                 // acts on the false result.
                 await Task.Delay(2500);
+                if (_closed) return;
                 _isCapturing = false;
                 _vision.Dispose();
                 _onResult(false);
@@ -110,6 +112,7 @@ public partial class ProctoringVerificationView : ContentView
             // stays visible briefly.
             ShowStatus($"Identity verified ({similarity:F0}% match).", isError: false);
             await Task.Delay(1000);
+            if (_closed) return;
             _vision.Dispose();
             _onResult(true);
         }
@@ -129,6 +132,7 @@ public partial class ProctoringVerificationView : ContentView
         finally
         {
             _isCapturing = false;
+            if (_closed) _vision.Dispose();
             // Leaves the "Not available" label in place on unsupported devices. Every other
             // outcome puts the button back to its ready state.
             if (CaptureButtonLabel.Text != "Not available")
@@ -153,7 +157,9 @@ public partial class ProctoringVerificationView : ContentView
     private void OnCancelTapped(object? sender, TappedEventArgs e)
     {
         // Cancelling reports false to the host, the same result as a failed match.
-        _vision.Dispose();
+        if (_closed) return;
+        _closed = true;
+        if (!_isCapturing) _vision.Dispose();
         _onResult(false);
     }
 }
