@@ -22,6 +22,7 @@ public partial class ScormPlayerView : ContentView, IAsyncDisposable
     private IDispatcherTimer? _watermarkTimer;
     private bool _blocked;
     private bool _disposed;
+    private string? _startError;
 
     private static readonly TimeSpan WatermarkInterval = TimeSpan.FromSeconds(6);
 
@@ -119,7 +120,8 @@ public partial class ScormPlayerView : ContentView, IAsyncDisposable
 
             if (string.IsNullOrWhiteSpace(_dto.KeyHex))
             {
-                Block("Encryption key not available. Please try again.");
+                _startError = "Encryption key not available. Please try again.";
+                Block(_startError);
                 return;
             }
 
@@ -130,21 +132,23 @@ public partial class ScormPlayerView : ContentView, IAsyncDisposable
 
             var url = await _server.StartAsync(_riopackBytes, _dto.KeyHex, _dto.EntryPoint);
 
-            // The view may have been blocked or closed while the server was starting; returning
-            // here keeps a blocked or disposed view from switching to the WebView.
-            if (_blocked || _disposed) return;
+            // The view may have been blocked or closed while the server was starting; a disposed
+            // view returns here, and a blocked view gets the source but stays hidden until unblocked.
+            if (_disposed) return;
 
             // Back to main thread: switch to WebView
             await Dispatcher.DispatchAsync(() =>
             {
+                ScormWebView.Source = new UrlWebViewSource { Url = url };
+                if (_blocked) return;
                 PrepareView.IsVisible = false;
                 ScormWebView.IsVisible = true;
-                ScormWebView.Source = new UrlWebViewSource { Url = url };
             });
         }
         catch (Exception ex)
         {
             _ = ex;
+            _startError = "Could not start the SCORM player. Please try again.";
             await Dispatcher.DispatchAsync(() =>
             {
                 Block("Could not start the SCORM player. Please try again.");
@@ -243,7 +247,7 @@ public partial class ScormPlayerView : ContentView, IAsyncDisposable
         _displayTimer.Interval = TimeSpan.FromSeconds(10);
         _displayTimer.Tick += (_, _) =>
         {
-            var reason = GetBlockReason();
+            var reason = GetBlockReason() ?? _startError;
             if (reason != null) Block(reason);
             else Unblock();
         };
@@ -290,6 +294,7 @@ public partial class ScormPlayerView : ContentView, IAsyncDisposable
             else
             {
                 PrepareView.IsVisible = true;
+                _ = StartServerAsync();
             }
         });
     }
