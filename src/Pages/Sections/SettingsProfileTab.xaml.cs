@@ -17,6 +17,7 @@ public partial class SettingsProfileTab : ContentView
     private LayoutSize _size = LayoutSize.Expanded;
     private bool _isSaving;
     private bool _metricsApplied;
+    private bool _birthDateChosen;
 
     /// <summary>
     /// This constructor has no user, so the fields start empty and a successful save updates
@@ -34,6 +35,7 @@ public partial class SettingsProfileTab : ContentView
         GenderPicker.ItemsSource = GenderOptions;
         BioEditor.MaxLength = BioMaxLength;
         BioEditor.TextChanged += (_, _) => UpdateBioCounter();
+        BirthDatePicker.DateSelected += (_, _) => _birthDateChosen = true;
         SizeChanged += OnTabSizeChanged;
 
         LoadFromUser();
@@ -160,6 +162,7 @@ public partial class SettingsProfileTab : ContentView
         // A null birth date leaves the picker's current date in place, including after Cancel.
         if (_user?.BirthDate is { } birthDate)
             BirthDatePicker.Date = birthDate.Date;
+        _birthDateChosen = _user?.BirthDate != null;
 
         // Values outside 0–3 are ignored, and the picker keeps whatever it already showed.
         if (_user?.Gender is { } gender && gender >= 0 && gender < GenderOptions.Length)
@@ -192,7 +195,7 @@ public partial class SettingsProfileTab : ContentView
                 FullName = string.IsNullOrWhiteSpace(FullNameEntry.Text) ? null : FullNameEntry.Text.Trim(),
                 PhoneNumber = string.IsNullOrWhiteSpace(PhoneEntry.Text) ? null : PhoneEntry.Text.Trim(),
                 Gender = GenderPicker.SelectedIndex < 0 ? null : GenderPicker.SelectedIndex,
-                BirthDate = BirthDatePicker.Date is { } date ? new DateTimeOffset(date) : null,
+                BirthDate = _birthDateChosen && BirthDatePicker.Date is { } date ? new DateTimeOffset(date) : null,
                 Bio = string.IsNullOrWhiteSpace(BioEditor.Text) ? null : BioEditor.Text.Trim()
             };
 
