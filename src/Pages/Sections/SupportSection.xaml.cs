@@ -178,6 +178,7 @@ public partial class SupportSection : ContentView
             var fileTypes = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>
             {
                 { DevicePlatform.WinUI, new[] { ".png", ".jpg", ".jpeg", ".pdf", ".doc", ".docx" } },
+                { DevicePlatform.Android, new[] { "image/png", "image/jpeg", "application/pdf", "application/msword", "application/vnd.openxmlformats-officedocument.wordprocessingml.document" } },
                 { DevicePlatform.iOS, new[] { "public.png", "public.jpeg", "com.adobe.pdf", "com.microsoft.word.doc", "org.openxmlformats.wordprocessingml.document" } },
                 { DevicePlatform.MacCatalyst, iosTypes },
                 { DevicePlatform.macOS, iosTypes },
