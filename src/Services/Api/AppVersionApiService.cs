@@ -22,7 +22,7 @@ public class AppVersionApiService
 		string? bearerToken = null,
 		bool forceRefresh = false)
 	{
-		var installed = "7.0";
+		var installed = AppInfo.Current.VersionString;
 		// Any earlier decision, including a pass from an offline or failed check, is reused until
 		// forceRefresh is true, so the server is asked at most once per instance otherwise.
 		if (LastDecision is not null && !forceRefresh)
