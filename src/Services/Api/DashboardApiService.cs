@@ -62,12 +62,15 @@ public class DashboardApiService
         {
             var tokenService = new SecureTokenStorageService();
             var token = await tokenService.GetTokenAsync();
-            // With no token, the request is still sent. Whatever Authorization value an earlier
-            // call set stays in place, and if none was ever set the server's rejection surfaces as
-            // a status-code message.
+            // With no token, the request is still sent. Any Authorization value an earlier call set
+            // is cleared first, and the server's rejection surfaces as a status-code message.
             if (!string.IsNullOrWhiteSpace(token))
             {
                 _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            }
+            else
+            {
+                _httpClient.DefaultRequestHeaders.Authorization = null;
             }
 
             var url = includeAllStatuses
