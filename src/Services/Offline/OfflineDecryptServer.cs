@@ -199,6 +199,9 @@ public static class OfflineDecryptServer
             using var msg = new HttpRequestMessage(HttpMethod.Get, url);
             string? authorization = context.Request.Headers["Authorization"];
             if (!string.IsNullOrWhiteSpace(authorization)
+                && Uri.TryCreate(url, UriKind.Absolute, out Uri? authTarget)
+                && authTarget.Scheme == Uri.UriSchemeHttps
+                && string.Equals(authTarget.Host, apiHost, StringComparison.OrdinalIgnoreCase)
                 && url.Contains("/api/playback/stream/", StringComparison.OrdinalIgnoreCase))
             {
                 msg.Headers.TryAddWithoutValidation("Authorization", authorization);
@@ -252,8 +255,8 @@ public static class OfflineDecryptServer
                 continue;
             }
 
-            // #EXT-X-KEY:METHOD=AES-128,URI="key-uri"[,IV=...]
-            if (line.StartsWith("#EXT-X-KEY", StringComparison.OrdinalIgnoreCase) && line.Contains("URI=\"", StringComparison.OrdinalIgnoreCase))
+            // Any tag with a URI attribute, e.g. #EXT-X-KEY:METHOD=AES-128,URI="key-uri"[,IV=...], #EXT-X-MAP, #EXT-X-MEDIA
+            if (line.StartsWith('#') && line.Contains("URI=\"", StringComparison.OrdinalIgnoreCase))
             {
                 int start = line.IndexOf("URI=\"", StringComparison.OrdinalIgnoreCase) + 5;
                 int end = line.IndexOf('"', start);
