@@ -184,11 +184,12 @@ public partial class StoreSection : ContentView
         var gray100 = (Color)Application.Current.Resources["WelsatroGray100"];
 
         View image;
-        if (!string.IsNullOrWhiteSpace(p.PrimaryImageUrl))
+        if (!string.IsNullOrWhiteSpace(p.PrimaryImageUrl)
+            && Uri.TryCreate(p.PrimaryImageUrl, UriKind.Absolute, out var imageUri))
         {
             image = new Image
             {
-                Source = ImageSource.FromUri(new Uri(p.PrimaryImageUrl)),
+                Source = ImageSource.FromUri(imageUri),
                 HeightRequest = 150,
                 Aspect = Aspect.AspectFill,
             };
