@@ -198,7 +198,8 @@ public sealed class Recorder : ILauncher, IShare, IMediaPicker, IFilePicker, IWe
     public Task<FileResult?> PickVideoAsync(MediaPickerOptions? o = null) => R("PickVideo", NextFile);
     public Task<List<FileResult>> PickVideosAsync(MediaPickerOptions? o = null) => R("PickVideos", NextFile is null ? new List<FileResult>() : [NextFile]);
     public Task<FileResult?> CaptureVideoAsync(MediaPickerOptions? o = null) => R("CaptureVideo", NextFile);
-    public Task<FileResult?> PickAsync(PickOptions? o = null) => R("PickFile", NextFile);
+    /// Reads the file types of the device's platform first, as the platform pickers do: a platform missing from them throws.
+    public Task<FileResult?> PickAsync(PickOptions? o = null) { _ = o?.FileTypes?.Value; return R("PickFile", NextFile); }
     public Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? o = null) => R("PickFiles", (IEnumerable<FileResult>?)(NextFile is null ? null : new[] { NextFile }));
     public Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions o) => AuthenticateAsync(o, CancellationToken.None);
     public async Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions o, CancellationToken ct)
@@ -391,6 +392,7 @@ public sealed class HeadlessHost : IPlatformApplication
     public void Type(string name, string text) => Type(Find<Element>(name), text);
     public void Type(Element e, string text)
     {
+        if (e is VisualElement { IsEnabled: false }) return;
         if (e is InputView field && text.Length > field.MaxLength) text = text[..field.MaxLength];
         switch (e)
         {
