@@ -34,6 +34,17 @@ public class SettingsTests
     }
 
     [Fact]
+    public void Profile_saved_without_a_birth_date_leaves_it_unset()
+    {
+        var h = Driver.StartSignedIn("learner@example.com", "Learner@123");
+        Tab<SettingsProfileTab>(h, "ProfileTabItem");
+        h.Type("BioEditor", "Preparing for the board exams.");
+        h.Tap("SaveButton");
+        h.UntilShows("Your changes have been saved.");
+        Assert.Null(Driver.StandIn(HttpMethod.Get, "api/auth/me", @as: h)!["birthDate"]);
+    }
+
+    [Fact]
     public void Profile_bio_stops_at_200_characters_a_refused_save_shows_the_server_message_and_cancel_restores()
     {
         var h = Driver.StartSignedIn();

@@ -161,7 +161,7 @@ public class SignInTests
     }
 
     [Fact]
-    public void Forgot_password_by_SMS_checks_the_code_length_and_the_new_password_rules_and_goes_back_step_by_step()
+    public void Forgot_password_by_SMS_checks_the_code_length_and_the_new_password_rules_and_goes_back_step_by_step_to_another_number()
     {
         var h = Driver.Start();
         h.Tap("Forgot password?");
@@ -192,6 +192,10 @@ public class SignInTests
             h.Tap("Back");
             h.Until(() => HeadlessHost.IsShown(h.Find<Element>(step)), step);
         }
+        h.Type("ForgotPasswordIdentifierEntry", "+14155550123");
+        h.Tap("SendResetCodeButtonBorder");
+        h.UntilShows("We sent a 6-digit code to +14155550123.");
+        h.Tap("Back");
         h.Tap("Back to login");
         h.Until(() => HeadlessHost.IsShown(h.Find<Element>("PasswordLoginContainer")), "the password form");
     }

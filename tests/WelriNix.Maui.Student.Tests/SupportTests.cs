@@ -32,6 +32,15 @@ public class SupportTests
     }
 
     [Fact]
+    public void An_attachment_can_be_picked_on_Android()
+    {
+        var h = OpenSupport(o => o.DeviceInfo.Platform = DevicePlatform.Android);
+        PickNext(h, "quiz-freeze.pdf", 2048);
+        h.Tap("AttachmentDropzone");
+        h.UntilShows("Selected: quiz-freeze.pdf");
+    }
+
+    [Fact]
     public void New_ticket_with_an_attachment_is_submitted_then_listed_and_previewed()
     {
         var h = OpenSupport();
