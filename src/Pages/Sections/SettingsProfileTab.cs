@@ -73,8 +73,7 @@ public partial class SettingsProfileTab : ContentView
         verticalStackLayout.Children.Add(sectionTitleLabel);
 
         // Full name
-        var labeledField = CreateFieldLabel("Full Name");
-        verticalStackLayout.Children.Add(labeledField);
+        verticalStackLayout.Children.Add(CreateFieldLabel("Full Name"));
 
         var fullNameEntryBorder = CreateInputBorder("WelsatroWhite", new Thickness(14, 10));
         fullNameEntryBorder.Margin = new Thickness(0, 0, 0, 18);
@@ -98,8 +97,7 @@ public partial class SettingsProfileTab : ContentView
         };
 
         var emailField = new VerticalStackLayout();
-        var labeledField1 = CreateFieldLabel("Email");
-        emailField.Children.Add(labeledField1);
+        emailField.Children.Add(CreateFieldLabel("Email"));
 
         var emailBorder = CreateInputBorder("WelsatroGray100", new Thickness(14, 10));
         emailBorder.MinimumHeightRequest = 48;
@@ -140,8 +138,7 @@ public partial class SettingsProfileTab : ContentView
         emailPhoneGrid.Children.Add(emailField);
 
         var phoneField = new VerticalStackLayout();
-        var labeledField2 = CreateFieldLabel("Phone Number");
-        phoneField.Children.Add(labeledField2);
+        phoneField.Children.Add(CreateFieldLabel("Phone Number"));
 
         var phoneBorder = CreateInputBorder("WelsatroWhite", new Thickness(14, 10));
         phoneBorder.MinimumHeightRequest = 48;
@@ -191,8 +188,7 @@ public partial class SettingsProfileTab : ContentView
         };
 
         var dobField = new VerticalStackLayout();
-        var labeledField3 = CreateFieldLabel("Date of Birth");
-        dobField.Children.Add(labeledField3);
+        dobField.Children.Add(CreateFieldLabel("Date of Birth"));
 
         var dobBorder = CreateInputBorder("WelsatroWhite", new Thickness(14, 10));
         dobBorder.MinimumHeightRequest = 48;
@@ -210,8 +206,7 @@ public partial class SettingsProfileTab : ContentView
         dobGenderGrid.Children.Add(dobField);
 
         var genderField = new VerticalStackLayout();
-        var labeledField4 = CreateFieldLabel("Gender");
-        genderField.Children.Add(labeledField4);
+        genderField.Children.Add(CreateFieldLabel("Gender"));
 
         var genderBorder = CreateInputBorder("WelsatroWhite", new Thickness(14, 4));
         genderBorder.MinimumHeightRequest = 48;
@@ -247,7 +242,7 @@ public partial class SettingsProfileTab : ContentView
         bioCounterGrid.Children.Add(bioLabel);
         var bioCounterLabel = new Label
         {
-            Text = "0/200",
+            Text = $"0/{BioMaxLength}",
             FontSize = 11
         };
         Grid.SetColumn(bioCounterLabel, 1);
@@ -312,20 +307,20 @@ public partial class SettingsProfileTab : ContentView
 
         var cancelGroup = new VisualStateGroup { Name = "CommonStates" };
         var cancelNormal = new VisualState { Name = "Normal" };
-        var cancelSetter = new Setter
+        var cancelNormalSetter = new Setter
         {
             Property = VisualElement.BackgroundColorProperty,
             Value = Resource("WelsatroGray100")
         };
-        cancelNormal.Setters.Add(cancelSetter);
+        cancelNormal.Setters.Add(cancelNormalSetter);
         cancelGroup.States.Add(cancelNormal);
         var cancelPointer = new VisualState { Name = "PointerOver" };
-        var cancelSetter1 = new Setter
+        var cancelPointerSetter = new Setter
         {
             Property = VisualElement.BackgroundColorProperty,
             Value = Resource("WelsatroNavHover")
         };
-        cancelPointer.Setters.Add(cancelSetter1);
+        cancelPointer.Setters.Add(cancelPointerSetter);
         cancelGroup.States.Add(cancelPointer);
         VisualStateManager.GetVisualStateGroups(cancelButton).Add(cancelGroup);
 
@@ -353,12 +348,12 @@ public partial class SettingsProfileTab : ContentView
             StartPoint = new Point(0, 0),
             EndPoint = new Point(1, 0)
         };
-        var gradientStop = new GradientStop { Offset = 0 };
-        gradientStop.SetValue(GradientStop.ColorProperty, Resource("WelsatroGoldLight"));
-        linearGradientBrush.GradientStops.Add(gradientStop);
-        var gradientStop1 = new GradientStop { Offset = 1 };
-        gradientStop1.SetValue(GradientStop.ColorProperty, Resource("WelsatroGoldDark"));
-        linearGradientBrush.GradientStops.Add(gradientStop1);
+        var goldLightStop = new GradientStop { Offset = 0 };
+        goldLightStop.SetValue(GradientStop.ColorProperty, Resource("WelsatroGoldLight"));
+        linearGradientBrush.GradientStops.Add(goldLightStop);
+        var goldDarkStop = new GradientStop { Offset = 1 };
+        goldDarkStop.SetValue(GradientStop.ColorProperty, Resource("WelsatroGoldDark"));
+        linearGradientBrush.GradientStops.Add(goldDarkStop);
         saveButton.Background = linearGradientBrush;
 
         var saveTap = new TapGestureRecognizer();
