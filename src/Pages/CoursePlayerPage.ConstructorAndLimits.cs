@@ -38,9 +38,9 @@ private List<FolderNode> BuildFolderTreeFromSections()
             // Contents is copied with ToList, so changes to the node's list do not touch the
             // section DTO.
             var node = new FolderNode { Title = s.Title, ColorIndex = ci++, Contents = s.Contents.ToList() };
-            if (childrenByParent.TryGetValue(s.Id, out var childs))
+            if (childrenByParent.TryGetValue(s.Id, out var childSections))
             {
-                foreach (StudentCourseSectionDto c in childs)
+                foreach (StudentCourseSectionDto c in childSections)
                 {
                     node.Children.Add(BuildSectionFolder(c));
                 }

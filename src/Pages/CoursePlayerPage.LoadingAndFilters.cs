@@ -489,8 +489,8 @@ public partial class CoursePlayerPage : ContentPage
         if (w <= 0) return;
         // For example, a width of 320 gives a height of 180. The 0.5 tolerance stops height
         // changes from firing size events that would keep re-setting the height.
-        var side = w * 9.0 / 16.0;
-        if (Math.Abs(ThumbnailCard.HeightRequest - side) > 0.5) ThumbnailCard.HeightRequest = side;
+        var height = w * 9.0 / 16.0;
+        if (Math.Abs(ThumbnailCard.HeightRequest - height) > 0.5) ThumbnailCard.HeightRequest = height;
     }
 
     /// <summary>

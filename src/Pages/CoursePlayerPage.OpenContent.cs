@@ -718,8 +718,8 @@ public partial class CoursePlayerPage
             {
                 // The same display and screen-sharing gates as the live SDK path apply before the
                 // package is fetched.
-                var chk = DisplayConfigurationCheck.GetDisplayRestrictionReason(_allowCasting);
-                if (chk != null) { ShowRightError(chk); return; }
+                var displayReason = DisplayConfigurationCheck.GetDisplayRestrictionReason(_allowCasting);
+                if (displayReason != null) { ShowRightError(displayReason); return; }
                 if (ScreenShareDetection.IsScreenSharingActive())
                 {
                     ShowRightError("This content can't be viewed while screen sharing is active.");

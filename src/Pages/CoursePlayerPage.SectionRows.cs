@@ -21,11 +21,11 @@ public partial class CoursePlayerPage : ContentPage
         Dictionary<int, List<StudentCourseSectionDto>> childrenByParent,
         Dictionary<int, List<StudentCourseContentDto>> matchingBySection)
     {
-        var self = matchingBySection.TryGetValue(section.Id, out var sc) ? sc : new List<StudentCourseContentDto>();
+        var directContents = matchingBySection.TryGetValue(section.Id, out var sc) ? sc : new List<StudentCourseContentDto>();
         var children = childrenByParent.TryGetValue(section.Id, out var cc) ? cc : new List<StudentCourseSectionDto>();
 
         // Drop sections with neither direct content nor child sections.
-        if (self.Count == 0 && children.Count == 0) return null;
+        if (directContents.Count == 0 && children.Count == 0) return null;
 
         // Compute nested child views first so empty subtrees can be skipped.
         var childViews = new List<View>();
@@ -42,7 +42,7 @@ public partial class CoursePlayerPage : ContentPage
 
         // Drop sections whose direct content and child views are all empty
         // after filtering, so a filter/search pass doesn't draw empty husks.
-        if (self.Count == 0 && childViews.Count == 0) return null;
+        if (directContents.Count == 0 && childViews.Count == 0) return null;
 
         var outerStack = new VerticalStackLayout { Spacing = 8 };
 
@@ -53,7 +53,7 @@ public partial class CoursePlayerPage : ContentPage
             Id = section.Id,
             Title = section.Title,
             ParentId = section.ParentId,
-            Contents = self,
+            Contents = directContents,
         };
 
         View conditionalBlock = null;

@@ -130,16 +130,16 @@ public partial class CoursePlayerPage : ContentPage
             if (online)
             {
                 var (ok, _, courses) = await _api.GetMyCoursesAsync();
-                var me = ok ? courses?.FirstOrDefault(c => string.Equals(c.CourseId, _courseId, StringComparison.OrdinalIgnoreCase)) : null;
-                if (!ok || me == null) { _treeApiFailed = true; return; }
-                levelIds = me.CourseLevelIds ?? [];
+                var courseAccess = ok ? courses?.FirstOrDefault(c => string.Equals(c.CourseId, _courseId, StringComparison.OrdinalIgnoreCase)) : null;
+                if (!ok || courseAccess == null) { _treeApiFailed = true; return; }
+                levelIds = courseAccess.CourseLevelIds ?? [];
             }
             else
             {
                 var cached = await MyCoursesCache.LoadAsync(userId);
-                var me = cached?.FirstOrDefault(c => string.Equals(c.CourseId, _courseId, StringComparison.OrdinalIgnoreCase));
-                if (me == null) { _treeApiFailed = true; return; }
-                levelIds = me.CourseLevelIds ?? [];
+                var courseAccess = cached?.FirstOrDefault(c => string.Equals(c.CourseId, _courseId, StringComparison.OrdinalIgnoreCase));
+                if (courseAccess == null) { _treeApiFailed = true; return; }
+                levelIds = courseAccess.CourseLevelIds ?? [];
             }
             // A course with no levels counts as a failure, not as an empty tree, so the flat list
             // is shown instead.
@@ -189,12 +189,12 @@ public partial class CoursePlayerPage : ContentPage
         catch (Exception ex) { CrashLogger.Log(ex, "CoursePlayerPage.TryLoadTree"); _treeApiFailed = true; }
     }
 
-    private void MergeLevelInto(CourseLevelTreeDto lvl, List<CourseLevelTreeDto> into, HashSet<Guid> seenL, HashSet<Guid> seenS, HashSet<Guid> seenT)
+    private void MergeLevelInto(CourseLevelTreeDto lvl, List<CourseLevelTreeDto> into, HashSet<Guid> seenLevel, HashSet<Guid> seenSubject, HashSet<Guid> seenTopic)
     {
         // A level reached again, either from another course level's tree or through Children, is
         // skipped whole, so its subjects, contents and children are taken only from the first copy
         // met. Order of trees follows CourseLevelIds.
-        if (!seenL.Add(lvl.Id)) return;
+        if (!seenLevel.Add(lvl.Id)) return;
         // The copy starts with empty Subjects, Contents and Children, so the cached trees passed
         // in are never changed by the merge.
         var copy = new CourseLevelTreeDto
@@ -209,7 +209,7 @@ public partial class CoursePlayerPage : ContentPage
             ImageUrl = lvl.ImageUrl,
         };
         foreach (var s in lvl.Subjects)
-            MergeSubjectInto(s, copy.Subjects, seenS, seenT);
+            MergeSubjectInto(s, copy.Subjects, seenSubject, seenTopic);
         foreach (var c in lvl.Contents)
         {
             // Every content is recorded as mapped, even null entries and empty ids are still added
@@ -219,15 +219,15 @@ public partial class CoursePlayerPage : ContentPage
             copy.Contents.Add(c);
         }
         foreach (var ch in lvl.Children)
-            MergeLevelInto(ch, copy.Children, seenL, seenS, seenT);
+            MergeLevelInto(ch, copy.Children, seenLevel, seenSubject, seenTopic);
         into.Add(copy);
     }
 
-    private void MergeSubjectInto(SubjectTreeDto s, List<SubjectTreeDto> into, HashSet<Guid> seenS, HashSet<Guid> seenT)
+    private void MergeSubjectInto(SubjectTreeDto s, List<SubjectTreeDto> into, HashSet<Guid> seenSubject, HashSet<Guid> seenTopic)
     {
         // Subject ids are tracked across every level, so a subject shared by two levels shows only
         // under the first one visited.
-        if (!seenS.Add(s.Id)) return;
+        if (!seenSubject.Add(s.Id)) return;
         var copy = new SubjectTreeDto
         {
             Id = s.Id,
@@ -238,7 +238,7 @@ public partial class CoursePlayerPage : ContentPage
             ImageUrl = s.ImageUrl,
         };
         foreach (var t in s.Topics)
-            MergeTopicInto(t, copy.Topics, seenT);
+            MergeTopicInto(t, copy.Topics, seenTopic);
         foreach (var c in s.Contents)
         {
             if (c != null && c.Id != Guid.Empty)
@@ -248,11 +248,11 @@ public partial class CoursePlayerPage : ContentPage
         into.Add(copy);
     }
 
-    private void MergeTopicInto(TopicTreeDto t, List<TopicTreeDto> into, HashSet<Guid> seenT)
+    private void MergeTopicInto(TopicTreeDto t, List<TopicTreeDto> into, HashSet<Guid> seenTopic)
     {
         // Topic ids are tracked across all subjects, so a topic that appears under two subjects is
         // kept only under the first.
-        if (!seenT.Add(t.Id)) return;
+        if (!seenTopic.Add(t.Id)) return;
         var copy = new TopicTreeDto
         {
             Id = t.Id,

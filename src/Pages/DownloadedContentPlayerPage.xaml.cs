@@ -149,13 +149,13 @@ public partial class DownloadedContentPlayerPage : ContentPage
                 // cache unchanged.
                 if (string.Equals(effOpensType, "Limited", StringComparison.OrdinalIgnoreCase) && effOpens > 0)
                 {
-                    var (ocOk, _m, ocCount) = await _analyticsApi.GetContentOpenCountAsync(seedAccessId, _record.CourseContentId);
+                    var (ocOk, _, ocCount) = await _analyticsApi.GetContentOpenCountAsync(seedAccessId, _record.CourseContentId);
                     if (ocOk && ocCount is int oc && oc > 0)
                         await ContentOpenCountCache.SeedIfHigherAsync(_record.UserId, _record.CourseContentId, oc);
                 }
                 if (string.Equals(effWatchtimeType, "Limited", StringComparison.OrdinalIgnoreCase) && effWatchTimeFactor > 0)
                 {
-                    var (wsOk, _m, wsSec) = await _analyticsApi.GetContentWatchedSecondsAsync(seedAccessId, _record.CourseContentId);
+                    var (wsOk, _, wsSec) = await _analyticsApi.GetContentWatchedSecondsAsync(seedAccessId, _record.CourseContentId);
                     if (wsOk && wsSec is double ws && ws > 0)
                         await ContentWatchedSecondsCache.SeedIfHigherAsync(_record.UserId, _record.CourseContentId, ws);
                 }
@@ -177,7 +177,7 @@ public partial class DownloadedContentPlayerPage : ContentPage
             if (effAccessId.HasValue && Connectivity.Current.NetworkAccess != NetworkAccess.None)
             {
                 // If the lease call fails or returns no lease, playback goes ahead.
-                var (leaseOk, _m, lease) = await _leaseService.GetLeaseStatusAsync(effAccessId.Value);
+                var (leaseOk, _, lease) = await _leaseService.GetLeaseStatusAsync(effAccessId.Value);
                 if (leaseOk && lease is not null)
                 {
                     // A MaxDevices of 0 turns off the count check, so only an active lease

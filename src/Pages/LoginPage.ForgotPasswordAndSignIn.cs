@@ -386,9 +386,9 @@ public partial class LoginPage : ContentPage
 		{
 			SetFieldFocused(border, true);
 		}
-		else if (sender is Entry e2 && e2.Parent is Border border2)
+		else if (sender is Entry directEntry && directEntry.Parent is Border directBorder)
 		{
-			SetFieldFocused(border2, true);
+			SetFieldFocused(directBorder, true);
 		}
 	}
 
@@ -398,9 +398,9 @@ public partial class LoginPage : ContentPage
 		{
 			SetFieldFocused(border, false);
 		}
-		else if (sender is Entry e2 && e2.Parent is Border border2)
+		else if (sender is Entry directEntry && directEntry.Parent is Border directBorder)
 		{
-			SetFieldFocused(border2, false);
+			SetFieldFocused(directBorder, false);
 		}
 	}
 

@@ -348,13 +348,13 @@ public static class OfflineDecryptServer
                 return;
             }
             if (parts.Length == 6 && string.Equals(parts[0], "offline", StringComparison.OrdinalIgnoreCase)
-                && Guid.TryParse(parts[1], out Guid userId2)
-                && int.TryParse(parts[2], out int courseContentId2)
+                && Guid.TryParse(parts[1], out Guid segmentUserId)
+                && int.TryParse(parts[2], out int segmentContentId)
                 && string.Equals(parts[4], "segment", StringComparison.OrdinalIgnoreCase)
                 && parts[5].EndsWith(".ts", StringComparison.OrdinalIgnoreCase)
                 && int.TryParse(parts[5].Substring(0, parts[5].Length - 3), out int segmentIndex))
             {
-                await ServeSegmentAsync(context, userId2, courseContentId2, Uri.UnescapeDataString(parts[3]), segmentIndex);
+                await ServeSegmentAsync(context, segmentUserId, segmentContentId, Uri.UnescapeDataString(parts[3]), segmentIndex);
                 return;
             }
 
