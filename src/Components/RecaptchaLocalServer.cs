@@ -23,14 +23,12 @@ public static class RecaptchaLocalServer
 
     public static Task<string> EnsureLivePlayerUrlAsync(string videoId)
     {
-        int port = Port.Value;
-        return Task.FromResult($"http://localhost:{port}/live?v={Uri.EscapeDataString(videoId)}");
+        return Task.FromResult($"http://localhost:{Port.Value}/live?v={Uri.EscapeDataString(videoId)}");
     }
 
     public static Task<string> EnsureRecaptchaUrlAsync(string siteKey)
     {
-        int port = Port.Value;
-        return Task.FromResult($"http://localhost:{port}/recaptcha?k={Uri.EscapeDataString(siteKey)}");
+        return Task.FromResult($"http://localhost:{Port.Value}/recaptcha?k={Uri.EscapeDataString(siteKey)}");
     }
 
     private static async Task HandleRequestAsync(HttpListenerContext context)

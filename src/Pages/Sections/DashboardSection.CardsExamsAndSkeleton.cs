@@ -158,7 +158,7 @@ public partial class DashboardSection : ContentView
         Grid.SetColumn(fill, 0);
         grid.Children.Add(fill);
 
-        var host = new Border
+        return new Border
         {
             StrokeShape     = new RoundRectangle { CornerRadius = new CornerRadius(3) },
             Stroke          = Colors.Transparent,
@@ -168,7 +168,6 @@ public partial class DashboardSection : ContentView
             HeightRequest   = 6,
             Content         = grid,
         };
-        return host;
     }
 
     private static string GetCourseInitial(string? courseTitle)
@@ -272,7 +271,7 @@ public partial class DashboardSection : ContentView
 
     private static View BuildSkeletonBlock(double height, double widthFraction = 1)
     {
-        var block = new Border
+        return new Border
         {
             StrokeShape     = new RoundRectangle { CornerRadius = new CornerRadius(12) },
             Stroke          = (Color)Application.Current.Resources["WelsatroBorder"],
@@ -283,7 +282,6 @@ public partial class DashboardSection : ContentView
             HorizontalOptions = widthFraction >= 1 ? LayoutOptions.Fill : LayoutOptions.Start,
             WidthRequest    = widthFraction >= 1 ? -1 : 220 * widthFraction,
         };
-        return block;
     }
 
     private static void AddPointerOverState(VisualElement element, Color normal, Color hover)
