@@ -19,22 +19,22 @@ namespace Headless;
 /// The UI thread: whoever creates it. Work posted from anywhere runs when the host pumps.
 public sealed class UiLoop : SynchronizationContext, IDispatcher, IDispatcherProvider
 {
-    readonly BlockingCollection<Action> _q = new();
+    readonly BlockingCollection<Action> _pending = new();
     readonly int _thread = Environment.CurrentManagedThreadId;
     public readonly List<UiTimer> Timers = new();
     public UiLoop() => SetSynchronizationContext(this);
-    public override void Post(SendOrPostCallback d, object? s) => _q.Add(() => d(s));
+    public override void Post(SendOrPostCallback d, object? s) => _pending.Add(() => d(s));
     public override void Send(SendOrPostCallback d, object? s) { if (IsDispatchRequired) Post(d, s); else d(s); }
     public bool IsDispatchRequired => Environment.CurrentManagedThreadId != _thread;
-    public bool Dispatch(Action a) { _q.Add(a); return true; }
-    public bool DispatchDelayed(TimeSpan t, Action a) { Task.Delay(t).ContinueWith(_ => _q.Add(a)); return true; }
+    public bool Dispatch(Action a) { _pending.Add(a); return true; }
+    public bool DispatchDelayed(TimeSpan t, Action a) { Task.Delay(t).ContinueWith(_ => _pending.Add(a)); return true; }
     public IDispatcherTimer CreateTimer() { var t = new UiTimer(this); Timers.Add(t); return t; }
     public IDispatcher GetForCurrentThread() => this;
-    public void RunUntilIdle() { while (_q.TryTake(out var a)) a(); }
+    public void RunUntilIdle() { while (_pending.TryTake(out var a)) a(); }
     public bool RunUntil(Func<bool> done, int timeoutMs = 10_000)
     {
         var end = Environment.TickCount64 + timeoutMs;
-        while (!done()) { if (Environment.TickCount64 > end) return false; if (_q.TryTake(out var a, 20)) a(); }
+        while (!done()) { if (Environment.TickCount64 > end) return false; if (_pending.TryTake(out var a, 20)) a(); }
         RunUntilIdle(); return true;
     }
     /// Pumps until nothing has been posted for quietMs (network replies come back as posts), at most maxMs.
@@ -43,9 +43,9 @@ public sealed class UiLoop : SynchronizationContext, IDispatcher, IDispatcherPro
         var end = Environment.TickCount64 + maxMs;
         var quietUntil = Environment.TickCount64 + quietMs;
         while (Environment.TickCount64 < end && Environment.TickCount64 < quietUntil)
-            if (_q.TryTake(out var a, 10)) { a(); quietUntil = Environment.TickCount64 + quietMs; }
+            if (_pending.TryTake(out var a, 10)) { a(); quietUntil = Environment.TickCount64 + quietMs; }
     }
-    public void Pump(int ms) { var end = Environment.TickCount64 + ms; while (Environment.TickCount64 < end) if (_q.TryTake(out var a, 10)) a(); }
+    public void Pump(int ms) { var end = Environment.TickCount64 + ms; while (Environment.TickCount64 < end) if (_pending.TryTake(out var a, 10)) a(); }
     public T Wait<T>(Task<T> t, int timeoutMs = 15_000) => RunUntil(() => t.IsCompleted, timeoutMs) ? t.GetAwaiter().GetResult() : throw new TimeoutException();
     public void Wait(Task t, int timeoutMs = 15_000) { if (!RunUntil(() => t.IsCompleted, timeoutMs)) throw new TimeoutException(); t.GetAwaiter().GetResult(); }
 }
@@ -53,26 +53,26 @@ public sealed class UiLoop : SynchronizationContext, IDispatcher, IDispatcherPro
 /// Real-time dispatcher timer ticking on the UI loop; Fire() ticks a started timer at once.
 public sealed class UiTimer(UiLoop loop) : IDispatcherTimer
 {
-    Timer? _t;
+    Timer? _timer;
     public TimeSpan Interval { get; set; }
     public bool IsRepeating { get; set; } = true;
-    public bool IsRunning => _t != null;
+    public bool IsRunning => _timer != null;
     public event EventHandler? Tick;
-    public void Start() { Stop(); var p = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1); _t = new Timer(_ => loop.Dispatch(Fire), null, p, IsRepeating ? p : Timeout.InfiniteTimeSpan); }
-    public void Stop() { _t?.Dispose(); _t = null; }
-    public void Fire() { if (_t == null) return; if (!IsRepeating) Stop(); Tick?.Invoke(this, EventArgs.Empty); }
+    public void Start() { Stop(); var p = Interval > TimeSpan.Zero ? Interval : TimeSpan.FromMilliseconds(1); _timer = new Timer(_ => loop.Dispatch(Fire), null, p, IsRepeating ? p : Timeout.InfiniteTimeSpan); }
+    public void Stop() { _timer?.Dispose(); _timer = null; }
+    public void Fire() { if (_timer == null) return; if (!IsRepeating) Stop(); Tick?.Invoke(this, EventArgs.Empty); }
 }
 
 /// Animation clock on the UI loop; animations jump to their end, as no frame is ever drawn.
 public sealed class UiTicker(UiLoop loop) : ITicker
 {
-    UiTimer? _t;
+    UiTimer? _timer;
     public bool SystemEnabled => false;
-    public bool IsRunning => _t?.IsRunning == true;
+    public bool IsRunning => _timer?.IsRunning == true;
     public int MaxFps { get; set; } = 60;
     public Action? Fire { get; set; }
-    public void Start() { if (_t != null) return; _t = new UiTimer(loop) { Interval = TimeSpan.FromMilliseconds(1000.0 / MaxFps) }; _t.Tick += (_, _) => Fire?.Invoke(); _t.Start(); }
-    public void Stop() { _t?.Stop(); _t = null; }
+    public void Start() { if (_timer != null) return; _timer = new UiTimer(loop) { Interval = TimeSpan.FromMilliseconds(1000.0 / MaxFps) }; _timer.Tick += (_, _) => Fire?.Invoke(); _timer.Start(); }
+    public void Stop() { _timer?.Stop(); _timer = null; }
 }
 
 /// Do-nothing handlers: give Application/Window/pages a MauiContext and finish navigation requests at once.
@@ -91,22 +91,22 @@ public sealed class ElementHandler() : ElementHandler<IElement, object>(new Prop
 /// In memory; given a file (HEADLESS_DATA), also kept there after each change and read back at the next start.
 public sealed class MemPreferences : IPreferences
 {
-    readonly ConcurrentDictionary<(string?, string), object> _d = new();
+    readonly ConcurrentDictionary<(string?, string), object> _values = new();
     readonly string? _file;
     public MemPreferences(string? file = null)
     {
         _file = file;
         if (File.Exists(file))
             foreach (var (shared, key, type, value) in JsonSerializer.Deserialize<List<(string?, string, string, string)>>(File.ReadAllText(file), Stored)!)
-                _d[(shared, key)] = JsonSerializer.Deserialize(value, Type.GetType(type)!)!;
+                _values[(shared, key)] = JsonSerializer.Deserialize(value, Type.GetType(type)!)!;
     }
     static readonly JsonSerializerOptions Stored = new() { IncludeFields = true };
-    void Save() { if (_file != null) File.WriteAllText(_file, JsonSerializer.Serialize(_d.Select(p => (p.Key.Item1, p.Key.Item2, p.Value.GetType().FullName!, JsonSerializer.Serialize(p.Value))).ToList(), Stored)); }
-    public bool ContainsKey(string key, string? shared = null) => _d.ContainsKey((shared, key));
-    public void Remove(string key, string? shared = null) { _d.TryRemove((shared, key), out _); Save(); }
-    public void Clear(string? shared = null) { foreach (var k in _d.Keys.Where(k => k.Item1 == shared)) _d.TryRemove(k, out _); Save(); }
-    public void Set<T>(string key, T value, string? shared = null) { if (value is null) Remove(key, shared); else { _d[(shared, key)] = value; Save(); } }
-    public T Get<T>(string key, T defaultValue, string? shared = null) => _d.TryGetValue((shared, key), out var v) && v is T t ? t : defaultValue;
+    void Save() { if (_file != null) File.WriteAllText(_file, JsonSerializer.Serialize(_values.Select(p => (p.Key.Item1, p.Key.Item2, p.Value.GetType().FullName!, JsonSerializer.Serialize(p.Value))).ToList(), Stored)); }
+    public bool ContainsKey(string key, string? shared = null) => _values.ContainsKey((shared, key));
+    public void Remove(string key, string? shared = null) { _values.TryRemove((shared, key), out _); Save(); }
+    public void Clear(string? shared = null) { foreach (var k in _values.Keys.Where(k => k.Item1 == shared)) _values.TryRemove(k, out _); Save(); }
+    public void Set<T>(string key, T value, string? shared = null) { if (value is null) Remove(key, shared); else { _values[(shared, key)] = value; Save(); } }
+    public T Get<T>(string key, T defaultValue, string? shared = null) => _values.TryGetValue((shared, key), out var v) && v is T t ? t : defaultValue;
 }
 /// In memory; given a file (HEADLESS_DATA), also kept there in plain text, as the device's keychain would keep it.
 public sealed class MemSecureStorage(string? file = null) : ISecureStorage
