@@ -1,5 +1,5 @@
 // Stand-in for the learning platform's backend (not the real service): the sign-in and account
-// endpoints past password login (jobs J3-J7): one-time codes for sign-in, password reset, the
+// endpoints past password login: one-time codes for sign-in, password reset, the
 // mobile number and registration; Google sign-in; the country list. Codes are random, valid for
 // 10 minutes, spent by use or after 5 wrong tries, written to the log, and readable by a test
 // through GET /_test/otp/last?recipient=…

@@ -1,6 +1,6 @@
 // Stand-in for the learning platform's backend (not the real service): the exam attempts
-// (ExamApiService, jobs J18/J19) and the proctoring identity, snapshots and sync
-// (ProctoringApiService, J20), plus the files their URLs name and the stand-in-only routes the
+// (ExamApiService) and the proctoring identity, snapshots and sync
+// (ProctoringApiService), plus the files their URLs name and the stand-in-only routes the
 // tests use. Field names follow the app's DTOs; JSON is camelCase.
 
 using System.Text.Json;

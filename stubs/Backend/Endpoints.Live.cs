@@ -1,5 +1,5 @@
-// Stand-in for the learning platform's backend (not the real service): live classes (jobs J21, J22,
-// the live item of J14). The sessions come from seed.json's "liveSessions" (start times are minute
+// Stand-in for the learning platform's backend (not the real service): live classes, also
+// the course player's live item. The sessions come from seed.json's "liveSessions" (start times are minute
 // offsets from load time) and are listed to students with an active access to their course.
 // DashboardApiService lists them; LiveSessionApiService seats the student (Zoom seats are counted
 // against maxAttendees, a full session answers isJoinable false with its linked session) and reads

@@ -1,5 +1,5 @@
-// Stand-in for the learning platform's backend (not the real service): offline downloads (jobs J15,
-// J16), OfflineDrmApiService's licence, revalidation and licence list. A licence hands out the
+// Stand-in for the learning platform's backend (not the real service): offline downloads,
+// OfflineDrmApiService's licence, revalidation and licence list. A licence hands out the
 // content's AES-128 key (Store.Player.cs) wrapped with RSA-OAEP-SHA256 to the public key its device
 // registered; the playlists and segments it unlocks are the player's. Licences live in memory.
 

@@ -1,5 +1,5 @@
-// Stand-in for the learning platform's backend (not the real service): the course player (jobs J13,
-// J14, J17 and the analytics of J32), grouped by the app service calling them: CoursesApiService
+// Stand-in for the learning platform's backend (not the real service): the course player and its
+// analytics, grouped by the app service calling them: CoursesApiService
 // (course detail, playlist, playback, VOD lease, SCORM, course-level tree), the media it points at
 // (HLS playlists, AES-128 key and segments, PDF stream, SCORM package; no Bearer, a signed token in
 // the URL instead, tied to the lease for VOD), PlaybackLeaseService, OfflineDrmApiService's download

@@ -1,5 +1,4 @@
-// Stand-in for the learning platform's backend (not the real service): the main shell's screens
-// (jobs J10-J12, J27, J28): the student dashboard (active courses and continue-learning from the
+// Stand-in for the learning platform's backend (not the real service): the main shell's screens: the student dashboard (active courses and continue-learning from the
 // accesses, upcoming live classes, exam results from the attempts, watch hours and active days from
 // seed.json's "learnerStats"), the promo banners of the token's tenant ("promoBanners"), course
 // activation, the profile edit, and what an admin does to a student's devices (stand-in only).

@@ -1,5 +1,5 @@
 // Stand-in for the learning platform's backend (not the real service): store, cart, checkout with
-// Razorpay and purchase history (jobs J23, J24, J25, J30), as ProductsApiService, CartApiService,
+// Razorpay and purchase history, as ProductsApiService, CartApiService,
 // PaymentApiService and PurchaseHistoryApiService call them. Products, coupons and past orders come
 // from seed.json ("shop", "products", "orders") and are reseeded whenever the store loads. Prices
 // include GST. Billing answers unpaid: verify marks an order paid only after the stand-in-only

@@ -1,5 +1,5 @@
 // Stand-in for the learning platform's backend (not the real service): the endpoints the app
-// calls from its start to My Courses (jobs J1, J2, J8, J9, J11), grouped by the app service that
+// calls from its start to My Courses, grouped by the app service that
 // calls them, plus the stand-in-only /_test routes they need. Field names follow the app's DTOs
 // (src/Services/Api); JSON is camelCase.
 

@@ -1,4 +1,4 @@
-// Stand-in for the learning platform's backend (not the real service): Help & Support (job J26),
+// Stand-in for the learning platform's backend (not the real service): Help & Support,
 // called by the app's SupportApiService. Tickets and their attachments are kept in memory and
 // reseeded from seed.json's "supportTickets" whenever the store loads. Field names follow the app's
 // SupportTicketDto, MySupportTicketDto and FileUploadResult.

@@ -1,5 +1,4 @@
-// Stand-in for the learning platform's backend (not the real service): the course player's state
-// (jobs J13, J14, J17, J32). Course contents, course-level trees, past video interactions and
+// Stand-in for the learning platform's backend (not the real service): the course player's state. Course contents, course-level trees, past video interactions and
 // product discussions come from seed.json ("courseSections", "courseInfo", "courseLevels",
 // "videoInteractions", "productDiscussions") and are reseeded with the store; leases, bound devices,
 // new interactions and comments live in memory. HLS keys and segments, PDFs and SCORM packages are

@@ -408,7 +408,7 @@ public sealed class CourseAccess
     public string? SuspendedReason { get; set; }
     public bool IsRevoked { get; set; }
     public string? RevokedReason { get; set; }
-    /// <summary>Course player limits (job J14): "Limited" opens per content, a course watch allowance, a per-content factor.</summary>
+    /// <summary>Course player limits: "Limited" opens per content, a course watch allowance, a per-content factor.</summary>
     public string OpensType { get; set; } = "Unlimited";
     public int? Opens { get; set; }
     public string WatchtimeType { get; set; } = "Unlimited";

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
 
-/// Jobs J13 (open a course), J14 (open each kind of content), J17 (discussion) and the video analytics of J32.
+/// Open a course, open each kind of content, the discussion and the video analytics.
 public class CoursePlayerTests
 {
     const string Learner = Driver.LearnerEmail, LearnerPassword = Driver.LearnerPassword;

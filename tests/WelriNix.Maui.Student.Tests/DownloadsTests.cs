@@ -6,7 +6,7 @@ using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
 
-/// Jobs J15 (download content for offline, and remove it) and J16 (the Downloads library and offline playback).
+/// Download content for offline and remove it; the Downloads library and offline playback.
 public class DownloadsTests
 {
     const string Algebra = "Foundations of Algebra", Welcome = "Welcome to algebra", Audio = "Equations explained (audio)",

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
 
-/// The main shell's screens (J9-J12, J27, J28) from the seed's state.
+/// The main shell's screens from the seed's state.
 public class ShellTests
 {
     [Fact]

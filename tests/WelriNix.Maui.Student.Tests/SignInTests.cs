@@ -7,7 +7,7 @@ using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
 
-/// Sign-in and account jobs (J1-J8, J29, J32) against the backend stand-in.
+/// Sign-in and account jobs against the backend stand-in.
 public class SignInTests
 {
     const string Token = Driver.TokenKey, Refresh = "welrinix_refresh_token";

@@ -1,7 +1,7 @@
 namespace WelriNix.Maui.Student.Pages.Sections;
 
 /// <summary>
-/// The named elements the hand-built InitializeComponent (DashboardSection.4) assigns; the section
+/// The named elements the hand-built InitializeComponent (DashboardSection.Layout.cs) assigns; the section
 /// has no XAML to generate them.
 /// </summary>
 public partial class DashboardSection
