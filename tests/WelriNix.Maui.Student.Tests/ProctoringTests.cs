@@ -100,6 +100,7 @@ public class ProctoringTests
 
         Verify(h, Photo("asha-center"), "Identity verified (");
         h.Until(() => h.CurrentPage is ExamPage, "the exam");
+        h.UntilShows("Start Exam");
         h.Tap("StartButton");
         h.UntilShows("x² − 9 = (x − 3)(x + 3)");
         var snapshot = h.Loop.Timers.Last(t => t.IsRunning && t.Interval == TimeSpan.FromSeconds(20));
