@@ -293,7 +293,7 @@ public class SignInTests
     }
 
     [Fact]
-    public void Check_for_updates_in_About_says_up_to_date_and_a_mandatory_newer_version_blocks_until_Update_Now_opens_its_page()
+    public void Check_for_updates_in_About_says_up_to_date_or_that_it_failed_and_a_mandatory_newer_version_blocks_until_Update_Now_opens_its_page()
     {
         var h = Driver.StartSignedIn();
         h.Tap("SettingsNavItem");
@@ -301,6 +301,21 @@ public class SignInTests
         h.Tap("Check for Updates");
         Assert.StartsWith("[alert] You're up to date", h.Dialog());
         h.Answer("OK");
+
+        h.Connectivity.NetworkAccess = NetworkAccess.None;
+        h.Tap("Check for Updates");
+        Assert.StartsWith("[alert] Couldn't check for updates", h.Dialog());
+        h.Answer("OK");
+        h.Connectivity.NetworkAccess = NetworkAccess.Internet;
+        var proxy = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new System.Net.WebProxy("http://127.0.0.1:9");   // the server can't be reached
+        try
+        {
+            h.Tap("Check for Updates");
+            Assert.StartsWith("[alert] Couldn't check for updates", h.Dialog());
+            h.Answer("OK");
+        }
+        finally { HttpClient.DefaultProxy = proxy; }
 
         Driver.StandIn(HttpMethod.Post, "_test/app-versions", new { platformKey = "maccatalyst", platformName = "macOS",
             latestVersion = "7.1", minSupportedVersion = "6.0", isMandatoryUpdate = true, updateUrl = "https://portal.example/download/mac", releaseNotes = "Faster video start." });

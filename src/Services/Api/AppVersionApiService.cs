@@ -29,9 +29,9 @@ public class AppVersionApiService
 			return LastDecision;
 
 		// Without internet access the app is never blocked; the pass is cached like any other
-		// result.
+		// result. An on-demand check (forceRefresh) reports the failure to its caller instead.
 		if (Connectivity.Current.NetworkAccess != NetworkAccess.Internet)
-			return Cache(AppUpdateDecision.Pass(installed));
+			return forceRefresh ? throw new HttpRequestException("No internet access.") : Cache(AppUpdateDecision.Pass(installed));
 
 		var platform = MapPlatformKey();
 
@@ -77,7 +77,7 @@ public class AppVersionApiService
 
 			dto = JsonSerializer.Deserialize<AppVersionDto>(dataElem.GetRawText(), opts);
 		}
-		catch
+		catch when (!forceRefresh)
 		{
 			return Cache(AppUpdateDecision.Pass(installed));
 		}
