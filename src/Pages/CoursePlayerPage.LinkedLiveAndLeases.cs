@@ -90,7 +90,7 @@ public partial class CoursePlayerPage
             zoom.MeetingEnded += onEnded;
             // The join is reported before JoinMeetingAsync, and the result is not awaited, so a
             // slow or failing server call never delays or blocks entering the meeting.
-            leaveApi.ZoomJoinAsync(linkedId);
+            var seat = leaveApi.ZoomJoinAsync(linkedId);
 
             var authUser = await AuthUserCache.LoadAsync();
             // Blank or missing names fall back to "Student" so the meeting always gets a display
@@ -100,8 +100,10 @@ public partial class CoursePlayerPage
             if (!join.Success)
             {
                 // On a failed join the handler is detached so a later MeetingEnded from another
-                // meeting cannot send a leave for this session; no leave is sent here.
+                // meeting cannot send a leave for this session; the seat is given back once its
+                // join call is done.
                 zoom.MeetingEnded -= onEnded;
+                _ = seat.ContinueWith(_ => leaveApi.ZoomLeaveAsync(linkedId));
                 ShowRightError(join.Message ?? ZoomResult.DescribeFor(join.Outcome));
             }
         }

@@ -488,6 +488,7 @@ public partial class CoursePlayerPage
                                 var init = await zoom.InitAsync(clientKey, clientSecret);
                                 if (!init.Success)
                                 {
+                                    _ = joinRes.ZoomLeaveAsync(live!.LiveSessionId);
                                     ShowRightError(init.Message ?? ZoomResult.DescribeFor(init.Outcome));
                                     return;
                                 }
@@ -518,16 +519,18 @@ public partial class CoursePlayerPage
                                     meetingNumber, password, displayName,
                                     join?.JoinUrl ?? joinUrl,
                                     _allowCasting);
-                                // On a failed join the handler is removed, so no leave call is
-                                // posted for a meeting that never started.
+                                // On a failed join the handler is removed and the seat the join
+                                // call took is given back.
                                 if (!joined.Success)
                                 {
                                     zoom.MeetingEnded -= onZoomEnded;
+                                    _ = api.ZoomLeaveAsync(sessionId);
                                     ShowRightError(joined.Message ?? ZoomResult.DescribeFor(joined.Outcome));
                                 }
                                 return;
                             }
                             // No SDK credentials available.
+                            _ = joinRes.ZoomLeaveAsync(live!.LiveSessionId);
                             ShowRightError(ZoomResult.DescribeFor(ZoomJoinOutcome.MissingCredentials));
                             return;
                         }

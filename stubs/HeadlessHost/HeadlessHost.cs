@@ -230,8 +230,10 @@ public sealed class ZoomStandIn : IZoomService
     public bool IsInitialized { get; private set; }
     public event Action? MeetingEnded;
     public Task<ZoomResult> InitAsync(string sdkKey, string sdkJwt) { IsInitialized = true; return Task.FromResult(new ZoomResult { Success = true, Outcome = ZoomJoinOutcome.Success }); }
+    /// What the next joins answer; a test sets a failure (e.g. NetworkError), as the SDK reports one.
+    public ZoomJoinOutcome JoinOutcome = ZoomJoinOutcome.Success;
     public Task<ZoomResult> JoinMeetingAsync(string meetingNumber, string? password, string displayName, string? joinUrl, bool allowSecondScreen)
-    { Joins.Add((meetingNumber, password, displayName)); return Task.FromResult(new ZoomResult { Success = true, Outcome = ZoomJoinOutcome.Success }); }
+    { Joins.Add((meetingNumber, password, displayName)); return Task.FromResult(new ZoomResult { Success = JoinOutcome == ZoomJoinOutcome.Success, Outcome = JoinOutcome }); }
     public void StopMeeting() => EndMeeting();
     public void EndMeeting() => MeetingEnded?.Invoke();
     public void NavigateAfterMeeting(string url, Action<string> navigate) => navigate(url);

@@ -1,6 +1,7 @@
 using Headless;
 using WelriNix.Maui.Student.Pages;
 using WelriNix.Maui.Student.Pages.Sections;
+using WelriNix.Maui.Student.Services.Zoom;
 using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
@@ -138,6 +139,12 @@ public class LiveTests
         Assert.Equal(Driver.LearnerEmail, (string?)LiveClasses.Attendance(Mechanisms)["zoom"]![0]);
         h.Zoom.EndMeeting();
         h.Until(() => LiveClasses.Attendance(Mechanisms)["zoom"]!.AsArray().Count == 0, "the seat given back");
+
+        h.Zoom.JoinOutcome = ZoomJoinOutcome.NetworkError;
+        h.OpenItem("Reaction Mechanisms Live");
+        h.Until(() => h.Zoom.Joins.Count == 2, "the failed join");
+        h.Loop.Pump(1500);
+        Assert.Empty(LiveClasses.Attendance(Mechanisms)["zoom"]!.AsArray());
 
         h.OpenItem("Lab demo");
         h.UntilShows("This live session isn't available to join right now.");

@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Headless;
+using WelriNix.Maui.Student.Services.Zoom;
 using Xunit;
 
 namespace WelriNix.Maui.Student.Tests;
@@ -49,6 +50,22 @@ public class ScheduleTests
 
         h.Zoom.EndMeeting();
         h.Until(() => LiveClasses.Attendance(LiveClasses.Quadratic)["zoom"]!.AsArray().Count == 0, "the seat given back");
+    }
+
+    [Fact]
+    public void A_failed_zoom_join_gives_the_seat_back_on_the_session_and_on_its_linked_alternative()
+    {
+        var h = LiveClasses.OpenSchedule();
+        h.Zoom.JoinOutcome = ZoomJoinOutcome.NetworkError;
+
+        h.Join("Quadratic Equations Live");
+        h.Until(() => h.Status() == ZoomResult.DescribeFor(ZoomJoinOutcome.NetworkError), "the failure");
+        h.Until(() => LiveClasses.Attendance(LiveClasses.Quadratic)["zoom"]!.AsArray().Count == 0, "the seat given back");
+
+        h.Join("Linear Inequalities (Batch A)");
+        h.Until(() => h.Zoom.Joins.Count == 2 && h.Status() == ZoomResult.DescribeFor(ZoomJoinOutcome.NetworkError), "the failure");
+        h.Loop.Pump(1500);
+        Assert.Empty(LiveClasses.Attendance(LiveClasses.BatchB)["zoom"]!.AsArray());
     }
 
     [Fact]

@@ -550,6 +550,7 @@ public partial class ScheduleSection : ContentView
                     var credentials = await ZoomCredentials.ResolveAsync(join?.SdkKey, join?.SdkJwt);
                     if (credentials is null)
                     {
+                        _ = _liveApi.ZoomLeaveAsync(session.LiveSessionId);
                         ShowStatus(ZoomResult.DescribeFor(ZoomJoinOutcome.MissingCredentials));
                         return;
                     }
@@ -562,6 +563,7 @@ public partial class ScheduleSection : ContentView
                     var init = await zoom.InitAsync(sdkKey, sdkJwt);
                     if (!init.Success)
                     {
+                        _ = _liveApi.ZoomLeaveAsync(session.LiveSessionId);
                         ShowStatus(init.Message ?? ZoomResult.DescribeFor(init.Outcome));
                         return;
                     }
@@ -596,6 +598,7 @@ public partial class ScheduleSection : ContentView
                     if (!result.Success)
                     {
                         zoom.MeetingEnded -= onScheduleZoomEnded;
+                        _ = scheduleLeaveApi.ZoomLeaveAsync(scheduleZoomSessionId);
                         ShowStatus(result.Message ?? ZoomResult.DescribeFor(result.Outcome));
                         return;
                     }
@@ -825,7 +828,7 @@ public partial class ScheduleSection : ContentView
             zoom.MeetingEnded += onEnded;
 
             // Seat the student on the fallback too.
-            _ = _liveApi.ZoomJoinAsync(linkedId);
+            var seat = _liveApi.ZoomJoinAsync(linkedId);
 
             var result = await zoom.JoinMeetingAsync(
                 meetingNumber: meetingNumber,
@@ -837,6 +840,7 @@ public partial class ScheduleSection : ContentView
             if (!result.Success)
             {
                 zoom.MeetingEnded -= onEnded;
+                _ = seat.ContinueWith(_ => leaveApi.ZoomLeaveAsync(linkedId));
                 ShowStatus(result.Message ?? ZoomResult.DescribeFor(result.Outcome));
                 return;
             }
