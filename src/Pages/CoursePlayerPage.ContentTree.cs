@@ -281,7 +281,7 @@ public partial class CoursePlayerPage : ContentPage
         var grid = new FlexLayout
         {
             Wrap = FlexWrap.Wrap,
-            Direction = FlexDirection.Column,
+            Direction = FlexDirection.Row,
             AlignItems = FlexAlignItems.End,
             Margin = new Thickness(0, 0, 0, 4)
         };
